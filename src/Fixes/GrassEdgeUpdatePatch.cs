@@ -40,7 +40,7 @@ namespace OblaLin.Fixes
                 // Our own GUID is ignored, and every other owner is collected as "owner on method"
                 // for the log.
                 foreach (string owner in info.Owners)
-                    if (owner != Plugin.GUID)
+                    if (owner != Plugin.PluginGuid)
                         found = found == null ? owner + " on " + name : found + ", " + owner + " on " + name;
             }
             bool was = s_foreign;

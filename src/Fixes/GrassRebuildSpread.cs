@@ -290,7 +290,7 @@ namespace OblaLin.Fixes
                 GrassEdgeUpdatePatch.Invalidate();
 
                 // Remove our own patches from the ClutterSystem grass methods.
-                var h = new Harmony(Plugin.GUID);
+                var h = new Harmony(Plugin.PluginGuid);
                 foreach (string method in new[] { nameof(ClutterSystem.UpdateGrass),
                                                   nameof(ClutterSystem.GeneratePatch),
                                                   nameof(ClutterSystem.ResetGrass) })
@@ -300,7 +300,7 @@ namespace OblaLin.Fixes
                     {
                         // The owner argument removes only this plugin's patches and leaves the
                         // other mod's in place.
-                        h.Unpatch(m, HarmonyPatchType.All, Plugin.GUID);
+                        h.Unpatch(m, HarmonyPatchType.All, Plugin.PluginGuid);
                     }
                 }
                 Plugin.Log.LogInfo("[OblaLin] grass: " + other + " draws the grass (it patches InstanceRenderer), "
@@ -332,7 +332,7 @@ namespace OblaLin.Fixes
                 {
                     // This plugin and the one listed ID are not treated as drawing the grass. The
                     // first other owner found is reported.
-                    if (owner != Plugin.GUID && owner != "com.Fire.BelriNia")
+                    if (owner != Plugin.PluginGuid && owner != "com.Fire.BelriNia")
                     {
                         return owner;
                     }

@@ -359,14 +359,14 @@ namespace OblaLin.Fixes
                 // or prefix expectations. With any of those present it stands down.
                 foreach (Patch p in patches.Prefixes)
                 {
-                    if (p.owner != Plugin.ModGuid)
+                    if (p.owner != Plugin.PluginGuid)
                     {
                         foreign = foreign == null ? p.owner : foreign + ", " + p.owner;
                     }
                 }
                 foreach (Patch p in patches.Transpilers)
                 {
-                    if (p.owner != Plugin.ModGuid)
+                    if (p.owner != Plugin.PluginGuid)
                     {
                         foreign = foreign == null ? p.owner : foreign + ", " + p.owner;
                     }

@@ -49,7 +49,7 @@ namespace OblaLin.Fixes
             {
                 if (s_harmony == null)
                 {
-                    s_harmony = new Harmony("com.example.OblaLin");
+                    s_harmony = new Harmony(Plugin.PluginGuid);
                     s_original = AccessTools.Method(typeof(LightFlicker), "CustomUpdate");
                     s_prefix = AccessTools.Method(typeof(OffScreenLightFlickerHook), "BeforeCustomUpdate");
                     // Throwing here sends a missing target into the catch, which stops switching

@@ -48,6 +48,7 @@ namespace OblaLin.Fixes
 					{ "gchold", GcMoments.HoldCritical },
 					{ "gcquiet", GcMoments.QuietSteps },
 					{ "gcload", GcMoments.LoadHold },
+					{ "gcscreen", GcMoments.ScreenCollect },
 					{ "uinumbers", UiFrame.UiNumbers },
 					{ "invtooltip", UiFrame.InvTooltip },
 					{ "recipepanel", UiFrame.RecipePanel },

@@ -179,14 +179,14 @@ namespace OblaLin.Fixes
                 if (fields == null)
                     fields = new Dictionary<string, object>();
                 object value;
-                // int is tried first, so "5" is stored as an int rather than 5f. Text that no
-                // parse accepts is kept as a string.
-                if (int.TryParse(parts[1], out int number)) value = number;
+                // Three numbers make a Vector3; else int is tried before float, so "5" is stored
+                // as an int rather than 5f. Text that no parse accepts is kept as a string.
+                if (parts.Length >= 4 && float.TryParse(parts[1], out float x)
+                    && float.TryParse(parts[2], out float y) && float.TryParse(parts[3], out float z))
+                    value = new Vector3(x, y, z);
+                else if (int.TryParse(parts[1], out int number)) value = number;
                 else if (bool.TryParse(parts[1], out bool flag)) value = flag;
                 else if (float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float real)) value = real;
-                else if (parts.Length >= 4 && float.TryParse(parts[1], out float x)
-                         && float.TryParse(parts[2], out float y) && float.TryParse(parts[3], out float z))
-                    value = new Vector3(x, y, z);
                 else value = parts[1];
                 // A later word with the same key overwrites the earlier one.
                 fields[parts[0]] = value;
@@ -218,6 +218,7 @@ namespace OblaLin.Fixes
                             case float real: view.GetZDO().Set(field.Key, real); break;
                             case int number: view.GetZDO().Set(field.Key, number); break;
                             case bool flag: view.GetZDO().Set(field.Key, flag); break;
+                            case Vector3 vec: view.GetZDO().Set(field.Key, vec); break;
                             default: view.GetZDO().Set(field.Key, field.Value.ToString()); break;
                         }
                     }

@@ -456,7 +456,7 @@ internal static class SavePath
                     {
                         foreach (string owner in patches.Owners)
                         {
-                            if (owner != "com.modauthor.OblaLin")
+                            if (owner != Plugin.PluginGuid)
                             {
                                 why = owner + " patches " + method.DeclaringType?.Name + "." + method.Name;
                                 break;
@@ -734,7 +734,7 @@ internal static class SavePath
         if (s_sectorHooksFailed) return false;
         try
         {
-            Harmony harmony = new Harmony("com.modauthor.OblaLin");
+            Harmony harmony = new Harmony(Plugin.PluginGuid);
             // Attached once, at the first spread of the session. A failure keeps spreads off until
             // restart.
             harmony.Patch(AccessTools.Method(typeof(ZDOMan), "RemoveFromSector"), postfix: new HarmonyMethod(typeof(SavePath), "LeavePostfix"));

@@ -36,6 +36,8 @@ namespace OblaLin.Fixes
         {
             ai = null;
             if (c == null || c.IsPlayer() || c.IsTamed() || c.IsBoss() || c.IsDead()) return false;
+            // A creature registered through FixesApi.RegisterCreatureSkip is never throttled.
+            if (OblaLin.Api.FixesApi.SkippedBy(c) != null) return false;
             var nv = c.m_nview;
             if (nv == null || !nv.IsValid() || !nv.IsOwner()) return false;
             ai = c.GetBaseAI() as MonsterAI;

@@ -269,7 +269,7 @@ namespace OblaLin.Fixes
                     if (info == null)
                         continue;
                     foreach (string owner in info.Owners)
-                        if (owner != Plugin.ModGuid)
+                        if (owner != Plugin.PluginGuid)
                             Plugin.Log.LogDebug("[Startup] note: " + owner + " also patches ConfigFile." + m.Name
                                 + "; held saves still reach it when written");
                 }

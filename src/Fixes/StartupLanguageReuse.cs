@@ -90,7 +90,7 @@ namespace OblaLin.Fixes
                 {
                     foreach (var p in patch.Prefixes)
                     {
-                        if (p.owner != Plugin.GUID)
+                        if (p.owner != Plugin.PluginGuid)
                         {
                             why = p.owner + " has a prefix on Localization.LoadCSV";
                             break;
@@ -100,7 +100,7 @@ namespace OblaLin.Fixes
                     {
                         foreach (var t in patch.Transpilers)
                         {
-                            if (t.owner != Plugin.GUID)
+                            if (t.owner != Plugin.PluginGuid)
                             {
                                 why = t.owner + " has a transpiler on Localization.LoadCSV";
                                 break;

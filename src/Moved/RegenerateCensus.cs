@@ -135,10 +135,11 @@ namespace OblaLin.Moved
                     }
                     continue;
                 }
-                // Only this class's own frames are skipped here, not other types in the assembly.
+                // Only this class's own frames and the TerrainHooks wrapper that calls it are
+                // skipped here, not other types in the assembly.
                 if (owner.Assembly == typeof(RegenerateCensus).Assembly
                     && owner.Namespace != null
-                    && owner == typeof(RegenerateCensus))
+                    && (owner == typeof(RegenerateCensus) || owner.DeclaringType == typeof(Fixes.TerrainHooks)))
                 {
                     continue;
                 }

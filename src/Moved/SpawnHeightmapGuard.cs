@@ -24,7 +24,7 @@ namespace OblaLin.Moved
             // once.
             if (original == null)
             {
-                OblaLin.LoggerOptions.LogDebug("[Spawn] heightmap guard on SpawnSystem.UpdateSpawning attached (client, host and server)");
+                OblaLin.Moved.LoggerOptions.LogDebug("[Spawn] heightmap guard on SpawnSystem.UpdateSpawning attached (client, host and server)");
             }
             return true;
         }
@@ -58,9 +58,9 @@ namespace OblaLin.Moved
             if (UnityEngine.Time.time >= s_nextSkipLog)
             {
                 s_nextSkipLog = UnityEngine.Time.time + LogIntervalSeconds;
-                if (OblaLin.LoggerOptions.DebugEnabled)
+                if (OblaLin.Moved.LoggerOptions.DebugEnabled)
                 {
-                    OblaLin.LoggerOptions.LogDebug($"[Spawn] {s_skipped} spawn tick(s) skipped: the zone at {__instance.transform.position:F0} has no vanilla heightmap yet (vanilla would throw)");
+                    OblaLin.Moved.LoggerOptions.LogDebug($"[Spawn] {s_skipped} spawn tick(s) skipped: the zone at {__instance.transform.position:F0} has no vanilla heightmap yet (vanilla would throw)");
                 }
                 s_skipped = 0;
             }
@@ -84,7 +84,7 @@ namespace OblaLin.Moved
                 string owners = patches == null ? "none" : string.Join(", ", patches.Owners);
                 ZNetView nview = __instance != null ? s_nview(__instance) : null;
                 Vector3 at = __instance != null ? __instance.transform.position : Vector3.zero;
-                OblaLin.LoggerOptions.LogWarning($"[Spawn] UpdateSpawning threw {__exception.GetType().Name} at {at:F0} (zone {ZoneSystem.GetZone(at)}); "
+                OblaLin.Moved.LoggerOptions.LogWarning($"[Spawn] UpdateSpawning threw {__exception.GetType().Name} at {at:F0} (zone {ZoneSystem.GetZone(at)}); "
                     + $"m_nview valid {nview != null && nview.IsValid()}, m_heightmap {(__instance != null && s_hmap(__instance) != null ? "set" : "NULL")}; "
                     + $"patch owners: {owners}; stack: {__exception.StackTrace}");
             }

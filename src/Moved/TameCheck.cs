@@ -37,7 +37,7 @@ namespace OblaLin.Moved
         {
             void say(string s)
             {
-                OblaLin.LoggerOptions.LogDebug("[TameCheck] " + s);
+                OblaLin.Moved.LoggerOptions.LogDebug("[TameCheck] " + s);
                 // The terminal may be null, and then output goes only to the log.
                 t?.AddString("[TameCheck] " + s);
             }

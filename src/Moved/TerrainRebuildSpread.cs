@@ -144,9 +144,9 @@ internal static class TerrainRebuildSpread
                 if (m == null || m.DeclaringType == null)
                     continue;
                 string type = m.DeclaringType.FullName ?? m.DeclaringType.Name;
-                // Harmony frames, this class and any Regenerate frame, including its patched
-                // wrapper, are passed over to find the real caller.
-                if (type.StartsWith("HarmonyLib") || type.Contains("TerrainRebuildSpread") || m.Name.Contains("Regenerate"))
+                // Harmony frames, this class, the TerrainHooks wrapper and any Regenerate frame,
+                // including its patched wrapper, are passed over to find the real caller.
+                if (type.StartsWith("HarmonyLib") || type.Contains("TerrainRebuildSpread") || type.Contains("TerrainHooks") || m.Name.Contains("Regenerate"))
                     continue;
                 // Strips the DMD< > wrapping from the names of patched methods so they tally with
                 // their plain names.
