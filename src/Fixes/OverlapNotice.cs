@@ -24,7 +24,7 @@ namespace OblaLin.Fixes
                     Plugin.Log.LogInfo("[OblaLin] ValPerfPatcher detected: OblaLin works alongside it. Where both fix the same thing, ours steps aside for ValPerfPatcher's (one line each in this log).");
             }
             catch (System.Exception) { }
-            foreach (PluginInfo info in Chainloader.PluginInfos.Values)
+            foreach (BepInEx.PluginInfo info in Chainloader.PluginInfos.Values)
             {
                 string guid = info?.Metadata?.GUID ?? "";
                 string name = info?.Metadata?.Name ?? "";

@@ -92,7 +92,7 @@ namespace OblaLin.Fixes
             else s_holdUntil.Remove(__instance);
 
             // The visual refresh still happens for every edit. Only the save is deferred.
-            __instance.m_hmap.Poke(whiteMaskEdit: true, cleared);
+            __instance.m_hmap.Poke(delayed: true, cleared);
             if (ClutterSystem.instance) ClutterSystem.instance.ResetGrass(pos, modifier.GetRadius());
             return false;
         }

@@ -168,7 +168,7 @@ internal static class WorldLoad
                                     // together.
                                     var biome = gen.GetBiome(worldZ, worldX, 0.02f, false);
                                     data.PointBiomes[z, x] = BiomeHelpers.ToBiomeIndex(biome);
-                                    data.PointHeights[z, x] = gen.GetBiomeHeight(biome, worldZ, worldX, out _, false, true);
+                                    data.PointHeights[z, x] = gen.GetBiomeHeight(biome, worldZ, worldX, out Color _, false, true);
                                 }
                             }
                         }

@@ -1,0 +1,81 @@
+// Host program: plays BepInEx's chainloader and the game's part, so OblaLin starts on the stand-ins as its users start it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+
+public static class GameHost
+{
+    public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
+
+    // 1-3: the game folder, the plug-ins as the chainloader loads them, then the game's own objects.
+    public static void Start(string root, IEnumerable<string> pluginFiles, bool console)
+    {
+        Paths.SetGameRoot(root);
+        Directory.CreateDirectory(Paths.ConfigPath);
+        Directory.CreateDirectory(Paths.PluginPath);
+        if (console) BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
+        BepInEx.Logging.Logger.Listeners.Add(new DiskLogListener());
+        BepInEx.Logging.Logger.Listeners.Add(new UnityLogListener());
+        BepInEx.Logging.Logger.Sources.Add(new UnityLogSource());
+        var assemblies = new List<Assembly> { Assembly.Load(new AssemblyName("OblaLin")) };
+        assemblies.AddRange(pluginFiles.Select(f => Assembly.LoadFrom(Path.GetFullPath(f))));
+        var types = assemblies.SelectMany(a => a.GetTypes())
+            .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
+        foreach (Type t in DependenciesFirst(types))
+        {
+            var meta = t.GetCustomAttribute<BepInPlugin>();
+            Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+            var go = new GameObject(meta.Name);
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            Plugins.Add((BaseUnityPlugin)go.AddComponent(t));
+        }
+        StartGame();
+    }
+
+    // A plug-in comes after the loaded plug-ins it names in BepInDependency, soft or hard.
+    private static List<Type> DependenciesFirst(List<Type> types)
+    {
+        var byGuid = types.ToDictionary(t => t.GetCustomAttribute<BepInPlugin>().GUID);
+        var order = new List<Type>();
+        void Visit(Type t)
+        {
+            if (order.Contains(t)) return;
+            foreach (var d in t.GetCustomAttributes<BepInDependency>())
+                if (byGuid.TryGetValue(d.DependencyGUID, out Type dep) && dep != t) Visit(dep);
+            if (!order.Contains(t)) order.Add(t);
+        }
+        types.ForEach(Visit);
+        return order;
+    }
+
+    // The game's own objects, added as its scenes add them, so their Awake and Update patches run.
+    private static void StartGame()
+    {
+    }
+
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) MonoBehaviour.RunFrame();
+    }
+
+    // 5: a line typed into the game's console; returns what the console printed for it.
+    public static string Type(string line)
+    {
+        return "";
+    }
+
+    // Closes as the game does: quitting raised, every object destroyed, the config and the log written.
+    public static void Quit()
+    {
+        Application.Quit();
+        foreach (var go in UnityEngine.Object.FindObjectsOfType<GameObject>(true)) UnityEngine.Object.DestroyImmediate(go);
+        foreach (var p in Plugins) p.Config.Save();
+        foreach (var l in BepInEx.Logging.Logger.Listeners.ToList()) l.Dispose();
+    }
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's BiomeSector (assembly_valheim): only what OblaLin uses.
+public class BiomeSector
+{
+}

@@ -1,0 +1,8 @@
+// Stand-in for the game's Splatform.CloudStorageFileGrouping (assembly_valheim): only what OblaLin uses.
+namespace Splatform
+{
+    public enum CloudStorageFileGrouping
+    {
+        Character,
+    }
+}

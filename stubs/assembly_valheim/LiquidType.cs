@@ -1,0 +1,7 @@
+// Stand-in for the game's LiquidType (assembly_valheim): only what OblaLin uses.
+public enum LiquidType
+{
+    Water,
+    Tar,
+    All = 10
+}

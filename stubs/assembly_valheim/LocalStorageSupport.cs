@@ -1,0 +1,6 @@
+// Stand-in for the game's LocalStorageSupport (assembly_valheim): only what OblaLin uses.
+public enum LocalStorageSupport
+{
+    Supported,
+    NotSupported,
+}

@@ -1,0 +1,28 @@
+// Stand-in for the game's MonsterAI (assembly_valheim): only what OblaLin uses.
+using UnityEngine;
+
+public class MonsterAI : BaseAI
+{
+    public bool m_avoidLand;
+    public bool m_avoidWater = true;
+
+    public override bool UpdateAI(float dt)
+    {
+        return base.UpdateAI(dt);
+    }
+
+    public void MakeTame()
+    {
+    }
+
+    public void ResetPatrolPoint()
+    {
+    }
+
+    // FightFrame: an allocating Physics.OverlapSphere(Vector3, float, int).
+    public ItemDrop FindClosestConsumableItem(float maxRange)
+    {
+        Collider[] hits = Physics.OverlapSphere(transform.position, maxRange, 0);
+        return null;
+    }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's RoomConnection (assembly_valheim): only what OblaLin uses.
+using UnityEngine;
+
+public class RoomConnection : MonoBehaviour
+{
+}

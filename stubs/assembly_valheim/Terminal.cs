@@ -1,0 +1,113 @@
+// Stand-in for the game's Terminal (assembly_valheim): only what OblaLin uses.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Terminal : MonoBehaviour
+{
+    private static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public string FullLine;
+        public Terminal Context;
+
+        public ConsoleEventArgs(string line, Terminal context, ConsoleCommand command = null)
+        {
+            FullLine = line;
+            Context = context;
+            Args = line.Split(' ');
+        }
+
+        public int Length => Args.Length;
+
+        public string this[int i] => Args[i];
+
+        public int TryParameterInt(int parameterIndex, int defaultValue = 1)
+        {
+            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], out int value) ? value : defaultValue;
+        }
+
+        public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true)
+        {
+            for (int i = firstIndexToCheck; i < Args.Length; i++)
+            {
+                if ((toLower ? Args[i].ToLowerInvariant() : Args[i]) == value) return true;
+            }
+            return false;
+        }
+    }
+
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public bool IsCheat;
+        private ConsoleEvent action;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
+        {
+            Command = command;
+            Description = description;
+            this.action = action;
+            IsCheat = isCheat;
+            commands[command.ToLowerInvariant()] = this;
+        }
+
+        public bool IsValid(Terminal context, bool skipAllowedCheck = false)
+        {
+            return true;
+        }
+
+        public void RunAction(ConsoleEventArgs args)
+        {
+            action(args);
+        }
+    }
+
+    protected virtual void Awake()
+    {
+        InitTerminal();
+    }
+
+    // The game's own "spawn" command, which the Spawn Guard (TryRunCommand prefix) takes over or reruns.
+    public static void InitTerminal()
+    {
+        new ConsoleCommand("spawn", "spawn <prefab> [count]", args =>
+        {
+            GameObject prefab = args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
+            if (prefab == null || Player.m_localPlayer == null)
+            {
+                args.Context?.AddString("Missing object " + (args.Length > 1 ? args[1] : ""));
+                return;
+            }
+            int count = args.TryParameterInt(2, 1);
+            for (int i = 0; i < count; i++)
+            {
+                Instantiate(prefab, Player.m_localPlayer.transform.position, Quaternion.identity);
+            }
+        }, true);
+    }
+
+    // A typed line runs the command named by its first word.
+    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    {
+        string[] words = text.Trim().Split(' ');
+        if (commands.TryGetValue(words[0].ToLowerInvariant(), out ConsoleCommand command) && command.IsValid(this, skipAllowedCheck))
+        {
+            command.RunAction(new ConsoleEventArgs(text.Trim(), this, command));
+        }
+        else if (!silentFail)
+        {
+            AddString("Unknown command " + words[0]);
+        }
+    }
+
+    public void AddString(string text)
+    {
+        System.Console.WriteLine(text);
+    }
+}
