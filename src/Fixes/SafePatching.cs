@@ -82,6 +82,10 @@ internal static class SafePatching
 
     private static void PatchOne(Harmony harmony, Type type)
     {
+        // A class without a Harmony attribute of its own is no fix class: a hub calls its Prefix
+        // or Postfix, which Harmony's class processor would otherwise take for a patch.
+        if (!type.IsDefined(typeof(HarmonyAttribute), false))
+            return;
         PatchClassProcessor processor;
         try
         {

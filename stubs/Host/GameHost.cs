@@ -23,7 +23,7 @@ public static class GameHost
         BepInEx.Logging.Logger.Listeners.Add(new DiskLogListener());
         BepInEx.Logging.Logger.Listeners.Add(new UnityLogListener());
         BepInEx.Logging.Logger.Sources.Add(new UnityLogSource());
-        var assemblies = new List<Assembly> { Assembly.Load(new AssemblyName("OblaLin")) };
+        var assemblies = new List<Assembly> { LoadOblaLin() };
         assemblies.AddRange(pluginFiles.Select(f => Assembly.LoadFrom(Path.GetFullPath(f))));
         var types = assemblies.SelectMany(a => a.GetTypes())
             .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
@@ -36,6 +36,12 @@ public static class GameHost
             Plugins.Add((BaseUnityPlugin)go.AddComponent(t));
         }
         StartGame();
+    }
+
+    private static Assembly LoadOblaLin()
+    {
+        try { return Assembly.Load(new AssemblyName("OblaLin")); }
+        catch (FileNotFoundException) { return Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "OblaLin.dll")); }
     }
 
     // A plug-in comes after the loaded plug-ins it names in BepInDependency, soft or hard.
@@ -57,6 +63,43 @@ public static class GameHost
     // The game's own objects, added as its scenes add them, so their Awake and Update patches run.
     private static void StartGame()
     {
+        new GameObject("_Menu").AddComponent<FejdStartup>();
+        // The world scene: its objects wake together once the prefab table is set, as a loaded scene's do.
+        var main = new GameObject("_GameMain");
+        main.SetActive(false);
+        main.AddComponent<ZNet>();
+        main.AddComponent<ZNetScene>().m_prefabs.AddRange(Prefabs());
+        foreach (Type t in new[] { typeof(ZoneSystem), typeof(ObjectDB), typeof(MonoUpdaters), typeof(WearNTearUpdater), typeof(EnvMan),
+                     typeof(ClutterSystem), typeof(Game), typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(Minimap),
+                     typeof(GameCamera), typeof(AudioMan), typeof(global::Console) })
+            main.AddComponent(t);
+        main.SetActive(true);
+        // The local player, as the game spawns it into the world.
+        var player = new GameObject("Player");
+        player.AddComponent<ZNetView>();
+        Player.m_localPlayer = player.AddComponent<Player>();
+    }
+
+    // The prefabs the console commands and fixes name, under an inactive root as prefab assets are (no Awake until cloned).
+    private static List<GameObject> Prefabs()
+    {
+        var root = new GameObject("_Prefabs");
+        root.SetActive(false);
+        var list = new List<GameObject>();
+        GameObject Make(string name, params Type[] components)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(root.transform);
+            go.AddComponent<ZNetView>();
+            foreach (Type t in components) go.AddComponent(t);
+            list.Add(go);
+            return go;
+        }
+        Make("Boar", typeof(Humanoid), typeof(MonsterAI));
+        Make("piece_chest_wood", typeof(Piece), typeof(WearNTear), typeof(Container));
+        Make("fire_pit", typeof(Piece), typeof(WearNTear), typeof(Fireplace));
+        Make("smelter", typeof(Piece), typeof(WearNTear), typeof(Smelter));
+        return list;
     }
 
     public static void Frames(int n)
@@ -67,7 +110,12 @@ public static class GameHost
     // 5: a line typed into the game's console; returns what the console printed for it.
     public static string Type(string line)
     {
-        return "";
+        var output = new StringWriter();
+        TextWriter was = System.Console.Out;
+        System.Console.SetOut(output);
+        try { global::Console.instance.TryRunCommand(line); }
+        finally { System.Console.SetOut(was); }
+        return output.ToString().TrimEnd();
     }
 
     // Closes as the game does: quitting raised, every object destroyed, the config and the log written.

@@ -20,6 +20,7 @@ public class WearNTear : MonoBehaviour
     public Heightmap.Biome m_requiredBiome;
     public string m_requiredPersistentEvent = "";
     public bool m_noSupportWear;
+    public bool m_invulnerable;
     public float m_healthPercentage = 1f;
     public float m_support;
     public float m_snowBuildup;
