@@ -528,6 +528,7 @@ namespace OblaLin.Testing
                         {
                             // the cap: same seed, but keep what spawns, so the count shows whether it
                             // stays within the cap
+                            yield return Frames(2); // the spawns removed above finish their destroy, so only living ones are counted
                             int cap = potionMax > 0 ? potionMax : 1;
                             UnityEngine.Random.InitState(Seed);
                             var alive = new List<GameObject>();

@@ -68,12 +68,19 @@ public static class GameHost
         var main = new GameObject("_GameMain");
         main.SetActive(false);
         main.AddComponent<ZNet>();
-        main.AddComponent<ZNetScene>().m_prefabs.AddRange(Prefabs());
+        List<GameObject> prefabs = Prefabs();
+        main.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs);
         foreach (Type t in new[] { typeof(ZoneSystem), typeof(ObjectDB), typeof(MonoUpdaters), typeof(WearNTearUpdater), typeof(EnvMan),
                      typeof(ClutterSystem), typeof(Game), typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(Minimap),
-                     typeof(GameCamera), typeof(AudioMan), typeof(global::Console) })
+                     typeof(GameCamera), typeof(AudioMan), typeof(Menu), typeof(RandEventSystem), typeof(PersistentEventSystem), typeof(global::Console) })
             main.AddComponent(t);
+        // The item prefabs, and a status effect that draws Boars (the love-potion commands look for one).
+        var db = main.GetComponent<ObjectDB>();
+        db.m_items.AddRange(prefabs.Where(p => p.GetComponent<ItemDrop>() != null));
+        db.m_StatusEffects.Add(new SE_Stats { name = "SE_Pheromone", m_pheromoneTarget = prefabs[0], m_pheromoneSpawnMinLevel = 2,
+            m_pheromoneSpawnChanceOverride = 50f, m_pheromoneMaxInstanceOverride = 3 });
         main.SetActive(true);
+        ZNet.m_world = new World { m_name = "HostWorld" };
         // The local player, as the game spawns it into the world.
         var player = new GameObject("Player");
         player.AddComponent<ZNetView>();
@@ -97,8 +104,15 @@ public static class GameHost
         }
         Make("Boar", typeof(Humanoid), typeof(MonsterAI));
         Make("piece_chest_wood", typeof(Piece), typeof(WearNTear), typeof(Container));
-        Make("fire_pit", typeof(Piece), typeof(WearNTear), typeof(Fireplace));
+        var fire = Make("fire_pit", typeof(Piece), typeof(WearNTear), typeof(Fireplace));
+        var lit = new GameObject("_enabled");
+        lit.transform.SetParent(fire.transform);
+        lit.AddComponent<AudioSource>().loop = true;
+        lit.AddComponent<ZSFX>();
+        fire.GetComponent<Fireplace>().m_enabledObject = lit;
         Make("smelter", typeof(Piece), typeof(WearNTear), typeof(Smelter));
+        Make("Wood", typeof(ItemDrop));
+        Make("wood_pole", typeof(Piece), typeof(WearNTear));
         return list;
     }
 

@@ -65,7 +65,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(Object.FindObjectsOfType<T>(true), System.Linq.Enumerable.OfType<T>(Object.s_assets)));
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
@@ -76,9 +76,10 @@ namespace UnityEngine
         public bool keepAnimatorStateOnDisable { get; set; }
 
         public static int StringToHash(string name) => name == null ? 0 : name.GetHashCode();
-        public void SetBool(int id, bool value) { }
-        public bool GetBool(int id) => false;
-        public bool GetBool(string name) => false;
+        private readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
+        public void SetBool(int id, bool value) { m_bools[id] = value; }
+        public bool GetBool(int id) => m_bools.TryGetValue(id, out bool b) && b;
+        public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetFloat(int id, float value) { }
         public float GetFloat(int id) => 0f;
         public void SetInteger(int id, int value) { }
@@ -103,8 +104,8 @@ namespace UnityEngine
         public bool loop { get; set; }
         public float maxDistance { get; set; } = 500f;
         public float spatialBlend { get; set; }
-        public void Pause() { }
-        public void UnPause() { }
+        public void Pause() { isPlaying = false; }
+        public void UnPause() { isPlaying = true; }
     }
 
     public enum CameraClearFlags
@@ -131,10 +132,11 @@ namespace UnityEngine
         public bool useOcclusionCulling { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; }
         public bool layerCullSpherical { get; set; }
-        public float[] layerCullDistances { get; set; } = new float[32];
+        float[] m_layerCullDistances = new float[32];
+        public float[] layerCullDistances { get => (float[])m_layerCullDistances.Clone(); set => m_layerCullDistances = (float[])value.Clone(); }
         public float fieldOfView { get; set; } = 60f;
         public float aspect { get; set; } = 16f / 9f;
-        public bool RenderToCubemap(RenderTexture cubemap, int faceMask) => false;
+        public bool RenderToCubemap(RenderTexture cubemap, int faceMask) => cubemap != null;
     }
 
     public enum LightType
@@ -222,13 +224,15 @@ namespace UnityEngine
     {
         public Collider collider { get; set; }
         public Vector3 relativeVelocity { get; set; }
-        public ContactPoint[] contacts { get; set; } = new ContactPoint[0];
-        public int contactCount => contacts.Length;
+        ContactPoint[] m_contacts = new ContactPoint[0];
+        // Each read returns a fresh copy (CollisionContactsReuse avoids that).
+        public ContactPoint[] contacts { get => (ContactPoint[])m_contacts.Clone(); set => m_contacts = value; }
+        public int contactCount => m_contacts.Length;
 
         public int GetContacts(ContactPoint[] contacts)
         {
-            int n = Math.Min(contacts.Length, this.contacts.Length);
-            Array.Copy(this.contacts, contacts, n);
+            int n = Math.Min(contacts.Length, m_contacts.Length);
+            Array.Copy(m_contacts, contacts, n);
             return n;
         }
     }
@@ -667,7 +671,7 @@ namespace UnityEngine.AI
 
     public static class NavMeshBuilder
     {
-        public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds) => null;
+        public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds) => new AsyncOperation();
     }
 }
 

@@ -25,6 +25,14 @@ namespace UnityEngine
 
         string m_name;
 
+        // Loaded assets (objects that are neither GameObjects nor components), for Resources.FindObjectsOfTypeAll.
+        internal static readonly List<Object> s_assets = new List<Object>();
+
+        public Object()
+        {
+            if (!(this is Component) && !(this is GameObject)) s_assets.Add(this);
+        }
+
         public virtual string name { get => m_name; set => m_name = value; }
         public HideFlags hideFlags { get; set; }
 
@@ -97,6 +105,7 @@ namespace UnityEngine
         internal virtual void DestroyNow()
         {
             m_destroyed = true;
+            s_assets.Remove(this);
         }
 
         public static void DontDestroyOnLoad(Object target)

@@ -22,7 +22,7 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y);
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3 : IEquatable<Vector3>, IFormattable
     {
         public float x;
         public float y;
@@ -99,6 +99,7 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => ToString("F2");
         public string ToString(string format) => "(" + x.ToString(format) + ", " + y.ToString(format) + ", " + z.ToString(format) + ")";
+        public string ToString(string format, IFormatProvider formatProvider) => ToString(format ?? "F2");
     }
 
     public struct Vector4

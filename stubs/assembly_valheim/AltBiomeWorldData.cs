@@ -46,9 +46,15 @@ public class AltBiomeWorldData
         world.m_biomeData = new AltBiomeWorldData(2048) { m_world = world, PointsGenerated = true };
     }
 
+    // WorldLoad's biome cache: SaveCache writes the file that TryLoadCache reads back.
     public static bool TryLoadCache(World world)
     {
-        return false;
+        if (!File.Exists(GetFilePath(world)))
+        {
+            return false;
+        }
+        world.m_biomeData = new AltBiomeWorldData(2048) { m_world = world, PointsGenerated = true };
+        return true;
     }
 
     public static void RemoveCache(string worldName)
@@ -62,5 +68,6 @@ public class AltBiomeWorldData
 
     public void SaveCache()
     {
+        File.WriteAllBytes(GetFilePath(m_world), new byte[1]);
     }
 }

@@ -116,14 +116,23 @@ public class ClutterSystem : MonoBehaviour
         go.transform.position = patch.m_center;
         go.AddComponent<InstanceRenderer>();
         patch.m_objects.Add(go);
+        // GrassFadeCarry: a patch's renderers are copies of the clutter prefabs.
+        foreach (Clutter clutter in m_clutter)
+        {
+            if (clutter.m_prefab != null)
+            {
+                patch.m_objects.Add(Instantiate(clutter.m_prefab, patch.m_center, Quaternion.identity));
+            }
+        }
         return patch;
     }
 
+    // GrassInstancePool: a freed patch's renderers are gone by the next LateUpdate.
     public void FreePatch(PatchData patch)
     {
         foreach (GameObject go in patch.m_objects)
         {
-            Destroy(go);
+            DestroyImmediate(go);
         }
         patch.m_objects.Clear();
     }

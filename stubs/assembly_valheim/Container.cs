@@ -5,7 +5,8 @@ public class Container : MonoBehaviour
 {
     public bool IsOwner()
     {
-        return false;
+        ZNetView nview = GetComponent<ZNetView>();
+        return nview != null && nview.IsOwner();
     }
 
     // ContainerLinesDebug transpiler: each request method logs through ZLog.Log.

@@ -14,6 +14,9 @@ public class Fireplace : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        // A clone keeps the prefab's reference (the engine stand-in does not remap it): take its own child.
+        if (m_enabledObject != null && !m_enabledObject.transform.IsChildOf(transform))
+            m_enabledObject = transform.Find(m_enabledObject.name)?.gameObject;
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -175,6 +175,18 @@ public class Heightmap : MonoBehaviour
         {
             m_collisionMesh = new Mesh();
         }
+        // TerrainRenderShortcuts: the collision mesh holds the tile's local vertices, centred, from its heights.
+        int n = m_width + 1;
+        float half = m_width * m_scale * -0.5f;
+        List<Vector3> vertices = new List<Vector3>(n * n);
+        for (int y = 0; y < n; y++)
+        {
+            for (int x = 0; x < n; x++)
+            {
+                vertices.Add(new Vector3(half + x * m_scale, GetHeight(x, y), half + y * m_scale));
+            }
+        }
+        m_collisionMesh.SetVertices(vertices);
         if (m_collider != null)
         {
             m_collider.sharedMesh = m_collisionMesh;
@@ -191,25 +203,30 @@ public class Heightmap : MonoBehaviour
         int n = m_width + 1;
         List<Vector3> vertices = new List<Vector3>(n * n);
         Color32[] colors = new Color32[n * n];
+        Vector3[] normals = new Vector3[n * n];
         for (int y = 0; y < n; y++)
         {
             for (int x = 0; x < n; x++)
             {
                 vertices.Add(new Vector3(x * m_scale, GetHeight(x, y), y * m_scale));
                 colors[y * n + x] = GetBiomeColor((float)x / m_width, (float)y / m_width);
+                normals[y * n + x] = Vector3.up;
             }
         }
         m_renderMesh.SetVertices(vertices);
         m_renderMesh.SetColors(colors);
+        // TerrainSeamNormals: the render mesh has one normal per vertex.
+        m_renderMesh.SetNormals(normals);
         if (m_meshFilter != null)
         {
             m_meshFilter.sharedMesh = m_renderMesh;
         }
     }
 
+    // CachedTileColours: the colour varies over the tile, so a replayed table is checked vertex by vertex.
     public Color GetBiomeColor(float ix, float iy)
     {
-        return Color.white;
+        return new Color(ix, iy, 0f, 1f);
     }
 
     public static Color32 GetBiomeColor(BiomeSector biome)

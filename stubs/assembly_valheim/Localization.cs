@@ -22,9 +22,15 @@ public class Localization
         }
     }
 
+    // StartupLanguageReuse: the constructor reads each translation file for English, then for the selected language.
     public Localization()
     {
         m_instance = this;
+        foreach (TextAsset file in Resources.FindObjectsOfTypeAll<TextAsset>())
+        {
+            LoadCSV(file, "English");
+            LoadCSV(file, m_language);
+        }
     }
 
     public void SetLanguage(string language)

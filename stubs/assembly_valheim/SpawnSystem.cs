@@ -69,7 +69,7 @@ public class SpawnSystem : MonoBehaviour
         m_nearObjects.Clear();
         if (ZDOMan.instance != null)
         {
-            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(transform.position), new SimulationDistance(1, 0, false), m_nearObjects, null);
+            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(transform.position), SimulationDistance.OriginalDistance, m_nearObjects, null);
         }
         foreach (SpawnData critter in spawners)
         {
@@ -115,6 +115,8 @@ public class SpawnSystem : MonoBehaviour
     public GameObject Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
     {
         GameObject go = Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
+        // LovePotionSpawns raises m_minLevel for the call.
+        go.GetComponent<Character>()?.SetLevel(critter.m_minLevel);
         GetLevelUpChance(spawnPoint, critter);
         return go;
     }

@@ -40,7 +40,7 @@ public class Tail : MonoBehaviour, IMonoUpdater
             segment.m_pos = Vector3.Lerp(segment.m_pos, target, m_smoothness);
             if (m_waterSurfaceCheck && segment.m_pos.y < liquid)
             {
-                segment.m_pos.y += m_gravityInWater * dt * m_smoothness;
+                segment.m_pos.y -= m_gravityInWater * dt * m_smoothness;
             }
             else
             {

@@ -6,6 +6,8 @@ using UnityEngine;
 public class Terminal : MonoBehaviour
 {
     private static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    // Cheat commands run only while this is on ("devcommands" toggles it).
+    public static bool s_cheats;
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
 
@@ -59,7 +61,7 @@ public class Terminal : MonoBehaviour
 
         public bool IsValid(Terminal context, bool skipAllowedCheck = false)
         {
-            return true;
+            return !IsCheat || s_cheats || skipAllowedCheck;
         }
 
         public void RunAction(ConsoleEventArgs args)
@@ -76,6 +78,11 @@ public class Terminal : MonoBehaviour
     // The game's own "spawn" command, which the Spawn Guard (TryRunCommand prefix) takes over or reruns.
     public static void InitTerminal()
     {
+        new ConsoleCommand("devcommands", "toggles cheat commands", args =>
+        {
+            s_cheats = !s_cheats;
+            args.Context?.AddString("Cheats " + (s_cheats ? "on" : "off"));
+        });
         new ConsoleCommand("spawn", "spawn <prefab> [count]", args =>
         {
             GameObject prefab = args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
@@ -99,6 +106,10 @@ public class Terminal : MonoBehaviour
         if (commands.TryGetValue(words[0].ToLowerInvariant(), out ConsoleCommand command) && command.IsValid(this, skipAllowedCheck))
         {
             command.RunAction(new ConsoleEventArgs(text.Trim(), this, command));
+        }
+        else if (command != null && !silentFail)
+        {
+            AddString("Cheats are off: devcommands turns them on");
         }
         else if (!silentFail)
         {

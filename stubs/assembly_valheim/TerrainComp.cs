@@ -107,8 +107,25 @@ public class TerrainComp : MonoBehaviour
         }
     }
 
+    // SnowPaintOnce: a paint adds to the mask of this tile's vertices within the paint radius.
     public void PaintCleared(Vector3 worldPos, TerrainOp.Settings settings)
     {
+        if (m_hmap == null || m_paintMask == null)
+        {
+            return;
+        }
+        int n = m_hmap.m_width + 1;
+        for (int y = 0; y < n; y++)
+        {
+            for (int x = 0; x < n; x++)
+            {
+                Vector3 v = m_hmap.transform.position + new Vector3(x - m_hmap.m_width / 2, 0f, y - m_hmap.m_width / 2) * m_hmap.m_scale;
+                if (Utils.DistanceXZ(v, worldPos) <= settings.m_paintRadius)
+                {
+                    m_paintMask[y * n + x].g += 0.25f;
+                }
+            }
+        }
     }
 
     public static TerrainComp FindTerrainCompiler(Vector3 pos)

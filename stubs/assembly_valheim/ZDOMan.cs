@@ -151,7 +151,7 @@ public class ZDOMan
         }
         if (distantSectorObjects != null)
         {
-            FindDistantObjects(sector, new HashSet<ZoneSystem.SectorIndex>());
+            FindDistantObjects(sector, new HashSet<ZoneSystem.SectorIndex>(), distantSectorObjects);
         }
     }
 
@@ -164,9 +164,14 @@ public class ZDOMan
         }
     }
 
-    public void FindDistantObjects(Vector2s sector, HashSet<ZoneSystem.SectorIndex> visitedSectorIndices)
+    public void FindDistantObjects(Vector2s sector, HashSet<ZoneSystem.SectorIndex> visitedSectorIndices, List<ZDO> objects)
     {
-        visitedSectorIndices.Add(ZoneSystem.SectorToIndex(sector));
+        ZoneSystem.SectorIndex index = ZoneSystem.SectorToIndex(sector);
+        visitedSectorIndices.Add(index);
+        if (index.Sector < m_objectsBySector.Length && m_objectsBySector[index.Sector] != null)
+        {
+            objects.AddRange(m_objectsBySector[index.Sector].FindAll(zdo => zdo.Distant));
+        }
     }
 
     // FastActiveArea's transpiler looks for ZNetScene.InActiveArea calls in these two methods.

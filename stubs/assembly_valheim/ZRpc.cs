@@ -11,7 +11,15 @@ public class ZRpc
         m_functions[name] = f;
     }
 
+    // The host plays both ends of a connection in one process: an invoked RPC reaches the handler registered on this connection.
     public void Invoke(string method, params object[] parameters)
     {
+        if (m_functions.TryGetValue(method, out Delegate f))
+        {
+            object[] args = new object[parameters.Length + 1];
+            args[0] = this;
+            parameters.CopyTo(args, 1);
+            f.DynamicInvoke(args);
+        }
     }
 }

@@ -14,6 +14,11 @@ public class ZSyncTransform : MonoBehaviour
 
     public void OwnerSync()
     {
+        // The body's velocity is synced only while m_syncBodyVelocity is on (KinematicOwnerSyncGuard turns it off).
+        if (m_syncBodyVelocity && m_body != null && m_nview != null && m_nview.GetZDO() != null)
+        {
+            m_nview.GetZDO().Set("vel", Vector3.zero);
+        }
     }
 
     private void OnEnable()

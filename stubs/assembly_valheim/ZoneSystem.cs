@@ -209,9 +209,10 @@ public class ZoneSystem : MonoBehaviour
     {
     }
 
+    // LocationDeadChildren: reads the spawned location's children.
     public GameObject SpawnLocation(ZoneLocation location, Vector3 pos)
     {
-        return null;
+        return location.m_prefab.Asset != null ? Instantiate(location.m_prefab.Asset, pos, Quaternion.identity) : null;
     }
 
     public bool ShouldDelayProxyLocationSpawning()
@@ -233,9 +234,10 @@ public class ZoneSystem : MonoBehaviour
     {
     }
 
+    // TerrainCompilerZoneGate, TerrainRebuildSpread, TerrainColliderBake: their postfixes only narrow a ready answer.
     public bool IsZoneReadyForType(Vector2s zoneID, ZDO.ObjectType objectType)
     {
-        return m_zones.ContainsKey(zoneID);
+        return true;
     }
 
     public bool IsZoneLoaded(Vector2s zoneID)

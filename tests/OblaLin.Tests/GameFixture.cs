@@ -13,6 +13,8 @@ namespace OblaLin.Tests
     public sealed class GameFixture : ILogListener
     {
         public static readonly List<string> Lines = new List<string>();
+        // The lines of the start alone: Awake, the first frames and Start.
+        public static string[] StartLines;
         public static ConfigFile Config => GameHost.Plugins[0].Config;
 
         public GameFixture()
@@ -21,8 +23,11 @@ namespace OblaLin.Tests
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "BepInEx.cfg"), "[Logging.Disk]\nLogLevels = All\n");
             Logger.Listeners.Add(this);
-            GameHost.Start(root, new string[0], false);
+            // The stand-in mods whose compatibility jobs run from the start (not ValPerfPatcher or BetterZeeLog: fixes stand down for them).
+            string[] mods = { "AzuExtendedPlayerInventory", "MultiUserChest", "Jotunn", "ServerDevcommands", "TargetPortal", "BrilaDor" };
+            GameHost.Start(root, Array.ConvertAll(mods, m => Path.Combine(AppContext.BaseDirectory, m + ".dll")), false);
             GameHost.Frames(3);
+            lock (Lines) StartLines = Lines.ToArray();
         }
 
         public void LogEvent(object sender, LogEventArgs e)

@@ -12,11 +12,12 @@ namespace OblaLin.Tests
         [Fact]
         public void J001_J002_StartBindsAndPatchesEverything()
         {
-            Assert.Contains(GameFixture.Lines, l => l.Contains("patched ") && l.Contains("none failed"));
-            Assert.Contains(GameFixture.Lines, l => l.Contains("OblaLin 0.1.206: loading wait on"));
+            var start = GameFixture.StartLines;
+            Assert.Contains(start, l => l.Contains("patched ") && l.Contains("none failed"));
+            Assert.Contains(start, l => l.Contains("OblaLin 0.1.206: loading wait on"));
             string cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, "com.Fire.OblaLin.cfg"));
             Assert.Contains("Defaults Migrated = 128", cfg);
-            Assert.DoesNotContain(GameFixture.Lines, l => l.StartsWith("[Warning") || l.StartsWith("[Error"));
+            Assert.DoesNotContain(start, l => l.StartsWith("[Warning") || l.StartsWith("[Error"));
         }
     }
 }
