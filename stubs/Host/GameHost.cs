@@ -85,6 +85,11 @@ public static class GameHost
         var player = new GameObject("Player");
         player.AddComponent<ZNetView>();
         Player.m_localPlayer = player.AddComponent<Player>();
+        // The zone the player stands in: its terrain tile and its spawner (ff_love_potion_spawns_test rolls through one).
+        new GameObject("_ZoneTile").AddComponent<Heightmap>();
+        var zone = new GameObject("_ZoneCtrl");
+        zone.AddComponent<ZNetView>();
+        zone.AddComponent<SpawnSystem>();
     }
 
     // The prefabs the console commands and fixes name, under an inactive root as prefab assets are (no Awake until cloned).

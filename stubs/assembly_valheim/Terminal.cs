@@ -85,16 +85,33 @@ public class Terminal : MonoBehaviour
         });
         new ConsoleCommand("spawn", "spawn <prefab> [count]", args =>
         {
-            GameObject prefab = args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
-            if (prefab == null || Player.m_localPlayer == null)
+            List<GameObject> prefabs = new List<GameObject>();
+            string name = args.Length > 1 ? args[1] : "";
+            if (ZNetScene.instance != null && name.Length >= 2 && name.EndsWith("*"))
             {
-                args.Context?.AddString("Missing object " + (args.Length > 1 ? args[1] : ""));
+                // A wildcard names every prefab containing its stem, "fx" ones only when the stem has "fx" (as Plugin.SpawnGuard counts them).
+                string stem = name.Substring(0, name.Length - 1).ToLower();
+                foreach (string n in ZNetScene.instance.GetPrefabNames())
+                {
+                    if (n.ToLower().Contains(stem) && (stem.Contains("fx") || !n.ToLower().Contains("fx"))) prefabs.Add(ZNetScene.instance.GetPrefab(n));
+                }
+            }
+            else if (ZNetScene.instance != null && ZNetScene.instance.GetPrefab(name) != null)
+            {
+                prefabs.Add(ZNetScene.instance.GetPrefab(name));
+            }
+            if (prefabs.Count == 0 || Player.m_localPlayer == null)
+            {
+                args.Context?.AddString("Missing object " + name);
                 return;
             }
             int count = args.TryParameterInt(2, 1);
-            for (int i = 0; i < count; i++)
+            foreach (GameObject prefab in prefabs)
             {
-                Instantiate(prefab, Player.m_localPlayer.transform.position, Quaternion.identity);
+                for (int i = 0; i < count; i++)
+                {
+                    Instantiate(prefab, Player.m_localPlayer.transform.position, Quaternion.identity);
+                }
             }
         }, true);
     }

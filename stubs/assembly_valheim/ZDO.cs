@@ -138,7 +138,7 @@ public class ZDO
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type)
     {
-        return ZDOID.None;
+        return ZDOExtraData.s_connections.TryGetValue(m_uid, out ZDOID target) ? target : ZDOID.None;
     }
 
     private void Changed()

@@ -29,6 +29,8 @@ public static class ZDOExtraData
     public static Dictionary<ZDOID, BinarySearchDictionary<int, string>> s_strings = new Dictionary<ZDOID, BinarySearchDictionary<int, string>>();
     public static Dictionary<ZDOID, BinarySearchDictionary<int, byte[]>> s_byteArrays = new Dictionary<ZDOID, BinarySearchDictionary<int, byte[]>>();
     public static Dictionary<ZDOID, ZDOConnectionHashData> s_connectionsHashData = new Dictionary<ZDOID, ZDOConnectionHashData>();
+    // The object each object is connected to (a portal's other end), read by GetConnectionZDOID.
+    public static Dictionary<ZDOID, ZDOID> s_connections = new Dictionary<ZDOID, ZDOID>();
     public static Dictionary<ZDOID, BinarySearchDictionary<int, float>> s_saveFloats;
     public static Dictionary<ZDOID, BinarySearchDictionary<int, Vector3>> s_saveVec3s;
     public static Dictionary<ZDOID, BinarySearchDictionary<int, Quaternion>> s_saveQuats;

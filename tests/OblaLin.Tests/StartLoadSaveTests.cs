@@ -826,5 +826,40 @@ namespace OblaLin.Tests
             new WorldGenerator(new World { m_name = "t1menu", m_menu = true }).Pregenerate();
             Assert.False(File.Exists(Path.Combine(global::Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "cache", "t1menu_rivers.fires")));
         }
+        [Fact]
+        public void J022_PortalDestinationTerrainQueuedNearALinkedPortal()
+        {
+            var player = Player.m_localPlayer;
+            GameObject zonePrefab = ZoneSystem.instance.m_zonePrefab;
+            WorldGenerator gen = WorldGenerator.instance;
+            var zone = new GameObject("t1-zone");
+            var tile = new GameObject("t1-zone-tile");
+            tile.transform.SetParent(zone.transform);
+            tile.AddComponent<Heightmap>();
+            var portal = new GameObject("t1-portal");
+            portal.transform.position = player.transform.position;
+            ZDO near = portal.AddComponent<ZNetView>().GetZDO();
+            ZDO far = ZDOMan.instance.CreateNewZDO(new Vector3(5000f, 0f, 5000f), 0);
+            try
+            {
+                ZoneSystem.instance.m_zonePrefab = zone;
+                WorldGenerator.instance = new WorldGenerator(ZNet.m_world);
+                ZDOExtraData.s_connections[near.m_uid] = far.m_uid;
+                int before = HeightmapBuilder.instance.m_toBuild.Count;
+                portal.AddComponent<TeleportWorld>().UpdatePortal();
+                Assert.Equal(before + 9, HeightmapBuilder.instance.m_toBuild.Count);
+                Assert.True(Logged(l => l.Contains("[PortalArrive] preparing the terrain at the portal destination") && l.Contains("9 tile(s) queued")));
+            }
+            finally
+            {
+                ZDOExtraData.s_connections.Remove(near.m_uid);
+                ZoneSystem.instance.m_zonePrefab = zonePrefab;
+                WorldGenerator.instance = gen;
+                HeightmapBuilder.instance.m_toBuild.Clear();
+                UnityEngine.Object.DestroyImmediate(portal);
+                UnityEngine.Object.DestroyImmediate(zone);
+                ZDOMan.instance.DestroyZDO(far);
+            }
+        }
     }
 }
