@@ -6,7 +6,7 @@ using UnityEngine;
 public class Terminal : MonoBehaviour
 {
     private static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
-    // Cheat commands run only while this is on ("devcommands" toggles it).
+    // Cheat commands run only while this is on ("cheats" toggles it).
     public static bool s_cheats;
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
@@ -78,7 +78,7 @@ public class Terminal : MonoBehaviour
     // The game's own "spawn" command, which the Spawn Guard (TryRunCommand prefix) takes over or reruns.
     public static void InitTerminal()
     {
-        new ConsoleCommand("devcommands", "toggles cheat commands", args =>
+        new ConsoleCommand("cheats", "toggles cheat commands", args =>
         {
             s_cheats = !s_cheats;
             args.Context?.AddString("Cheats " + (s_cheats ? "on" : "off"));
@@ -126,7 +126,7 @@ public class Terminal : MonoBehaviour
         }
         else if (command != null && !silentFail)
         {
-            AddString("Cheats are off: devcommands turns them on");
+            AddString("Cheats are off: cheats turns them on");
         }
         else if (!silentFail)
         {

@@ -180,7 +180,7 @@ namespace OblaLin.Tests
             List<Character> Made() => Character.GetAllCharacters().Where(c => c != null && !before.Contains(c)).ToList();
             try
             {
-                Assert.Equal("Cheats are off: devcommands turns them on", GameHost.Type("spawn Boar 60"));
+                Assert.Equal("Cheats are off: cheats turns them on", GameHost.Type("spawn Boar 60"));
                 Assert.Equal("Spawning 60 Boar over 2 frame(s)", Cheat("spawn Boar 60"));
                 Assert.Empty(Made());
                 GameHost.Frames(1);
