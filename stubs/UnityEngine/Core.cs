@@ -34,7 +34,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
         Log,
         Exception
@@ -48,11 +47,8 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Send(message?.ToString(), "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Send(message?.ToString(), "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Send(message?.ToString(), "", LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Send(exception.GetType().FullName + ": " + exception.Message, exception.StackTrace, LogType.Exception);
         public static void LogException(Exception exception, Object context) => LogException(exception);
     }

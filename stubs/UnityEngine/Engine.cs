@@ -30,10 +30,7 @@ namespace UnityEngine
 
     public enum ThreadPriority
     {
-        Low,
-        BelowNormal,
-        Normal,
-        High
+        Low
     }
 
     public class AssetBundleCreateRequest : AsyncOperation
@@ -142,8 +139,7 @@ namespace UnityEngine
     public enum LightType
     {
         Spot,
-        Directional,
-        Point
+        Point = 2
     }
 
     public class Light : Behaviour
@@ -193,7 +189,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public Rigidbody attachedRigidbody { get; set; }
     }
 
@@ -209,9 +204,6 @@ namespace UnityEngine
         None = 0
     }
 
-    public class Cloth : Component
-    {
-    }
 
     public class Rigidbody : Component
     {
@@ -251,8 +243,7 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     public static class Physics
@@ -493,15 +484,6 @@ namespace UnityEngine
             this.center = center;
             extents = size * 0.5f;
         }
-
-        public Vector3 size
-        {
-            get => extents * 2f;
-            set => extents = value * 0.5f;
-        }
-
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public struct Plane
@@ -584,8 +566,7 @@ namespace UnityEngine
     {
         Automatic,
         PauseAndCatchUp,
-        Pause,
-        AlwaysSimulate
+        Pause
     }
 
     public enum ParticleSystemSortMode
@@ -695,7 +676,6 @@ namespace UnityEngine.Rendering
 
     public enum TextureDimension
     {
-        Tex2D = 2,
         Cube = 4
     }
 
@@ -708,22 +688,18 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeMode
     {
         Baked,
-        Realtime,
-        Custom
+        Custom = 2
     }
 
     public enum ReflectionProbeRefreshMode
     {
-        OnAwake,
-        EveryFrame,
-        ViaScripting
+        OnAwake
     }
 
     public enum ReflectionProbeTimeSlicingMode
     {
         AllFacesAtOnce,
-        IndividualFaces,
-        NoTimeSlicing
+        IndividualFaces
     }
 }
 

@@ -14,9 +14,6 @@ namespace UnityEngine
         Transform m_transform;
         bool m_activeSelf = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -33,7 +30,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => m_activeSelf;
@@ -92,11 +88,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(m_components.OfType<T>());
-        }
 
         IEnumerable<T> InChildren<T>(bool includeInactive)
         {
@@ -325,7 +316,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)

@@ -16,22 +16,12 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float m_seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            m_seconds = seconds;
-        }
-    }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_owner;
         internal Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal object m_wait;
-        internal float m_until;
         internal int m_frame;
         internal bool m_done;
     }
@@ -192,10 +182,6 @@ namespace UnityEngine
             s_coroutines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in s_coroutines.Where(c => c.m_stack.Contains(routine)).ToList()) StopCoroutine(c);
-        }
 
         public void StopAllCoroutines()
         {
@@ -235,10 +221,6 @@ namespace UnityEngine
                     c.m_stack.Push(nested);
                     continue;
                 }
-                if (y is WaitForSeconds w)
-                {
-                    c.m_until = Time.time + w.m_seconds;
-                }
                 c.m_wait = y ?? "frame";
                 c.m_frame = Time.frameCount;
                 return;
@@ -265,7 +247,6 @@ namespace UnityEngine
                 bool ready;
                 if (w is WaitForEndOfFrame) ready = endOfFrame;
                 else if (endOfFrame) ready = false;
-                else if (w is WaitForSeconds) ready = Time.time >= c.m_until;
                 else if (w is Coroutine other) ready = other.m_done;
                 else ready = Time.frameCount > c.m_frame;
                 if (ready) Step(c);

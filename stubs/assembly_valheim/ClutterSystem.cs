@@ -7,7 +7,6 @@ public class ClutterSystem : MonoBehaviour
     public enum Quality
     {
         Off,
-        Med,
         High
     }
 

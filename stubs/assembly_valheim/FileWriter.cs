@@ -7,7 +7,6 @@ public class FileWriter
     {
         Open,
         CloseSucceeded,
-        CloseFailed,
     }
 
     public BinaryWriter m_binary;

@@ -16,8 +16,6 @@ public class Heightmap : MonoBehaviour
 
     public enum BiomeArea
     {
-        Edge = 1,
-        Median = 2,
         Everything = 3
     }
 

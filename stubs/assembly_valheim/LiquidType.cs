@@ -2,6 +2,5 @@
 public enum LiquidType
 {
     Water,
-    Tar,
     All = 10
 }

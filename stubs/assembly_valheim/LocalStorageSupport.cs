@@ -2,5 +2,4 @@
 public enum LocalStorageSupport
 {
     Supported,
-    NotSupported,
 }

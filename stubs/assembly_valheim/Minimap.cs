@@ -7,26 +7,13 @@ public class Minimap : MonoBehaviour
     public enum MapMode
     {
         None,
-        Small,
-        Large
+        Large = 2
     }
 
     public enum PinType
     {
         Icon0,
-        Icon1,
-        Icon2,
-        Icon3,
-        Death,
-        Bed,
-        Icon4,
-        Shout,
-        None,
-        Boss,
-        Player,
-        RandomEvent,
-        Ping,
-        EventArea
+        Player = 10
     }
 
     public class PinData

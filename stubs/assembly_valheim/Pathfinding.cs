@@ -146,12 +146,35 @@ public class Pathfinding : MonoBehaviour
         tile.m_links2.Clear();
     }
 
+    // NavmeshEdgeLinksMerged replaces this: ground is sampled at half a step, then every step along the edge, one link per ground point.
     public void ConnectAlongEdge(List<KeyValuePair<Vector3, NavMeshLinkInstance>> links, Vector3 p0, Vector3 p1, float step, AgentSettings settings)
     {
+        Vector3 along = (p1 - p0).normalized;
+        Vector3 across = Vector3.Cross(Vector3.up, along);
+        float dist = Vector3.Distance(p0, p1);
+        tempStitchPoints.Clear();
+        for (float s = step / 2f; s <= dist; s += step)
+        {
+            FindGround(p0 + along * s, settings.m_canSwim, tempStitchPoints, settings);
+        }
+        foreach (Vector3 p in tempStitchPoints)
+        {
+            NavMeshLinkInstance link = NavMesh.AddLink(new NavMeshLinkData { startPosition = p - across * 0.1f, endPosition = p + across * 0.1f, width = step });
+            if (link.valid)
+            {
+                links.Add(new KeyValuePair<Vector3, NavMeshLinkInstance>(p, link));
+            }
+        }
     }
 
+    // NavmeshEdgeLinksMerged reads the ground points and the raycast hits they came from (tempHitArray).
     public void FindGround(Vector3 p, bool testWater, List<Vector3> hits, AgentSettings settings)
     {
+        int n = Physics.RaycastNonAlloc(p + Vector3.up * 1000f, Vector3.down, tempHitArray, 2000f, -1);
+        for (int i = 0; i < n; i++)
+        {
+            hits.Add(tempHitArray[i].point);
+        }
     }
 
     public AgentSettings GetSettings(AgentType agentType)

@@ -2,7 +2,6 @@
 public class World
 {
     public string m_name = "";
-    public string m_seedName = "";
     public int m_seed;
     public long m_uid;
     public int m_worldGenVersion;

@@ -162,20 +162,16 @@ public class ZDO
     public void Set(string name, string value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, byte[] value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, bool value) { Set(name.GetStableHashCode(), value); }
-    public void SetBool(int hash, bool value) { Set(hash, value); }
 
     public float GetFloat(int hash, float defaultValue = 0f) { return ZDOExtraData.Get(ZDOExtraData.s_floats, m_uid, hash, defaultValue); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return ZDOExtraData.Get(ZDOExtraData.s_vec3, m_uid, hash, defaultValue); }
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return ZDOExtraData.Get(ZDOExtraData.s_quats, m_uid, hash, defaultValue); }
     public int GetInt(int hash, int defaultValue = 0) { return ZDOExtraData.Get(ZDOExtraData.s_ints, m_uid, hash, defaultValue); }
     public long GetLong(int hash, long defaultValue = 0L) { return ZDOExtraData.Get(ZDOExtraData.s_longs, m_uid, hash, defaultValue); }
     public string GetString(int hash, string defaultValue = "") { return ZDOExtraData.Get(ZDOExtraData.s_strings, m_uid, hash, defaultValue); }
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return ZDOExtraData.Get(ZDOExtraData.s_byteArrays, m_uid, hash, defaultValue); }
     public bool GetBool(int hash, bool defaultValue = false) { return GetInt(hash, defaultValue ? 1 : 0) != 0; }
-    public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(name.GetStableHashCode(), defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
-    public long GetLong(string name, long defaultValue = 0L) { return GetLong(name.GetStableHashCode(), defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(name.GetStableHashCode(), defaultValue); }
     public bool GetBool(string name, bool defaultValue = false) { return GetBool(name.GetStableHashCode(), defaultValue); }
 

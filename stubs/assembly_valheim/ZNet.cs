@@ -9,13 +9,11 @@ public class ZNet : MonoBehaviour
     public enum ConnectionStatus
     {
         None,
-        Connecting,
         Connected,
     }
 
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
     }
 

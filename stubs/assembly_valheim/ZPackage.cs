@@ -48,10 +48,8 @@ public class ZPackage
     }
 
     public void Write(int value) { m_writer.Write(value); }
-    public void Write(uint value) { m_writer.Write(value); }
     public void Write(short value) { m_writer.Write(value); }
     public void Write(ushort value) { m_writer.Write(value); }
-    public void Write(byte value) { m_writer.Write(value); }
     public void Write(long value) { m_writer.Write(value); }
     public void Write(float value) { m_writer.Write(value); }
     public void Write(double value) { m_writer.Write(value); }
@@ -59,9 +57,7 @@ public class ZPackage
     public void Write(string value) { m_writer.Write(value ?? ""); }
     public void Write(byte[] value) { m_writer.Write(value.Length); m_writer.Write(value); }
     public void Write(Vector3 value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); }
-    public void Write(Quaternion value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); m_writer.Write(value.w); }
     public void Write(ZDOID value) { m_writer.Write(value.UserID); m_writer.Write(value.ID); }
-    public void Write(ZPackage value) { Write(value.GetArray()); }
 
     public void WriteCompressed(ZPackage value)
     {
@@ -76,7 +72,6 @@ public class ZPackage
     public long ReadLong() { return m_reader.ReadInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public double ReadDouble() { return m_reader.ReadDouble(); }
-    public bool ReadBool() { return m_reader.ReadBoolean(); }
     public string ReadString() { return m_reader.ReadString(); }
     public byte[] ReadByteArray() { return m_reader.ReadBytes(m_reader.ReadInt32()); }
     public Vector3 ReadVector3() { return new Vector3(ReadSingle(), ReadSingle(), ReadSingle()); }
@@ -84,5 +79,4 @@ public class ZPackage
     public Vector3 ReadSmallRotation() { return new Vector3(ReadShort(), ReadShort(), ReadShort()); }
     public Vector2s ReadVector2s() { return new Vector2s(ReadShort(), ReadShort()); }
     public ZDOID ReadZDOID() { return new ZDOID(ReadLong(), ReadUInt()); }
-    public ZPackage ReadPackage() { return new ZPackage(ReadByteArray()); }
 }

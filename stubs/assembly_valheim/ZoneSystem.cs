@@ -250,9 +250,26 @@ public class ZoneSystem : MonoBehaviour
         return m_generatedZones.Contains(zoneID);
     }
 
+    // ZoneBudgetPatch: the active area is every zone of the near simulation distance around the reference zone.
     public bool IsActiveAreaLoaded()
     {
-        return ZNet.instance == null || IsZoneLoaded(GetZone(ZNet.instance.GetReferencePosition()));
+        if (ZNet.instance == null)
+        {
+            return true;
+        }
+        Vector2s center = GetZone(ZNet.instance.GetReferencePosition());
+        int near = m_simulationDistance.NearSimulationDistance;
+        for (int dy = -near; dy <= near; dy++)
+        {
+            for (int dx = -near; dx <= near; dx++)
+            {
+                if (ZonesWithinRadius(center, new Vector2s(dx, dy), near, false) && !IsZoneLoaded(new Vector2s(center.x + dx, center.y + dy)))
+                {
+                    return false;
+                }
+            }
+        }
+        return true;
     }
 
     public bool ZonesWithinRadius(Vector2s center, Vector2s offset, int radius, bool distant)

@@ -210,6 +210,26 @@ namespace OblaLin.Tests
                 Gone(Made().Select(c => c.gameObject));
             }
         }
+        // J201: fields given with a spread spawn reach each object's ZDO: three numbers as a Vector3, one as an int.
+        [Fact]
+        public void J201_SpawnFieldsKeepTheirTypes()
+        {
+            var before = new HashSet<Character>(Character.GetAllCharacters());
+            List<Character> Made() => Character.GetAllCharacters().Where(c => c != null && !before.Contains(c)).ToList();
+            try
+            {
+                Cheat("spawn Boar 51 Humanoid.m_home::1::2::3 Humanoid.m_count::5");
+                GameHost.Frames(2);
+                ZDO zdo = Made().First().GetComponent<ZNetView>().GetZDO();
+                Assert.Equal(new Vector3(1f, 2f, 3f), zdo.GetVec3("Humanoid.m_home", Vector3.zero));
+                Assert.Equal(5, zdo.GetInt("Humanoid.m_count", 0));
+            }
+            finally
+            {
+                Gone(Made().Select(c => c.gameObject));
+            }
+        }
+
         // Types an A/B command and runs frames until its END line; returns the END line.
         private static string AbTest(string command, string tag)
         {

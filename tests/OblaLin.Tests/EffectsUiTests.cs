@@ -203,6 +203,8 @@ namespace OblaLin.Tests
                 flicker.CustomUpdate(0.02f);
                 Assert.Equal(skipped + 1, StaticInt(typeof(OffScreenLightFlickerHook), "c_skipped"));
                 Assert.Equal(time + 0.02f, flicker.m_time);
+                // The hand patch is the plug-in's own, under its Harmony id, as the patch audit reads it.
+                Assert.Contains(Plugin.PluginGuid, HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(LightFlicker), "CustomUpdate")).Owners);
                 OffScreenLightFlicker.On.Value = false;
                 flicker.CustomUpdate(0.02f);
                 Assert.Equal(skipped + 1, StaticInt(typeof(OffScreenLightFlickerHook), "c_skipped"));

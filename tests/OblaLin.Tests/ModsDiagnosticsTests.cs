@@ -485,6 +485,7 @@ namespace OblaLin.Tests
                 GameHost.Frames(1);
                 // Built now or queued by the spread fix (as the shared world's state has it), both are counted.
                 Assert.Contains(GameFixture.Lines.ToArray(), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"\[RegenCensus\] 10 s: \d+ regenerates built, \d+ queued") && !l.Contains(": 0 regenerates built, 0 queued"));
+                Assert.True(Logged("direct <- ModsDiagnosticsTests.J187_RegenerateCensusCountsRebuilds"));
             }
             finally
             {
@@ -505,7 +506,8 @@ namespace OblaLin.Tests
                 GameHost.Frames(1);
                 hm.Regenerate();
                 LongFrame();
-                Assert.True(Logged("[TerrainSpread] Regenerate callers (last 30 s): "));
+                // The caller is the code that asked, not the TerrainHooks wrapper around the census.
+                Assert.True(Logged("[TerrainSpread] Regenerate callers (last 30 s): ModsDiagnosticsTests.J188_TerrainRebuildCallersTallied x1"));
             }
             finally
             {

@@ -64,11 +64,16 @@ namespace OblaLin.Tests
                 c.m_baseAI.m_sleeping = true;
                 Assert.Equal("...x...x", Steps(c, 8));
                 Assert.True(Logged("slowed (asleep, every 4th step)"));
+                // A creature an API caller registered is never throttled, asleep or not.
+                Assert.True(OblaLin.Api.FixesApi.RegisterCreatureSkip("t3", ch => ch == c));
+                Assert.Equal("xxxx", Steps(c, 4));
+                OblaLin.Api.FixesApi.UnregisterCreatureSkip("t3");
                 SleepingCreatureTicks.Enabled.Value = false;
                 Assert.Equal("xxxx", Steps(c, 4));
             }
             finally
             {
+                OblaLin.Api.FixesApi.UnregisterCreatureSkip("t3");
                 SleepingCreatureTicks.Enabled.Value = true;
                 Gone(c);
             }
