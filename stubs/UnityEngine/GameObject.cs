@@ -126,15 +126,16 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => InParent<T>().FirstOrDefault();
 
-        internal GameObject Clone(Transform parent, bool worldPositionStays)
+        // A position given to Instantiate is in place before the clone wakes, as the engine does it.
+        internal GameObject Clone(Transform parent, bool worldPositionStays, Vector3? at = null, Quaternion? turn = null)
         {
             GameObject copy = CloneTree(name + "(Clone)");
             Transform t = copy.transform;
-            Vector3 pos = m_transform.position;
-            Quaternion rot = m_transform.rotation;
+            Vector3 pos = at ?? m_transform.position;
+            Quaternion rot = turn ?? m_transform.rotation;
             t.localScale = m_transform.localScale;
             t.SetParent(parent, false);
-            if (worldPositionStays || parent == null)
+            if (worldPositionStays || parent == null || at.HasValue)
             {
                 t.SetPositionAndRotation(pos, rot);
             }

@@ -145,13 +145,15 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            T clone = Instantiate(original, parent, false);
-            Transform t = clone is GameObject go ? go.transform : clone is Component c ? c.transform : null;
-            if (t != null)
+            if (original is GameObject go)
             {
-                t.SetPositionAndRotation(position, rotation);
+                return (T)(Object)go.Clone(parent, false, position, rotation);
             }
-            return clone;
+            if (original is Component c)
+            {
+                return (T)(Object)c.gameObject.Clone(parent, false, position, rotation).GetComponent(c.GetType());
+            }
+            return Instantiate(original, parent, false);
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object

@@ -12,11 +12,10 @@ namespace VerdantsAscent
 
         public static bool HaloActive { get; set; }
 
-        public static bool RefuseTerrainOps { get; set; }
 
         public static bool TerrainOpRefused(TerrainOp op)
         {
-            return RefuseTerrainOps;
+            return false;
         }
 
         public static bool HaloTryGetUp(Vector3 pos, out Vector3 up)
