@@ -184,7 +184,7 @@ namespace OblaLin.Tests
             {
                 Assert.Null(col.sharedMesh);
                 Assert.False(ZoneSystem.instance.IsZoneReadyForType(zone, ZDO.ObjectType.Default));
-                for (int i = 0; i < 100 && col.sharedMesh == null; i++)
+                for (int i = 0; i < 500 && col.sharedMesh == null; i++)
                 {
                     Thread.Sleep(10);
                     ZoneSystem.instance.Update();
@@ -295,7 +295,9 @@ namespace OblaLin.Tests
             {
                 hm.m_regenRequest = Heightmap.RegenRequest.All;
                 hm.Generate();
-                Thread.Sleep(200);
+                // The rebuild takes the worker's data only once the worker is done.
+                var jobs = (Dictionary<Heightmap, TerrainRenderShortcuts.Job>)HarmonyLib.AccessTools.Field(typeof(TerrainRenderShortcuts), "s_jobs").GetValue(null);
+                for (int i = 0; i < 500 && jobs.TryGetValue(hm, out var job) && !job.Done; i++) Thread.Sleep(10);
                 hm.RebuildRenderMesh();
                 List<Vector2> uvs = new List<Vector2>();
                 hm.m_renderMesh.GetUVs(0, uvs);
