@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using Xunit;
@@ -12,7 +13,7 @@ namespace OblaLin.Tests
     // Starts the plug-in once per run the way the host does, in a fresh game folder whose disk log keeps Debug lines.
     public sealed class GameFixture : ILogListener
     {
-        public static readonly List<string> Lines = new List<string>();
+        public static readonly LogLines Lines = new LogLines();
         // The lines of the start alone: Awake, the first frames and Start.
         public static string[] StartLines;
         public static ConfigFile Config => GameHost.Plugins[0].Config;
@@ -27,17 +28,29 @@ namespace OblaLin.Tests
             string[] mods = { "AzuExtendedPlayerInventory", "MultiUserChest", "Jotunn", "ServerDevcommands", "TargetPortal", "BrilaDor" };
             GameHost.Start(root, Array.ConvertAll(mods, m => Path.Combine(AppContext.BaseDirectory, m + ".dll")), false);
             GameHost.Frames(3);
-            lock (Lines) StartLines = Lines.ToArray();
+            StartLines = Lines.ToArray();
         }
 
         public void LogEvent(object sender, LogEventArgs e)
         {
-            lock (Lines) Lines.Add(e.ToString());
+            Lines.Add(e.ToString());
         }
 
         public void Dispose()
         {
         }
+    }
+
+    // The log lines; worker threads log too, so every read takes a snapshot under the lock.
+    public sealed class LogLines : IEnumerable<string>
+    {
+        private readonly List<string> m_lines = new List<string>();
+        public int Count { get { lock (this) return m_lines.Count; } }
+        public void Add(string line) { lock (this) m_lines.Add(line); }
+        public bool Remove(string line) { lock (this) return m_lines.Remove(line); }
+        public int RemoveAll(Predicate<string> match) { lock (this) return m_lines.RemoveAll(match); }
+        public IEnumerator<string> GetEnumerator() { lock (this) return m_lines.ToList().GetEnumerator(); }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     [CollectionDefinition("game")]
