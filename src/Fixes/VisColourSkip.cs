@@ -18,13 +18,10 @@ namespace OblaLin.Fixes
         /// </summary>
         internal static int Calls, Skipped;
 
-        private sealed class Applied
-        {
-            public ZDO Zdo;
-            public uint Rev;
-            public int Gear;
-        }
-        private static readonly ConditionalWeakTable<VisEquipment, Applied> s_applied = new ConditionalWeakTable<VisEquipment, Applied>();
+        /// <summary>
+        /// The record VisEquipSkip keeps, in a table of this class's own.
+        /// </summary>
+        private static readonly ConditionalWeakTable<VisEquipment, VisEquipSkip.Applied> s_applied = new ConditionalWeakTable<VisEquipment, VisEquipSkip.Applied>();
 
         internal static void Bind(ConfigFile config)
         {
@@ -39,9 +36,9 @@ namespace OblaLin.Fixes
             Calls++;
             if (Enabled == null || !Enabled.Value || __instance == null) return true;
             ZDO zdo = VisEquipSkip.RemoteZdo(__instance);
-            if (zdo == null || !s_applied.TryGetValue(__instance, out Applied a)) return true;
+            if (zdo == null || !s_applied.TryGetValue(__instance, out VisEquipSkip.Applied a)) return true;
             // New gear objects need their colours, so the gear hash is an input too.
-            if ((object)a.Zdo != (object)zdo || a.Rev != zdo.DataRevision || a.Gear != VisEquipSkip.CurrentHash(__instance)) return true;
+            if ((object)a.Zdo != (object)zdo || a.Rev != zdo.DataRevision || a.Hash != VisEquipSkip.CurrentHash(__instance)) return true;
             Skipped++;
             return false;
         }
@@ -57,10 +54,10 @@ namespace OblaLin.Fixes
                 s_applied.Remove(__instance);
                 return;
             }
-            Applied a = s_applied.GetValue(__instance, _ => new Applied());
+            VisEquipSkip.Applied a = s_applied.GetValue(__instance, _ => new VisEquipSkip.Applied());
             a.Zdo = zdo;
             a.Rev = zdo.DataRevision;
-            a.Gear = VisEquipSkip.CurrentHash(__instance);
+            a.Hash = VisEquipSkip.CurrentHash(__instance);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace OblaLin.Fixes
         /// What the last applied call saw and left behind, per instance. The table lets go of an
         /// instance with it.
         /// </summary>
-        private sealed class Applied
+        internal sealed class Applied
         {
             public ZDO Zdo;
             public uint Rev;

@@ -6,6 +6,7 @@ using HarmonyLib;
 using OblaLin.Fixes;
 using UnityEngine;
 using Xunit;
+using static OblaLin.Tests.GameFixture;
 
 namespace OblaLin.Tests
 {
@@ -16,8 +17,6 @@ namespace OblaLin.Tests
         private static string s_loaded;
 
         private static void Loaded(string path) => s_loaded = path;
-
-        private static bool Logged(string text) => GameFixture.Lines.ToList().Any(l => l.Contains(text));
 
         // J007: a mod bundle with a copy from the last launch loads from the copy; once the mod's file changes, from the mod's file.
         [Fact]

@@ -7,6 +7,7 @@ using OblaLin.Testing;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static OblaLin.Tests.GameFixture;
 
 namespace OblaLin.Tests
 {
@@ -62,7 +63,6 @@ namespace OblaLin.Tests
                 Cheat("fires_fix gcscreen clear");
             }
         }
-        private static bool Logged(string text) => GameFixture.Lines.ToList().Any(l => l.Contains(text));
 
         // J196: grass_reset marks the grass patches within the radius for rebuild; cleanup_now runs the cleanup and times it on Debug.
         [Fact]

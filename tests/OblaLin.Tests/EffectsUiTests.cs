@@ -10,6 +10,7 @@ using UnityEngine.UI;
 using Valheim.SettingsGui;
 using Xunit;
 using Object = UnityEngine.Object;
+using static OblaLin.Tests.GameFixture;
 
 namespace OblaLin.Tests
 {
@@ -21,8 +22,6 @@ namespace OblaLin.Tests
         private static void Set(object o, string field, object value) => o.GetType().GetField(field, Any).SetValue(o, value);
 
         private static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any).Invoke(o, args);
-
-        private static bool Logged(string text) => GameFixture.Lines.Any(l => l.Contains(text));
 
         private static Camera MainCamera(Vector3 at)
         {

@@ -31,6 +31,9 @@ namespace OblaLin.Tests
             StartLines = Lines.ToArray();
         }
 
+        // True when a logged line contains the text.
+        public static bool Logged(string text) => Lines.Any(l => l.Contains(text));
+
         public void LogEvent(object sender, LogEventArgs e)
         {
             Lines.Add(e.ToString());

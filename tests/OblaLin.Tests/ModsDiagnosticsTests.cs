@@ -10,6 +10,7 @@ using MultiUserChest;
 using OblaLin.Fixes;
 using UnityEngine;
 using Xunit;
+using static OblaLin.Tests.GameFixture;
 
 namespace OblaLin.Tests
 {
@@ -17,8 +18,6 @@ namespace OblaLin.Tests
     [Collection("game")]
     public class ModsDiagnosticsTests
     {
-        private static bool Logged(string text) => GameFixture.Lines.ToArray().Any(l => l.Contains(text));
-
         // J208: another humanoid's equip no longer redraws AzuEPI's preview; the local player's still does.
         [Fact]
         public void J208_AzuPreviewRefreshedOnlyForOwnGear()

@@ -6,6 +6,7 @@ using OblaLin.Moved;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static OblaLin.Tests.GameFixture;
 
 namespace OblaLin.Tests
 {
@@ -42,8 +43,6 @@ namespace OblaLin.Tests
             }
             return ran;
         }
-
-        private static bool Logged(string text) => GameFixture.Lines.ToList().Any(l => l.Contains(text));
 
         // The ZDOs of one prefab, and their removal.
         private static List<ZDO> Zdos(string prefab) =>
