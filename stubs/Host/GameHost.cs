@@ -13,8 +13,10 @@ public static class GameHost
 {
     public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
 
-    // 1-3: the game folder, the plug-ins as the chainloader loads them, then the game's own objects.
-    public static void Start(string root, IEnumerable<string> pluginFiles, bool console)
+    // 1-3: the game folder, the plug-ins as the chainloader loads them, then the game's own objects, in one of the
+    // three ways the game runs: a player's game, a dedicated server (Application.isBatchMode, set by -batchmode) or,
+    // with joined, a client joined to a server.
+    public static void Start(string root, IEnumerable<string> pluginFiles, bool console, bool joined = false)
     {
         Paths.SetGameRoot(root);
         Directory.CreateDirectory(Paths.ConfigPath);
@@ -35,7 +37,16 @@ public static class GameHost
             UnityEngine.Object.DontDestroyOnLoad(go);
             Plugins.Add((BaseUnityPlugin)go.AddComponent(t));
         }
-        StartGame();
+        StartGame(joined);
+        // The plug-ins' Start runs on the first frame; then the local player spawns, as the game spawns it.
+        Frames(1);
+        if (!Application.isBatchMode)
+        {
+            var player = new GameObject("Player");
+            player.AddComponent<ZNetView>();
+            Player.m_localPlayer = player.AddComponent<Player>();
+            Player.m_localPlayer.OnSpawned();
+        }
     }
 
     private static Assembly LoadOblaLin()
@@ -61,19 +72,31 @@ public static class GameHost
     }
 
     // The game's own objects, added as its scenes add them, so their Awake and Update patches run.
-    private static void StartGame()
+    private static void StartGame(bool joined)
     {
         new GameObject("_Menu").AddComponent<FejdStartup>();
         // The world scene: its objects wake together once the prefab table is set, as a loaded scene's do.
         var main = new GameObject("_GameMain");
         main.SetActive(false);
-        main.AddComponent<ZNet>();
+        var net = main.AddComponent<ZNet>();
+        net.m_isDedicated = Application.isBatchMode;
+        net.m_isServer = !joined;
         List<GameObject> prefabs = Prefabs();
         main.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs);
         foreach (Type t in new[] { typeof(ZoneSystem), typeof(ObjectDB), typeof(MonoUpdaters), typeof(WearNTearUpdater), typeof(EnvMan),
                      typeof(ClutterSystem), typeof(Game), typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(Minimap),
-                     typeof(GameCamera), typeof(AudioMan), typeof(Menu), typeof(RandEventSystem), typeof(PersistentEventSystem), typeof(global::Console) })
+                     typeof(AudioMan), typeof(Menu), typeof(RandEventSystem), typeof(PersistentEventSystem), typeof(global::Console),
+                     typeof(Pathfinding), typeof(MaterialMan) })
             main.AddComponent(t);
+        // The game camera, and one clutter entry (grass) drawn with its own material.
+        var camera = new GameObject("_GameCamera") { tag = "MainCamera" };
+        camera.transform.SetParent(main.transform);
+        camera.AddComponent<Camera>();
+        camera.AddComponent<GameCamera>();
+        var grass = new GameObject("grass");
+        grass.transform.SetParent(prefabs[0].transform.parent);
+        grass.AddComponent<InstanceRenderer>().m_material = new Material { renderQueue = 2000 };
+        main.GetComponent<ClutterSystem>().m_clutter.Add(new ClutterSystem.Clutter { m_prefab = grass });
         // The item prefabs, and a status effect that draws Boars (the love-potion commands look for one).
         var db = main.GetComponent<ObjectDB>();
         db.m_items.AddRange(prefabs.Where(p => p.GetComponent<ItemDrop>() != null));
@@ -81,15 +104,22 @@ public static class GameHost
             m_pheromoneSpawnChanceOverride = 50f, m_pheromoneMaxInstanceOverride = 3 });
         main.SetActive(true);
         ZNet.m_world = new World { m_name = "HostWorld" };
-        // The local player, as the game spawns it into the world.
-        var player = new GameObject("Player");
-        player.AddComponent<ZNetView>();
-        Player.m_localPlayer = player.AddComponent<Player>();
         // The zone the player stands in: its terrain tile and its spawner (ff_love_potion_spawns_test rolls through one).
         new GameObject("_ZoneTile").AddComponent<Heightmap>();
         var zone = new GameObject("_ZoneCtrl");
         zone.AddComponent<ZNetView>();
         zone.AddComponent<SpawnSystem>();
+        // What was built there: a fire pit and a pole.
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), new Vector3(20f, 0f, -20f), Quaternion.identity);
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_pole"), new Vector3(22f, 0f, -20f), Quaternion.identity);
+        if (joined)
+        {
+            // The server this client joined: in the peer lists, and the owner of the world's objects.
+            var server = new ZNetPeer { m_uid = 2, m_server = true, m_playerName = "server" };
+            net.m_peers.Add(server);
+            ZDOMan.instance.m_peers.Add(new ZDOMan.ZDOPeer { m_peer = server });
+            foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values) zdo.SetOwner(server.m_uid);
+        }
     }
 
     // The prefabs the console commands and fixes name, under an inactive root as prefab assets are (no Awake until cloned).
@@ -109,12 +139,21 @@ public static class GameHost
         }
         Make("Boar", typeof(Humanoid), typeof(MonsterAI));
         Make("piece_chest_wood", typeof(Piece), typeof(WearNTear), typeof(Container));
-        var fire = Make("fire_pit", typeof(Piece), typeof(WearNTear), typeof(Fireplace));
-        var lit = new GameObject("_enabled");
-        lit.transform.SetParent(fire.transform);
-        lit.AddComponent<AudioSource>().loop = true;
-        lit.AddComponent<ZSFX>();
-        fire.GetComponent<Fireplace>().m_enabledObject = lit;
+        // Fires: a fire pit to build, and a fire that burns in the world on its own; each has its looping sound and particles.
+        foreach (GameObject fire in new[] { Make("fire_pit", typeof(Piece), typeof(WearNTear), typeof(Fireplace)), Make("fire", typeof(Fireplace)) })
+        {
+            var lit = new GameObject("_enabled");
+            lit.transform.SetParent(fire.transform);
+            lit.AddComponent<AudioSource>().loop = true;
+            lit.AddComponent<ZSFX>();
+            fire.GetComponent<Fireplace>().m_enabledObject = lit;
+            foreach (string name in new[] { "flames", "smoke" })
+            {
+                var ps = new GameObject(name);
+                ps.transform.SetParent(lit.transform);
+                ps.AddComponent<ParticleSystem>();
+            }
+        }
         Make("smelter", typeof(Piece), typeof(WearNTear), typeof(Smelter));
         Make("Wood", typeof(ItemDrop));
         Make("wood_pole", typeof(Piece), typeof(WearNTear));

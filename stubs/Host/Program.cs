@@ -4,17 +4,23 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using UnityEngine;
+using UnityEngine.Rendering;
 
 internal static class Program
 {
-    // Options: --root DIR (the game folder, default the current directory); any other argument is another plug-in's .dll.
+    // Options: --root DIR (the game folder, default the current directory); -batchmode -nographics (the engine's own
+    // switches: a dedicated server); --join (a client joined to a server); any other argument is another plug-in's .dll.
     private static int Main(string[] args)
     {
         string root = Directory.GetCurrentDirectory();
         int at = Array.IndexOf(args, "--root");
         if (at >= 0 && at + 1 < args.Length) root = args[at + 1];
-        var plugins = args.Where((a, i) => a != "--root" && (i == 0 || args[i - 1] != "--root")).ToList();
-        GameHost.Start(root, plugins, true);
+        Application.isBatchMode = args.Contains("-batchmode");
+        if (args.Contains("-nographics")) SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
+        string[] switches = { "--root", "-batchmode", "-nographics", "--join" };
+        var plugins = args.Where((a, i) => !switches.Contains(a) && (i == 0 || args[i - 1] != "--root")).ToList();
+        GameHost.Start(root, plugins, true, args.Contains("--join"));
         var lines = new BlockingCollection<string>();
         new Thread(() =>
         {

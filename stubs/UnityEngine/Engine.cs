@@ -444,7 +444,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
+        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Direct3D11;
         public static int processorCount { get; set; } = Environment.ProcessorCount;
         public static bool supportsAsyncGPUReadback { get; set; }
     }
@@ -671,6 +671,7 @@ namespace UnityEngine.Rendering
 
     public enum GraphicsDeviceType
     {
+        Direct3D11 = 2,
         Null = 4
     }
 

@@ -23,13 +23,6 @@ namespace OblaLin.Tests
 
         private static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any).Invoke(o, args);
 
-        private static Camera MainCamera(Vector3 at)
-        {
-            var go = new GameObject("main_camera") { tag = "MainCamera" };
-            go.transform.position = at;
-            return go.AddComponent<Camera>();
-        }
-
         private static AmbientEmitters.Emitter Emitter(string name, Vector3 at)
         {
             var go = new GameObject(name);
@@ -39,20 +32,25 @@ namespace OblaLin.Tests
             return go.AddComponent<AmbientEmitters.Emitter>();
         }
 
-        // J120: the first world load walks the prefabs once and logs its census.
+        // J120, J129: at the world load the burning fire's looping systems pause off screen (fire names catch up) and
+        // move to TransparentFX, which the game camera draws; the fire pit, a building piece, keeps J120's hands off.
         [Fact]
-        public void J120_AmbientParticlesCensusAtWorldLoad()
+        public void J120_J129_FireParticlesPauseOffScreen()
         {
-            Assert.True(Logged("Ambient particles: fires and torches stay with OblaLin (EBM's GPU fires not active)"));
-            Assert.True(Logged("Ambient Particles Pause Off Screen: 0 looping ambient system(s) on 0 prefab(s) managed"));
-            Assert.True(Logged("[AmbientEmitters] 0 ambient system(s) Unity can pause off screen itself"));
+            ParticleSystem Ps(string prefab, string name) =>
+                ZNetScene.instance.GetPrefab(prefab).GetComponentsInChildren<ParticleSystem>(true).First(p => p.name == name);
+            Assert.Equal(ParticleSystemCullingMode.PauseAndCatchUp, Ps("fire", "flames").main.cullingMode);
+            Assert.Equal(ParticleSystemCullingMode.Pause, Ps("fire", "smoke").main.cullingMode);
+            Assert.Equal(ParticleSystemCullingMode.Automatic, Ps("fire_pit", "smoke").main.cullingMode);
+            Assert.Equal(LayerMask.NameToLayer("TransparentFX"), Ps("fire_pit", "flames").gameObject.layer);
+            Assert.True(OblaLin.Api.FixesApi.ParticleCullingActive);
         }
 
         // J121: an unseen emitter is paused and one beyond the fog range is switched off; seen again, it plays.
         [Fact]
         public void J121_AmbientEmittersPausedAndOffBeyondFog()
         {
-            Camera cam = MainCamera(Vector3.zero);
+            Camera cam = Camera.main;
             var near = Emitter("flies_near", new Vector3(10f, 0f, 0f));
             var far = Emitter("flies_far", new Vector3(500f, 0f, 0f));
             try
@@ -67,7 +65,8 @@ namespace OblaLin.Tests
             }
             finally
             {
-                foreach (Component c in new Component[] { cam, near, far }) Object.DestroyImmediate(c.gameObject);
+                cam.transform.position = Vector3.zero;
+                foreach (Component c in new Component[] { near, far }) Object.DestroyImmediate(c.gameObject);
             }
         }
 
@@ -75,7 +74,6 @@ namespace OblaLin.Tests
         [Fact]
         public void J121_AllAmbientKeysOffRestoresEmitters()
         {
-            Camera cam = MainCamera(Vector3.zero);
             var near = Emitter("flies_near", new Vector3(10f, 0f, 0f));
             var far = Emitter("flies_far", new Vector3(500f, 0f, 0f));
             try
@@ -92,7 +90,7 @@ namespace OblaLin.Tests
             {
                 AmbientEmitters.OwnPause.Value = true;
                 AmbientEmitters.OffBeyondFog.Value = true;
-                foreach (Component c in new Component[] { cam, near, far }) Object.DestroyImmediate(c.gameObject);
+                foreach (Component c in new Component[] { near, far }) Object.DestroyImmediate(c.gameObject);
             }
         }
 
@@ -100,7 +98,6 @@ namespace OblaLin.Tests
         [Fact]
         public void J122_SwampMistThinned()
         {
-            Camera cam = MainCamera(Vector3.zero);
             var near = Emitter("swamp_mist_a", new Vector3(10f, 0f, 0f));
             var mid = Emitter("swamp_mist_b", new Vector3(60f, 0f, 0f));
             var far = Emitter("swamp_mist_c", new Vector3(80f, 0f, 0f));
@@ -119,15 +116,16 @@ namespace OblaLin.Tests
             {
                 AmbientEmitters.MistNearest.Value = 0;
                 AmbientEmitters.MistFarEmission.Value = 1f;
-                foreach (Component c in new Component[] { cam, near, mid, far }) Object.DestroyImmediate(c.gameObject);
+                foreach (Component c in new Component[] { near, mid, far }) Object.DestroyImmediate(c.gameObject);
             }
         }
 
-        // J123: a looping sound beyond its max distance + 2 m pauses and resumes in place when heard again; off, it plays on.
+        // J123: a looping sound beyond its max distance + 2 m pauses (within the second's pass) and resumes in place when
+        // heard again; off, it plays on.
         [Fact]
         public void J123_FarLoopingSoundPaused()
         {
-            Camera cam = MainCamera(Vector3.zero);
+            Camera cam = Camera.main;
             var go = new GameObject("waterfall_loop");
             go.transform.position = new Vector3(503f, 0f, 0f);
             AudioSource src = go.AddComponent<AudioSource>();
@@ -137,7 +135,7 @@ namespace OblaLin.Tests
             go.AddComponent<ZSFX>();
             try
             {
-                GameHost.Frames(2);
+                GameHost.Frames(51);
                 Assert.False(src.isPlaying);
                 cam.transform.position = new Vector3(10f, 0f, 0f);
                 GameHost.Frames(2);
@@ -151,7 +149,7 @@ namespace OblaLin.Tests
             {
                 VpoStudy0174.PauseFarLoops.Value = true;
                 Object.DestroyImmediate(go);
-                Object.DestroyImmediate(cam.gameObject);
+                cam.transform.position = Vector3.zero;
                 AudioMan.instance.m_loopingSfx.RemoveAll(s => s == null);
             }
         }
@@ -189,7 +187,6 @@ namespace OblaLin.Tests
         [Fact]
         public void J125_OffScreenLightFlickerSkipped()
         {
-            Camera cam = MainCamera(Vector3.zero);
             var go = new GameObject("torch_light");
             go.transform.position = new Vector3(0f, 0f, -100f);
             go.AddComponent<Light>();
@@ -212,7 +209,6 @@ namespace OblaLin.Tests
             {
                 OffScreenLightFlicker.On.Value = true;
                 Object.DestroyImmediate(go);
-                Object.DestroyImmediate(cam.gameObject);
             }
         }
 
@@ -268,10 +264,7 @@ namespace OblaLin.Tests
         [Fact]
         public void J128_EffectsHiddenBeyondDistance()
         {
-            GameCamera was = GameCamera.instance;
-            var go = new GameObject("game_camera");
-            Camera cam = go.AddComponent<Camera>();
-            go.AddComponent<GameCamera>();
+            Camera cam = GameCamera.instance.GetComponent<Camera>();
             int fx = LayerMask.NameToLayer("TransparentFX"), effect = LayerMask.NameToLayer("effect");
             try
             {
@@ -285,16 +278,7 @@ namespace OblaLin.Tests
             finally
             {
                 VpoMethods0171.EffectCull.Value = true;
-                Object.DestroyImmediate(go);
-                GameCamera.instance = was;
             }
-        }
-
-        // J129: the world load set the fire particle culling once and tells other mods through the API.
-        [Fact]
-        public void J129_FireParticleCullingActive()
-        {
-            Assert.True(OblaLin.Api.FixesApi.ParticleCullingActive);
         }
 
         private static ReflectionUpdate Reflection(out ReflectionProbe p1, out ReflectionProbe p2)
@@ -311,7 +295,6 @@ namespace OblaLin.Tests
         [Fact]
         public void J130_ReflectionOneFacePerFrameSkipsUnchanged()
         {
-            SystemInfo.graphicsDeviceType = (GraphicsDeviceType)2;
             EnvMan.instance.m_dirLight = new GameObject("sun").AddComponent<Light>();
             ReflectionUpdate ru = Reflection(out ReflectionProbe p1, out ReflectionProbe p2);
             try
@@ -334,7 +317,6 @@ namespace OblaLin.Tests
             finally
             {
                 ReflectionCubeRenderer.SkipUnchanged.Value = true;
-                SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
                 Object.DestroyImmediate(EnvMan.instance.m_dirLight.gameObject);
                 EnvMan.instance.m_dirLight = null;
                 foreach (Component c in new Component[] { ru, p1, p2 }) Object.DestroyImmediate(c.gameObject);
@@ -881,15 +863,15 @@ namespace OblaLin.Tests
             {
                 map.m_textureSize = 2048;
                 map.Start();
-                Assert.Equal(16, map.m_textureSize);
-                SystemInfo.graphicsDeviceType = (GraphicsDeviceType)2;
+                Assert.Equal(2048, map.m_textureSize);
+                SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
                 map.m_textureSize = 2048;
                 map.Start();
-                Assert.Equal(2048, map.m_textureSize);
+                Assert.Equal(16, map.m_textureSize);
             }
             finally
             {
-                SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
+                SystemInfo.graphicsDeviceType = GraphicsDeviceType.Direct3D11;
                 Object.DestroyImmediate(go);
                 Minimap.instance = was;
             }

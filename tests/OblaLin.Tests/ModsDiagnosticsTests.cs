@@ -590,9 +590,7 @@ namespace OblaLin.Tests
         [Fact]
         public void J192_NavmeshCensusCountsTilesAndLinks()
         {
-            Pathfinding was = Pathfinding.instance;
-            var go = new GameObject("pathfinding192");
-            var pf = go.AddComponent<Pathfinding>();
+            Pathfinding pf = Pathfinding.instance;
             var tile = new Pathfinding.NavMeshTile();
             tile.m_links1.Add(default);
             tile.m_links2.Add(default);
@@ -607,8 +605,7 @@ namespace OblaLin.Tests
             finally
             {
                 Pathing.NavmeshCensus.Value = false;
-                UnityEngine.Object.DestroyImmediate(go);
-                Pathfinding.instance = was;
+                pf.m_tiles.Clear();
             }
         }
 

@@ -90,8 +90,7 @@ namespace OblaLin.Tests
             Harmony h = Patch((AccessTools.Method(typeof(NavMesh), nameof(NavMesh.CalculatePath)), nameof(PathFound)),
                 (AccessTools.PropertyGetter(typeof(NavMeshPath), "corners"), nameof(CornersCopy)),
                 (AccessTools.Method(typeof(NavMeshPath), nameof(NavMeshPath.GetCornersNonAlloc)), nameof(CornersNonAlloc)));
-            Pathfinding was = Pathfinding.instance;
-            Pathfinding pf = new GameObject("t_rc_pathfinding").AddComponent<Pathfinding>();
+            Pathfinding pf = Pathfinding.instance;
             var path = new List<Vector3>();
             long Bytes(bool on)
             {
@@ -115,8 +114,6 @@ namespace OblaLin.Tests
             {
                 Pathing.CornersNoGarbage.Value = true;
                 h.UnpatchAll("test.rc");
-                UnityEngine.Object.DestroyImmediate(pf.gameObject);
-                Pathfinding.instance = was;
             }
         }
 
@@ -126,8 +123,7 @@ namespace OblaLin.Tests
         {
             Harmony h = Patch((AccessTools.Method(typeof(Physics), nameof(Physics.RaycastNonAlloc)), nameof(FlatGround)),
                 (AccessTools.Method(typeof(NavMesh), nameof(NavMesh.AddLink)), nameof(LinkAdded)));
-            Pathfinding was = Pathfinding.instance;
-            Pathfinding pf = new GameObject("t_rc_edges").AddComponent<Pathfinding>();
+            Pathfinding pf = Pathfinding.instance;
             Pathfinding.AgentSettings settings = pf.GetSettings(Pathfinding.AgentType.Humanoid);
             settings.m_build = new NavMeshBuildSettings { agentClimb = 1f };
             var off = new List<KeyValuePair<Vector3, NavMeshLinkInstance>>();
@@ -155,8 +151,6 @@ namespace OblaLin.Tests
             {
                 Pathing.EdgeLinksMerged.Value = false;
                 h.UnpatchAll("test.rc");
-                UnityEngine.Object.DestroyImmediate(pf.gameObject);
-                Pathfinding.instance = was;
             }
         }
     }

@@ -88,29 +88,26 @@ namespace OblaLin.Tests
             finally { ZNetScene.instance.Destroy(view.gameObject); }
         }
 
-        // J174: the frame step is capped at 8 physics steps and collision callbacks are reused (not on a dedicated server).
+        // J174: the start capped the frame step at 8 physics steps and turned collision callbacks reuse on; a Null device (dedicated server) is left alone.
         [Fact]
         public void J174_PhysicsStepCapAndCallbackReuse()
         {
-            Assert.Contains(GameFixture.Lines, l => l.Contains("physics step cap / collision callback reuse: not applied (dedicated server"));
-            float was = Time.maximumDeltaTime;
+            Assert.Contains(GameFixture.StartLines, l => l.Contains("physics catch-up (startup): max frame step 0.160 s (8 physics steps"));
+            Assert.Equal(8 * Time.fixedDeltaTime, Time.maximumDeltaTime, 4);
+            Assert.True(Physics.reuseCollisionCallbacks);
             FejdStartup menu = FejdStartup.instance;
-            SystemInfo.graphicsDeviceType = (GraphicsDeviceType)2;
+            SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
             var go = new GameObject("_Menu_T6");
             try
             {
                 go.AddComponent<FejdStartup>();
-                Assert.Equal(8 * Time.fixedDeltaTime, Time.maximumDeltaTime, 4);
-                Assert.True(Physics.reuseCollisionCallbacks);
-                Assert.Contains(GameFixture.Lines, l => l.Contains("physics catch-up (startup): max frame step 0.160 s (8 physics steps"));
+                Assert.True(GameFixture.Logged("physics step cap / collision callback reuse: not applied (dedicated server"));
             }
             finally
             {
-                SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
+                SystemInfo.graphicsDeviceType = GraphicsDeviceType.Direct3D11;
                 UnityEngine.Object.DestroyImmediate(go);
                 FejdStartup.instance = menu;
-                Time.maximumDeltaTime = was;
-                Physics.reuseCollisionCallbacks = false;
             }
         }
 
@@ -229,13 +226,11 @@ namespace OblaLin.Tests
                 && l.Contains("2 distant ZDO(s) checked, 1 with an unknown prefab left alone"));
         }
 
-        private static Pathfinding NewPathfinding() => new GameObject("pathfinding").AddComponent<Pathfinding>();
-
         // J161: a tile whose sources are unchanged since its last build into the same data is not baked again; off bakes every time.
         [Fact]
         public void J161_UnchangedNavmeshTileNotRebaked()
         {
-            Pathfinding pf = NewPathfinding();
+            Pathfinding pf = Pathfinding.instance;
             var tile = new Pathfinding.NavMeshTile { m_tile = new Vector3Int(7, 7, 1) };
             try
             {
@@ -250,7 +245,6 @@ namespace OblaLin.Tests
             finally
             {
                 Pathing.TilesOnlyWhenChanged.Value = true;
-                UnityEngine.Object.DestroyImmediate(pf.gameObject);
             }
         }
 
@@ -258,7 +252,7 @@ namespace OblaLin.Tests
         [Fact]
         public void J162_NavmeshBuildListsReused()
         {
-            Pathfinding pf = NewPathfinding();
+            Pathfinding pf = Pathfinding.instance;
             var tile = new Pathfinding.NavMeshTile { m_tile = new Vector3Int(8, 8, 1) };
             Pathing.TilesOnlyWhenChanged.Value = false;
             long Bytes(bool reuse)
@@ -280,7 +274,6 @@ namespace OblaLin.Tests
             {
                 Pathing.TilesOnlyWhenChanged.Value = true;
                 Pathing.BuildListsReused.Value = true;
-                UnityEngine.Object.DestroyImmediate(pf.gameObject);
             }
         }
 
@@ -288,7 +281,7 @@ namespace OblaLin.Tests
         [Fact]
         public void J166_PathTilesFreedSoonerNearLinkLimit()
         {
-            Pathfinding pf = NewPathfinding();
+            Pathfinding pf = Pathfinding.instance;
             var link = new KeyValuePair<Vector3, UnityEngine.AI.NavMeshLinkInstance>();
             for (int i = 0; i < 20; i++)
             {
@@ -299,21 +292,21 @@ namespace OblaLin.Tests
             try
             {
                 PathLinkCap.Enabled.Value = false;
-                pf.TimeoutTiles();
+                GameHost.Frames(51);
                 Assert.Equal(20, pf.m_tiles.Count);
                 PathLinkCap.Enabled.Value = true;
-                pf.TimeoutTiles();
+                for (int i = 0; i < 60 && pf.m_tiles.Count > 0; i++) GameHost.Frames(1);
                 Assert.Empty(pf.m_tiles);
                 Assert.Equal(10f, pf.m_tileTimeout);
                 Assert.Contains(GameFixture.Lines, l => l.Contains("[Pathing] 62000 path links in 20 tiles, near Unity's limit"));
                 GameHost.Frames(51);
-                pf.TimeoutTiles();
                 Assert.Equal(30f, pf.m_tileTimeout);
             }
             finally
             {
                 PathLinkCap.Enabled.Value = true;
-                UnityEngine.Object.DestroyImmediate(pf.gameObject);
+                pf.m_tiles.Clear();
+                pf.m_linkRemoveQueue.Clear();
             }
         }
 

@@ -288,8 +288,6 @@ namespace OblaLin.Tests
         [Fact]
         public void J096_UnchangedSnowUpdatesSkipped()
         {
-            var was = MaterialMan.instance;
-            var mm = new GameObject("mm").AddComponent<MaterialMan>();
             var w = Piece(new Vector3(60f, 50f, 60f));
             var hub = typeof(WearNTearHub);
             try
@@ -304,8 +302,7 @@ namespace OblaLin.Tests
             finally
             {
                 WearNTearVanilla0164.SnowSkipSame.Value = true;
-                MaterialMan.instance = was;
-                Gone(w, mm);
+                Gone(w);
             }
         }
 
@@ -374,8 +371,7 @@ namespace OblaLin.Tests
         [Fact]
         public void J099_MaterialQueueWithoutLinearSearch()
         {
-            var mm = new GameObject("mm").AddComponent<MaterialMan>();
-            var was = MaterialMan.instance;
+            MaterialMan mm = MaterialMan.instance;
             var p1 = new MaterialMan.PropertyContainer();
             var p2 = new MaterialMan.PropertyContainer();
             try
@@ -391,8 +387,7 @@ namespace OblaLin.Tests
             }
             finally
             {
-                MaterialMan.instance = was;
-                Gone(mm);
+                mm.m_containersToUpdate.Clear();
             }
         }
 

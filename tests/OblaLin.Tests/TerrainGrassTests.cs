@@ -583,7 +583,7 @@ namespace OblaLin.Tests
             try
             {
                 cs.m_patches[id] = cs.GenerateVegPatch(id, 10f);
-                InstanceRenderer old = cs.m_patches[id].m_objects[1].GetComponent<InstanceRenderer>();
+                InstanceRenderer old = cs.m_patches[id].m_objects.Last().GetComponent<InstanceRenderer>();
                 old.m_firstFrame = false;
                 old.m_instanceCount = 100;
                 old.m_lodCount = 25f;
@@ -625,19 +625,13 @@ namespace OblaLin.Tests
             }
         }
 
-        // J053: clutter materials go to the alpha-test queue 2450 at ClutterSystem.Awake and back when the setting is turned off.
+        // J053: the host's clutter material went to the alpha-test queue 2450 at ClutterSystem.Awake, and back when the setting is turned off.
         [Fact]
         public void J053_GrassDrawnInAlphaTestQueue()
         {
-            ClutterSystem cs = ClutterSystem.instance;
-            GameObject prefab = new GameObject("grass");
-            Material mat = new Material { renderQueue = 2000 };
-            prefab.AddComponent<InstanceRenderer>().m_material = mat;
-            ClutterSystem.Clutter clutter = new ClutterSystem.Clutter { m_prefab = prefab };
-            cs.m_clutter.Add(clutter);
+            Material mat = ClutterSystem.instance.m_clutter[0].m_prefab.GetComponent<InstanceRenderer>().m_material;
             try
             {
-                cs.Awake();
                 Assert.Equal(2450, mat.renderQueue);
                 VpoMethods0171.ClutterQueue.Value = false;
                 Assert.Equal(2000, mat.renderQueue);
@@ -645,8 +639,6 @@ namespace OblaLin.Tests
             finally
             {
                 VpoMethods0171.ClutterQueue.Value = true;
-                cs.m_clutter.Remove(clutter);
-                Object.DestroyImmediate(prefab);
             }
         }
 
@@ -665,7 +657,7 @@ namespace OblaLin.Tests
         private static float RebuiltFade(ClutterSystem cs, Vector2Int id)
         {
             ClutterSystem.PatchData p = cs.GenerateVegPatch(id, 10f);
-            float fade = p.m_objects[1].GetComponent<InstanceRenderer>().m_lodCount;
+            float fade = p.m_objects.Last().GetComponent<InstanceRenderer>().m_lodCount;
             cs.FreePatch(p);
             return fade;
         }
