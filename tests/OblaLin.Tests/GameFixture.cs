@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using HarmonyLib;
+using OblaLin.Fixes;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -23,12 +25,33 @@ namespace OblaLin.Tests
             string root = Path.Combine(Path.GetTempPath(), "oblalin-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "BepInEx.cfg"), "[Logging.Disk]\nLogLevels = All\n");
+            // A settings file from an older version, with the two retired [Terrain] keys (J001).
+            File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.Fire.OblaLin.cfg"),
+                "[Terrain]\n\nSmooth the 64 m terrain crease = false\n\nFast Border Tangents = false\n");
             Logger.Listeners.Add(this);
+            // One part of a feature group can't patch the game, as after a game update (J002).
+            var fault = new Harmony("test.fault");
+            fault.Patch(AccessTools.Method(typeof(PatchClassProcessor), nameof(PatchClassProcessor.Patch)),
+                new HarmonyMethod(typeof(GameFixture), nameof(FailOnePart)));
             // The stand-in mods whose compatibility jobs run from the start (not ValPerfPatcher or BetterZeeLog: fixes stand down for them).
             string[] mods = { "AzuExtendedPlayerInventory", "MultiUserChest", "Jotunn", "ServerDevcommands", "TargetPortal", "BrilaDor" };
             GameHost.Start(root, Array.ConvertAll(mods, m => Path.Combine(AppContext.BaseDirectory, m + ".dll")), false);
             GameHost.Frames(3);
             StartLines = Lines.ToArray();
+            // The group's parts are put back for the tests of its job.
+            fault.UnpatchAll("test.fault");
+            var plugin = new Harmony(Plugin.PluginGuid);
+            foreach (Type t in typeof(Plugin).Assembly.GetTypes())
+                if (FeatureGroupAttribute.Of(t) == FailedGroup && t.IsDefined(typeof(HarmonyAttribute), false))
+                    plugin.CreateClassProcessor(t).Patch();
+        }
+
+        public const string FailedGroup = "Mist Checks From One Snapshot";
+
+        private static void FailOnePart(Type ___containerType)
+        {
+            if (___containerType.FullName == "OblaLin.Fixes.MistChecks+DemisterPatch")
+                throw new MissingMethodException("ParticleMist", "IsInsideOtherDemister");
         }
 
         // True when a logged line contains the text.

@@ -112,7 +112,7 @@ namespace OblaLin.Tests
         {
             Assert.True(StartupPatchBatch.Enabled.Value);
             Assert.True(Logged(l => l.Contains("[Startup] patch batch stands down") && l.Contains("per-class patching")));
-            Assert.True(Logged(l => l.Contains("fix class(es)") && l.Contains("none failed")));
+            Assert.True(Logged(l => l.Contains("patched ") && l.Contains("fix class(es)")));
         }
 
         [Fact]
