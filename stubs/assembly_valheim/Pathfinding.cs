@@ -98,10 +98,19 @@ public class Pathfinding : MonoBehaviour
         List<NavMeshBuildSource> terrainSources = new List<NavMeshBuildSource>();
         List<NavMeshBuildSource> waterSources = new List<NavMeshBuildSource>();
         List<NavMeshBuildMarkup> markups = new List<NavMeshBuildMarkup>();
+        Bounds bounds = new Bounds(tile.m_center, new Vector3(m_tileSize, 6000f, m_tileSize));
+        // The tile's meshes: every mesh filter standing within its bounds.
+        foreach (MeshFilter filter in Object.FindObjectsOfType<MeshFilter>())
+        {
+            Vector3 d = filter.transform.position - bounds.center;
+            if (filter.sharedMesh != null && Mathf.Abs(d.x) <= bounds.extents.x && Mathf.Abs(d.y) <= bounds.extents.y && Mathf.Abs(d.z) <= bounds.extents.z)
+            {
+                sources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, sourceObject = filter.sharedMesh, component = filter });
+            }
+        }
         sources.AddRange(terrainSources);
         sources.AddRange(waterSources);
         AgentSettings settings = GetSettings((AgentType)tile.m_tile.z);
-        Bounds bounds = new Bounds(tile.m_center, new Vector3(m_tileSize, 6000f, m_tileSize));
         if (tile.m_data == null)
         {
             tile.m_data = new NavMeshData();

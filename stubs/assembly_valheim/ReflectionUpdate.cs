@@ -13,8 +13,10 @@ public class ReflectionUpdate : MonoBehaviour
     public int m_renderID;
     public float m_updateTimer;
 
+    // The first probe is the current one until the first redraw swaps them.
     public void Start()
     {
+        m_current = m_probe1;
     }
 
     private void Update()

@@ -1,8 +1,14 @@
 // Stand-in for the game's Smelter (assembly_valheim): only what OblaLin uses.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Smelter : MonoBehaviour
 {
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+    }
+
     public ZNetView m_nview;
     public ItemDrop m_fuelItem;
     public Transform m_outputPoint;
@@ -16,14 +22,23 @@ public class Smelter : MonoBehaviour
     public bool m_requiresRoof;
     public bool m_haveRoof;
     public bool m_blockedSmoke;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
     }
 
+    // An item is allowed when the conversion list takes it.
     public bool IsItemAllowed(string itemName)
     {
+        foreach (ItemConversion conversion in m_conversion)
+        {
+            if (conversion.m_from != null && conversion.m_from.gameObject.name == itemName)
+            {
+                return true;
+            }
+        }
         return false;
     }
 

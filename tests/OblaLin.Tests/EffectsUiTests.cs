@@ -311,30 +311,32 @@ namespace OblaLin.Tests
         [Fact]
         public void J130_ReflectionOneFacePerFrameSkipsUnchanged()
         {
+            GraphicsDeviceType device = SystemInfo.graphicsDeviceType;
             SystemInfo.graphicsDeviceType = (GraphicsDeviceType)2;
             EnvMan.instance.m_dirLight = new GameObject("sun").AddComponent<Light>();
             ReflectionUpdate ru = Reflection(out ReflectionProbe p1, out ReflectionProbe p2);
             try
             {
                 ru.m_interval = 1f;
+                GameHost.Frames(1);
                 ru.m_updateTimer = 2f;
                 for (int face = 0; face < 5; face++) Call(ru, "Update");
-                Assert.NotEqual(ReflectionProbeMode.Custom, p1.mode);
+                Assert.NotEqual(ReflectionProbeMode.Custom, p2.mode);
                 Call(ru, "Update");
-                Assert.Equal(ReflectionProbeMode.Custom, p1.mode);
-                Assert.NotNull(p1.customBakedTexture);
-                ru.m_updateTimer = 2f;
-                Call(ru, "Update");
-                Assert.Same(p1, ru.m_current);
-                ReflectionCubeRenderer.SkipUnchanged.Value = false;
+                Assert.Equal(ReflectionProbeMode.Custom, p2.mode);
+                Assert.NotNull(p2.customBakedTexture);
                 ru.m_updateTimer = 2f;
                 Call(ru, "Update");
                 Assert.Same(p2, ru.m_current);
+                ReflectionCubeRenderer.SkipUnchanged.Value = false;
+                ru.m_updateTimer = 2f;
+                Call(ru, "Update");
+                Assert.Same(p1, ru.m_current);
             }
             finally
             {
                 ReflectionCubeRenderer.SkipUnchanged.Value = true;
-                SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
+                SystemInfo.graphicsDeviceType = device;
                 Object.DestroyImmediate(EnvMan.instance.m_dirLight.gameObject);
                 EnvMan.instance.m_dirLight = null;
                 foreach (Component c in new Component[] { ru, p1, p2 }) Object.DestroyImmediate(c.gameObject);

@@ -136,7 +136,8 @@ namespace OblaLin.Tests
             }
         }
 
-        // J217: the terrain mod's world edge is honoured by the fish edge fix; at the vanilla value the vanilla edge holds.
+        // J217: the terrain mod's world edge is honoured by the fish edge fix and by the border edit memory (an op past
+        // the edge is refused); at the vanilla value the vanilla edge holds.
         [Fact]
         public void J217_FatWorldEdgeHonoured()
         {
@@ -148,11 +149,32 @@ namespace OblaLin.Tests
             var spawner = root.AddComponent<SpawnSystem>();
             var spawn = new SpawnSystem.SpawnData { m_prefab = fish };
             var far = new Vector3(12000f, 0f, 0f);
-            Assert.False(spawner.IsSpawnPointGood(spawn, ref far));
-            VerdantsAscent.FatApi.WorldEdgeRadius = 20000f;
-            Assert.True(spawner.IsSpawnPointGood(spawn, ref far));
-            VerdantsAscent.FatApi.WorldEdgeRadius = 10500f;
-            UnityEngine.Object.DestroyImmediate(root);
+            var pending = AccessTools.Field(typeof(OblaLin.Terrain.TerrainPaintSeams), "s_pendingCount");
+            int Op()
+            {
+                var op = new GameObject("paint_op");
+                op.SetActive(false);
+                op.transform.position = far;
+                op.AddComponent<TerrainOp>().m_settings.m_paintRadius = 4f;
+                op.SetActive(true);
+                UnityEngine.Object.DestroyImmediate(op);
+                return (int)pending.GetValue(null);
+            }
+            OblaLin.Terrain.TerrainPaintSeams.Reset();
+            try
+            {
+                Assert.False(spawner.IsSpawnPointGood(spawn, ref far));
+                Assert.Equal(0, Op());
+                VerdantsAscent.FatApi.WorldEdgeRadius = 20000f;
+                Assert.True(spawner.IsSpawnPointGood(spawn, ref far));
+                Assert.Equal(2, Op());
+            }
+            finally
+            {
+                VerdantsAscent.FatApi.WorldEdgeRadius = 10500f;
+                OblaLin.Terrain.TerrainPaintSeams.Reset();
+                UnityEngine.Object.DestroyImmediate(root);
+            }
         }
 
         // J218: with BetterZeeLog loaded, the chest log lines are left to it: that class patches nothing and says so.

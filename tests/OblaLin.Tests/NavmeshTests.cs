@@ -15,12 +15,14 @@ namespace OblaLin.Tests
         private static readonly Vector3[] s_corners = { new Vector3(1f, 0f, 1f), new Vector3(5f, 0f, 2f), new Vector3(9f, 0f, 9f) };
         private static int s_copyReads, s_nonAllocReads;
         private static readonly List<float> s_widths = new List<float>();
+        private static List<UnityEngine.Object> s_baked;
 
         private static int Count(string text)
         {
             lock (GameFixture.Lines) return GameFixture.Lines.Count(l => l.Contains(text));
         }
 
+        private static void Baked(List<NavMeshBuildSource> sources) => s_baked = sources.Select(src => src.sourceObject).ToList();
         private static bool PathFound(ref bool __result) { __result = true; return false; }
         private static bool CornersCopy(ref Vector3[] __result) { s_copyReads++; __result = (Vector3[])s_corners.Clone(); return false; }
         private static bool CornersNonAlloc(Vector3[] results, ref int __result)
@@ -50,36 +52,49 @@ namespace OblaLin.Tests
             return h;
         }
 
-        // J163: an unreadable mesh source is left out before the bake and named once at Info; off, Unity gets it.
+        // J163: an unreadable mesh in a tile is left out before the bake and named once at Info; off, Unity gets it.
         [Fact]
         public void J163_UnreadableMeshesSkippedQuietly()
         {
-            var go = new GameObject("t_rc_rock");
+            Harmony h = Patch((AccessTools.Method(typeof(NavMeshBuilder), nameof(NavMeshBuilder.UpdateNavMeshDataAsync)), nameof(Baked)));
+            Pathfinding was = Pathfinding.instance;
+            Pathfinding pf = new GameObject("t_rc_pathfinding").AddComponent<Pathfinding>();
+            var at = new Vector3(-6400f, 0f, 6400f);
             var bad = new Mesh { name = "t_rc_unreadable", isReadable = false };
             var good = new Mesh { name = "t_rc_readable" };
-            List<NavMeshBuildSource> Sources() => new List<NavMeshBuildSource>
+            MeshFilter Rock(string name, Mesh mesh)
             {
-                new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, sourceObject = bad, component = go.transform },
-                new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, sourceObject = good, component = go.transform }
-            };
+                var filter = new GameObject(name).AddComponent<MeshFilter>();
+                filter.transform.position = at;
+                filter.sharedMesh = mesh;
+                return filter;
+            }
+            MeshFilter[] rocks = { Rock("t_rc_rock", bad), Rock("t_rc_stone", good) };
+            void Build()
+            {
+                s_baked = null;
+                pf.BuildTile(new Pathfinding.NavMeshTile { m_tile = new Vector3Int(-100, 100, 1), m_center = at });
+            }
             try
             {
-                var off = Sources();
-                Pathing.MaybeUpdate(new NavMeshData(), default, off, default);
-                Assert.Equal(2, off.Count);
+                Build();
+                Assert.Equal(2, s_baked.Count);
+                Assert.Contains(bad, s_baked);
                 Pathing.SkipUnreadable.Value = true;
                 for (int i = 0; i < 2; i++)
                 {
-                    var on = Sources();
-                    Pathing.MaybeUpdate(new NavMeshData(), default, on, default);
-                    Assert.Same(good, Assert.Single(on).sourceObject);
+                    Build();
+                    Assert.Same(good, Assert.Single(s_baked));
                 }
                 Assert.Equal(1, Count("unreadable navmesh source left out (Unity would skip it with a warning + stack trace): mesh 't_rc_unreadable' on 't_rc_rock'"));
             }
             finally
             {
                 Pathing.SkipUnreadable.Value = false;
-                UnityEngine.Object.DestroyImmediate(go);
+                h.UnpatchAll("test.rc");
+                foreach (MeshFilter r in rocks) UnityEngine.Object.DestroyImmediate(r.gameObject);
+                UnityEngine.Object.DestroyImmediate(pf.gameObject);
+                Pathfinding.instance = was;
             }
         }
 

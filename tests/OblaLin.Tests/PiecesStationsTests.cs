@@ -506,15 +506,20 @@ namespace OblaLin.Tests
             }
         }
 
-        // J107: ore the smelter does not take is dropped back at its output; with AutomaticFuel loaded it stands down.
+        // J107: ore the smelter does not take is dropped back at its output, ore it takes is not; with AutomaticFuel loaded it stands down.
         [Fact]
         public void J107_SmelterDropsBackDisallowedItems()
         {
             var s = Smelter();
             var ore = new GameObject("TestOreRock").AddComponent<ItemDrop>();
+            var copper = new GameObject("TestOreCopper").AddComponent<ItemDrop>();
+            s.m_conversion.Add(new Smelter.ItemConversion { m_from = copper });
             ObjectDB.instance.m_items.Add(ore.gameObject);
+            ObjectDB.instance.m_items.Add(copper.gameObject);
             try
             {
+                s.RPC_AddOre(0L, "TestOreCopper", false);
+                Assert.Single(Drops("TestOreCopper"));
                 s.RPC_AddOre(0L, "TestOreRock", false);
                 Assert.Equal(2, Drops("TestOreRock").Length);
                 BepInEx.Bootstrap.Chainloader.PluginInfos["test.AutomaticFuel"] = new BepInEx.PluginInfo();
@@ -527,7 +532,9 @@ namespace OblaLin.Tests
                 BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("test.AutomaticFuel");
                 StationRefund.s_fuelMod = null;
                 ObjectDB.instance.m_items.Remove(ore.gameObject);
+                ObjectDB.instance.m_items.Remove(copper.gameObject);
                 Gone(Drops("TestOreRock"));
+                Gone(Drops("TestOreCopper"));
                 Gone(s);
             }
         }

@@ -13,9 +13,11 @@ namespace VerdantsAscent
         public static bool HaloActive { get; set; }
 
 
+        // An op beyond the world edge is refused.
         public static bool TerrainOpRefused(TerrainOp op)
         {
-            return false;
+            Vector3 pos = op.transform.position;
+            return pos.x * pos.x + pos.z * pos.z > WorldEdgeRadius * WorldEdgeRadius;
         }
 
         public static bool HaloTryGetUp(Vector3 pos, out Vector3 up)
