@@ -634,10 +634,13 @@ namespace OblaLin.Tests
             }
         }
 
-        // J193: every 30 s the path probe queries paths around the configured centre for each agent type.
+        // J193: every 30 s the path probe queries paths around the configured centre for each agent type: status, corners, length.
         [Fact]
         public void J193_NavmeshPathProbeLinePerAgent()
         {
+            Harmony h = NavmeshTests.Patch((AccessTools.Method(typeof(UnityEngine.AI.NavMesh), "CalculatePath"), nameof(NavmeshTests.PathFound)),
+                (AccessTools.PropertyGetter(typeof(UnityEngine.AI.NavMeshPath), "corners"), nameof(NavmeshTests.CornersCopy)),
+                (AccessTools.Method(typeof(Pathfinding), "SnapToNavMesh"), nameof(NavmeshTests.Snapped)));
             Pathfinding was = Pathfinding.instance;
             var go = new GameObject("pathfinding193");
             go.AddComponent<Pathfinding>();
@@ -647,11 +650,13 @@ namespace OblaLin.Tests
             {
                 GameHost.Frames(1);
                 Assert.True(Logged("[Pathing] path probe centre 100.0,200.0 (from the config)"));
-                Assert.True(Logged("[Pathing] path probe w1 Humanoid: #0 "));
-                Assert.True(Logged("[Pathing] path probe w1 HorseSize: #0 "));
+                Assert.True(Logged("[Pathing] path probe w1 Humanoid: #0 ok 3c 12.19m "));
+                Assert.True(Logged("[Pathing] path probe w1 HorseSize: #0 ok 3c 12.19m "));
+                Assert.True(Logged(" #7 ok 3c 12.19m "));
             }
             finally
             {
+                h.UnpatchAll("test.rc");
                 Pathing.PathProbe.Value = false;
                 Pathing.PathProbeCentre.Value = "";
                 UnityEngine.Object.DestroyImmediate(go);

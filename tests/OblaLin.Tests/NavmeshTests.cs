@@ -23,8 +23,9 @@ namespace OblaLin.Tests
         }
 
         private static void Baked(List<NavMeshBuildSource> sources) => s_baked = sources.Select(src => src.sourceObject).ToList();
-        private static bool PathFound(ref bool __result) { __result = true; return false; }
-        private static bool CornersCopy(ref Vector3[] __result) { s_copyReads++; __result = (Vector3[])s_corners.Clone(); return false; }
+        internal static bool PathFound(NavMeshPath path, ref bool __result) { path.status = NavMeshPathStatus.PathComplete; __result = true; return false; }
+        internal static bool Snapped(ref bool __result) { __result = true; return false; }
+        internal static bool CornersCopy(ref Vector3[] __result) { s_copyReads++; __result = (Vector3[])s_corners.Clone(); return false; }
         private static bool CornersNonAlloc(Vector3[] results, ref int __result)
         {
             s_nonAllocReads++;
@@ -45,7 +46,7 @@ namespace OblaLin.Tests
             return false;
         }
 
-        private static Harmony Patch(params (System.Reflection.MethodBase target, string prefix)[] patches)
+        internal static Harmony Patch(params (System.Reflection.MethodBase target, string prefix)[] patches)
         {
             var h = new Harmony("test.rc");
             foreach (var p in patches) h.Patch(p.target, new HarmonyMethod(typeof(NavmeshTests), p.prefix));
