@@ -93,6 +93,18 @@ public static class GameHost
         camera.transform.SetParent(main.transform);
         camera.AddComponent<Camera>();
         camera.AddComponent<GameCamera>();
+        var reflection = new GameObject("_Reflection");
+        reflection.transform.SetParent(main.transform);
+        var probes = new ReflectionProbe[2];
+        for (int i = 0; i < 2; i++)
+        {
+            var probe = new GameObject("probe" + (i + 1));
+            probe.transform.SetParent(reflection.transform);
+            probes[i] = probe.AddComponent<ReflectionProbe>();
+        }
+        var sky = reflection.AddComponent<ReflectionUpdate>();
+        sky.m_probe1 = probes[0];
+        sky.m_probe2 = probes[1];
         var grass = new GameObject("grass");
         grass.transform.SetParent(prefabs[0].transform.parent);
         grass.AddComponent<InstanceRenderer>().m_material = new Material { renderQueue = 2000 };

@@ -300,19 +300,20 @@ namespace OblaLin.Tests
             try
             {
                 ru.m_interval = 1f;
+                GameHost.Frames(1);
                 ru.m_updateTimer = 2f;
                 for (int face = 0; face < 5; face++) Call(ru, "Update");
-                Assert.NotEqual(ReflectionProbeMode.Custom, p1.mode);
+                Assert.NotEqual(ReflectionProbeMode.Custom, p2.mode);
                 Call(ru, "Update");
-                Assert.Equal(ReflectionProbeMode.Custom, p1.mode);
-                Assert.NotNull(p1.customBakedTexture);
-                ru.m_updateTimer = 2f;
-                Call(ru, "Update");
-                Assert.Same(p1, ru.m_current);
-                ReflectionCubeRenderer.SkipUnchanged.Value = false;
+                Assert.Equal(ReflectionProbeMode.Custom, p2.mode);
+                Assert.NotNull(p2.customBakedTexture);
                 ru.m_updateTimer = 2f;
                 Call(ru, "Update");
                 Assert.Same(p2, ru.m_current);
+                ReflectionCubeRenderer.SkipUnchanged.Value = false;
+                ru.m_updateTimer = 2f;
+                Call(ru, "Update");
+                Assert.Same(p1, ru.m_current);
             }
             finally
             {

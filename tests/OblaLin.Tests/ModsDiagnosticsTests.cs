@@ -136,7 +136,8 @@ namespace OblaLin.Tests
             }
         }
 
-        // J217: the terrain mod's world edge is honoured by the fish edge fix; at the vanilla value the vanilla edge holds.
+        // J217: the terrain mod's world edge is honoured by the fish edge fix and by the border edit memory (an op past
+        // the edge is refused); at the vanilla value the vanilla edge holds.
         [Fact]
         public void J217_FatWorldEdgeHonoured()
         {
@@ -148,11 +149,32 @@ namespace OblaLin.Tests
             var spawner = root.AddComponent<SpawnSystem>();
             var spawn = new SpawnSystem.SpawnData { m_prefab = fish };
             var far = new Vector3(12000f, 0f, 0f);
-            Assert.False(spawner.IsSpawnPointGood(spawn, ref far));
-            VerdantsAscent.FatApi.WorldEdgeRadius = 20000f;
-            Assert.True(spawner.IsSpawnPointGood(spawn, ref far));
-            VerdantsAscent.FatApi.WorldEdgeRadius = 10500f;
-            UnityEngine.Object.DestroyImmediate(root);
+            var pending = AccessTools.Field(typeof(OblaLin.Terrain.TerrainPaintSeams), "s_pendingCount");
+            int Op()
+            {
+                var op = new GameObject("paint_op");
+                op.SetActive(false);
+                op.transform.position = far;
+                op.AddComponent<TerrainOp>().m_settings.m_paintRadius = 4f;
+                op.SetActive(true);
+                UnityEngine.Object.DestroyImmediate(op);
+                return (int)pending.GetValue(null);
+            }
+            OblaLin.Terrain.TerrainPaintSeams.Reset();
+            try
+            {
+                Assert.False(spawner.IsSpawnPointGood(spawn, ref far));
+                Assert.Equal(0, Op());
+                VerdantsAscent.FatApi.WorldEdgeRadius = 20000f;
+                Assert.True(spawner.IsSpawnPointGood(spawn, ref far));
+                Assert.Equal(2, Op());
+            }
+            finally
+            {
+                VerdantsAscent.FatApi.WorldEdgeRadius = 10500f;
+                OblaLin.Terrain.TerrainPaintSeams.Reset();
+                UnityEngine.Object.DestroyImmediate(root);
+            }
         }
 
         // J218: with BetterZeeLog loaded, the chest log lines are left to it: that class patches nothing and says so.
@@ -609,28 +631,28 @@ namespace OblaLin.Tests
             }
         }
 
-        // J193: every 30 s the path probe queries paths around the configured centre for each agent type.
+        // J193: every 30 s the path probe queries paths around the configured centre for each agent type: status, corners, length.
         [Fact]
         public void J193_NavmeshPathProbeLinePerAgent()
         {
-            Pathfinding was = Pathfinding.instance;
-            var go = new GameObject("pathfinding193");
-            go.AddComponent<Pathfinding>();
+            Harmony h = NavmeshTests.Patch((AccessTools.Method(typeof(UnityEngine.AI.NavMesh), "CalculatePath"), nameof(NavmeshTests.PathFound)),
+                (AccessTools.PropertyGetter(typeof(UnityEngine.AI.NavMeshPath), "corners"), nameof(NavmeshTests.CornersCopy)),
+                (AccessTools.Method(typeof(Pathfinding), "SnapToNavMesh"), nameof(NavmeshTests.Snapped)));
             Pathing.PathProbeCentre.Value = "100,200";
             Pathing.PathProbe.Value = true;
             try
             {
                 GameHost.Frames(1);
                 Assert.True(Logged("[Pathing] path probe centre 100.0,200.0 (from the config)"));
-                Assert.True(Logged("[Pathing] path probe w1 Humanoid: #0 "));
-                Assert.True(Logged("[Pathing] path probe w1 HorseSize: #0 "));
+                Assert.True(Logged("[Pathing] path probe w1 Humanoid: #0 ok 3c 12.19m "));
+                Assert.True(Logged("[Pathing] path probe w1 HorseSize: #0 ok 3c 12.19m "));
+                Assert.True(Logged(" #7 ok 3c 12.19m "));
             }
             finally
             {
+                h.UnpatchAll("test.rc");
                 Pathing.PathProbe.Value = false;
                 Pathing.PathProbeCentre.Value = "";
-                UnityEngine.Object.DestroyImmediate(go);
-                Pathfinding.instance = was;
             }
         }
 
