@@ -371,7 +371,8 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public void SetPixels32(Color32[] colors) { }
+        Color32[] m_pixels32;
+        public void SetPixels32(Color32[] colors) { m_pixels32 = colors; }
         public void SetPixels(Color[] colors) { }
         public void Apply() { }
     }

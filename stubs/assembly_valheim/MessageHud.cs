@@ -24,7 +24,13 @@ public class MessageHud : MonoBehaviour
         UpdateUnlockMsg(Time.deltaTime);
     }
 
+    // Once the queue is empty, the new logs are summed up to the local player (UnlockMsgRespawnGuard holds this without one).
     private void UpdateUnlockMsg(float dt)
     {
+        if (m_unlockMsgCount > 0 && m_unlockMsgQueue.Count == 0)
+        {
+            Player.m_localPlayer.Message(MessageType.TopLeft, m_unlockMsgCount + " new log(s)");
+            m_unlockMsgCount = 0;
+        }
     }
 }

@@ -86,9 +86,10 @@ public class Minimap : MonoBehaviour
         return Color.white;
     }
 
+    // The forest mask of a point: a plain noise of its place (the game's own noise is not rebuilt).
     private Color GetMaskColor(float wx, float wy, float height, Heightmap.Biome biome)
     {
-        return default(Color);
+        return new Color(Mathf.Abs(Mathf.Sin(wx * 0.013f + wy * 0.029f)), 0f, 0f, 0f);
     }
 
     public static void DeleteMapTextureData(string worldName)

@@ -450,27 +450,37 @@ namespace OblaLin.Tests
             }
         }
 
-        // J144: with no player, new logs waiting and an empty queue, the unlock summary is held (Info once).
+        // J144: with no player, new logs waiting and an empty queue, the unlock summary is held (Info once), not thrown on;
+        // once the player exists it is shown.
         [Fact]
         public void J144_UnlockMessageHeldWithoutPlayer()
         {
             Player player = Player.m_localPlayer;
             MessageHud hud = MessageHud.instance;
+            FieldInfo count = typeof(MessageHud).GetField("m_unlockMsgCount", Any);
             try
             {
                 Player.m_localPlayer = null;
-                Set(hud, "m_unlockMsgCount", 2);
+                count.SetValue(hud, 2);
                 Call(hud, "UpdateUnlockMsg", 0.02f);
+                Assert.Equal(2, count.GetValue(hud));
                 Assert.True(Logged("unlock summary held until the player exists"));
+                Player.m_localPlayer = player;
+                Call(hud, "UpdateUnlockMsg", 0.02f);
+                Assert.Equal(0, count.GetValue(hud));
             }
             finally
             {
-                Set(hud, "m_unlockMsgCount", 0);
+                count.SetValue(hud, 0);
                 Player.m_localPlayer = player;
             }
         }
 
-        // J145: switching the open panel to another owned container scrolls its grid back to the top.
+        private static int s_resets;
+
+        private static void ResetViewCounted() => s_resets++;
+
+        // J145: switching the open panel to another owned container scrolls its grid back to the top; the same one is left.
         [Fact]
         public void J145_ChestGridResetOnSwitch()
         {
@@ -480,19 +490,25 @@ namespace OblaLin.Tests
             var grid = new GameObject("grid").AddComponent<InventoryGrid>();
             var a = new GameObject("chest_a", typeof(ZNetView), typeof(Container)).GetComponent<Container>();
             var b = new GameObject("chest_b", typeof(ZNetView), typeof(Container)).GetComponent<Container>();
+            var h = new HarmonyLib.Harmony("test.reset");
+            h.Patch(typeof(InventoryGrid).GetMethod("ResetView"), postfix: new HarmonyLib.HarmonyMethod(typeof(EffectsUiTests), nameof(ResetViewCounted)));
             try
             {
                 Set(gui, "m_animator", anim);
                 Set(gui, "m_containerGrid", grid);
+                s_resets = 0;
                 Set(gui, "m_currentContainer", a);
                 Call(gui, "UpdateContainer", Player.m_localPlayer);
-                Assert.False(Logged("container switched to chest_b"));
+                Call(gui, "UpdateContainer", Player.m_localPlayer);
+                Assert.Equal(0, s_resets);
                 Set(gui, "m_currentContainer", b);
                 Call(gui, "UpdateContainer", Player.m_localPlayer);
-                Assert.True(Logged("container switched to chest_b while open; reset its grid scroll"));
+                Call(gui, "UpdateContainer", Player.m_localPlayer);
+                Assert.Equal(1, s_resets);
             }
             finally
             {
+                h.UnpatchAll("test.reset");
                 Set(gui, "m_currentContainer", null);
                 Call(gui, "UpdateContainer", Player.m_localPlayer);
                 Set(gui, "m_animator", null);
@@ -631,7 +647,8 @@ namespace OblaLin.Tests
             }
         }
 
-        // J137: the world map is computed on cores-1 threads; the verify pass finds no pixel differing from one thread.
+        // J137: the world map is computed on cores-1 threads, each pixel from its own world point (row -> world y, column ->
+        // world x, at pixel centres); the verify pass finds no pixel differing from one thread.
         [Fact]
         public void J137_WorldMapBuiltInParallel()
         {
@@ -648,6 +665,12 @@ namespace OblaLin.Tests
                 int workers = Mathf.Clamp(SystemInfo.processorCount - 1, 1, 32);
                 Assert.True(Logged("world minimap generated on " + workers + " thread(s)"));
                 Assert.True(Logged("parallel map verify: 0 of 64 pixel(s) differ"));
+                var mask = (Color32[])typeof(Texture2D).GetField("m_pixels32", Any).GetValue(map.m_forestMaskTexture);
+                for (int i = 0; i < 64; i++)
+                {
+                    float wx = (i % 8 - 4) * 64f + 32f, wy = (i / 8 - 4) * 64f + 32f;
+                    Assert.Equal((Color32)(Color)Call(map, "GetMaskColor", wx, wy, 0f, Heightmap.Biome.None), mask[i]);
+                }
             }
             finally
             {
