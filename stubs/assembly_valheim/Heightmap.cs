@@ -39,6 +39,7 @@ public class Heightmap : MonoBehaviour
     public MeshFilter m_meshFilter;
     public MeshCollider m_collider;
     public RegenRequest m_regenRequest;
+    private bool m_delayedPoke;
     public GameObject m_terrainCompilerPrefab;
     public float[] m_oceanDepth = new float[4];
     public event Action m_clearConnectedWearNTearCache;
@@ -62,6 +63,16 @@ public class Heightmap : MonoBehaviour
     public void OnEnable()
     {
         Regenerate();
+    }
+
+    // TerrainSaveBatch: a delayed poke rebuilds the tile on its next update.
+    private void Update()
+    {
+        if (m_delayedPoke)
+        {
+            m_delayedPoke = false;
+            Regenerate();
+        }
     }
 
     public void OnDestroy()
@@ -93,6 +104,10 @@ public class Heightmap : MonoBehaviour
         if (!delayed)
         {
             Regenerate();
+        }
+        else
+        {
+            m_delayedPoke = true;
         }
     }
 

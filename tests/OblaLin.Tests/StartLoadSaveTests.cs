@@ -418,10 +418,13 @@ namespace OblaLin.Tests
             try
             {
                 uint rev = zdo.DataRevision;
+                // The tile's refresh still comes for the edits: its render mesh is built again on the next frame.
+                comp.m_hmap.m_renderMesh = null;
                 for (int i = 0; i < 3; i++) comp.DoOperation(comp.transform.position, Vector3.zero, Level());
                 Assert.Equal(rev, zdo.DataRevision);
                 GameHost.Frames(1);
                 Assert.Equal(rev + 1, zdo.DataRevision);
+                Assert.NotNull(comp.m_hmap.m_renderMesh);
                 TerrainSaveBatch.Enabled.Value = false;
                 for (int i = 0; i < 3; i++) comp.DoOperation(comp.transform.position, Vector3.zero, Level());
                 Assert.Equal(rev + 4, zdo.DataRevision);
