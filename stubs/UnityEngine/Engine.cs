@@ -359,7 +359,24 @@ namespace UnityEngine
         public void SetUVs(int channel, Vector2[] uvs) => Copy(uvs, m_uvs);
         public void GetIndices(List<int> indices, int submesh) => Copy(m_indices, indices);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex) => Copy(indices, m_indices);
-        public void RecalculateNormals() { }
+        // Each vertex's normal: the sum of its triangles' cross products, normalised.
+        public void RecalculateNormals()
+        {
+            Vector3[] sums = new Vector3[m_vertices.Count];
+            for (int i = 0; i + 2 < m_indices.Count; i += 3)
+            {
+                int a = m_indices[i], b = m_indices[i + 1], c = m_indices[i + 2];
+                Vector3 n = Vector3.Cross(m_vertices[b] - m_vertices[a], m_vertices[c] - m_vertices[a]);
+                sums[a] += n;
+                sums[b] += n;
+                sums[c] += n;
+            }
+            m_normals.Clear();
+            foreach (Vector3 sum in sums)
+            {
+                m_normals.Add(sum.normalized);
+            }
+        }
         public void RecalculateTangents() { }
         public void RecalculateBounds() { }
     }

@@ -188,18 +188,26 @@ public class Heightmap : MonoBehaviour
         {
             m_collisionMesh = new Mesh();
         }
-        // TerrainRenderShortcuts: the collision mesh holds the tile's local vertices, centred, from its heights.
+        // TerrainRenderShortcuts: the collision mesh holds the tile's local vertices, centred, from its heights,
+        // and two triangles per cell, (bl, tl, br) and (br, tl, tr), as its worker lays them out.
         int n = m_width + 1;
-        float half = m_width * m_scale * -0.5f;
+        float half = (float)(m_width * (double)m_scale * -0.5);
         List<Vector3> vertices = new List<Vector3>(n * n);
+        List<int> indices = new List<int>(m_width * m_width * 6);
         for (int y = 0; y < n; y++)
         {
             for (int x = 0; x < n; x++)
             {
-                vertices.Add(new Vector3(half + x * m_scale, GetHeight(x, y), half + y * m_scale));
+                vertices.Add(new Vector3(half + (float)(x * (double)m_scale), GetHeight(x, y), half + (float)(y * (double)m_scale)));
+                if (x < m_width && y < m_width)
+                {
+                    int bl = y * n + x;
+                    indices.AddRange(new int[] { bl, bl + n, bl + 1, bl + 1, bl + n, bl + n + 1 });
+                }
             }
         }
         m_collisionMesh.SetVertices(vertices);
+        m_collisionMesh.SetIndices(indices, MeshTopology.Triangles, 0, true, 0);
         if (m_collider != null)
         {
             m_collider.sharedMesh = m_collisionMesh;
@@ -213,38 +221,56 @@ public class Heightmap : MonoBehaviour
         {
             m_renderMesh = new Mesh();
         }
+        // TerrainRenderShortcuts: the render mesh takes the collision mesh's vertices and triangles, a colour and a
+        // uv per vertex, and normals from its own triangles (TerrainSeamNormals: one per vertex).
         int n = m_width + 1;
         List<Vector3> vertices = new List<Vector3>(n * n);
+        List<int> indices = new List<int>();
+        m_collisionMesh.GetVertices(vertices);
+        m_collisionMesh.GetIndices(indices, 0);
         Color32[] colors = new Color32[n * n];
-        Vector3[] normals = new Vector3[n * n];
+        Vector2[] uvs = new Vector2[n * n];
         for (int y = 0; y < n; y++)
         {
             for (int x = 0; x < n; x++)
             {
-                vertices.Add(new Vector3(x * m_scale, GetHeight(x, y), y * m_scale));
-                colors[y * n + x] = GetBiomeColor((float)x / m_width, (float)y / m_width);
-                normals[y * n + x] = Vector3.up;
+                uvs[y * n + x] = new Vector2((float)(x / (double)m_width), (float)(y / (double)m_width));
+                colors[y * n + x] = GetBiomeColor(uvs[y * n + x].x, uvs[y * n + x].y);
             }
         }
+        m_renderMesh.Clear();
         m_renderMesh.SetVertices(vertices);
         m_renderMesh.SetColors(colors);
-        // TerrainSeamNormals: the render mesh has one normal per vertex.
-        m_renderMesh.SetNormals(normals);
+        m_renderMesh.SetUVs(0, uvs);
+        m_renderMesh.SetIndices(indices, MeshTopology.Triangles, 0, true, 0);
+        m_renderMesh.RecalculateNormals();
         if (m_meshFilter != null)
         {
             m_meshFilter.sharedMesh = m_renderMesh;
         }
     }
 
-    // CachedTileColours: the colour varies over the tile, so a replayed table is checked vertex by vertex.
+    // CachedTileColours, TerrainRenderShortcuts: the four corner colours blended over the tile, as the worker blends them.
     public Color GetBiomeColor(float ix, float iy)
     {
-        return new Color(ix, iy, 0f, 1f);
+        float a = DUtils.SmoothStep(0f, 1f, iy);
+        float a2 = DUtils.SmoothStep(0f, 1f, ix);
+        Color32 c0 = GetBiomeColor(m_cornerBiomes[0]);
+        Color32 c1 = GetBiomeColor(m_cornerBiomes[1]);
+        Color32 c2 = GetBiomeColor(m_cornerBiomes[2]);
+        Color32 c3 = GetBiomeColor(m_cornerBiomes[3]);
+        return Color32.Lerp(Color32.Lerp(c0, c1, a2), Color32.Lerp(c2, c3, a2), a);
     }
 
+    // The sector's biome flags, one byte a channel.
     public static Color32 GetBiomeColor(BiomeSector biome)
     {
-        return new Color32(0, 0, 0, 0);
+        if (biome == null)
+        {
+            return new Color32(0, 0, 0, 0);
+        }
+        int bits = (int)biome.m_biome;
+        return new Color32((byte)bits, (byte)(bits >> 8), (byte)(bits >> 16), 255);
     }
 
     public float GetHeight(int x, int y)

@@ -417,15 +417,16 @@ namespace OblaLin.Tests
             try
             {
                 for (int i = 0; i < b.m_heights.Count; i++) b.m_heights[i] = i % 33 == 0 ? 0f : 2f;
-                a.RebuildRenderMesh();
-                b.RebuildRenderMesh();
+                b.RebuildCollisionMesh();
                 Assert.False(Probe.CreaseBegin(new Vector3(-5000f, 0f, 5000f), 50f, out string why));
                 Assert.StartsWith("no drawn vanilla terrain tile within 50 m", why);
                 Assert.True(Probe.CreaseBegin(a.transform.position, 50f, out why));
-                // With the fix on the border normals are taken across the seam (tilted towards the raised tile) and
-                // match; off, the stand-in's own normals are flat, so the crease angle itself cannot show here.
+                // Off, each tile's normals come from its own heights: a crease at the border. On, the border normals
+                // are taken across the seam (tilted towards the raised tile) and match.
+                Probe.CreaseRebuild(false);
+                Assert.True(Probe.CreaseMeasure(out string line) > 30f);
                 Probe.CreaseRebuild(true);
-                Assert.True(Probe.CreaseMeasure(out string line) < 0.01f);
+                Assert.True(Probe.CreaseMeasure(out line) < 0.01f);
                 Assert.Contains("(tiles 5000,-5000 | 5032,-5000), slope 0.00, height gap 0.000 m: 33 shared vertices", line);
                 var normals = new List<Vector3>();
                 a.m_renderMesh.GetNormals(normals);

@@ -262,7 +262,7 @@ namespace OblaLin.Tests
             }
         }
 
-        // J040: a render rebuild with the same inputs as the last one is skipped (the mesh keeps its vertices); off, it rebuilds.
+        // J040: a render rebuild with the same inputs as the last one is skipped (the mesh keeps a mark set on it); off, it rebuilds.
         [Fact]
         public void J040_UnchangedTerrainRenderSkipped()
         {
@@ -271,12 +271,15 @@ namespace OblaLin.Tests
             try
             {
                 hm.RebuildRenderMesh();
-                hm.m_heights[0] = 7f;
-                hm.RebuildRenderMesh();
-                Assert.Equal(0f, FirstHeight(hm));
-                TerrainRenderShortcuts.SkipUnchanged.Value = false;
+                List<Vector3> vertices = new List<Vector3>();
+                hm.m_renderMesh.GetVertices(vertices);
+                vertices[0] = new Vector3(vertices[0].x, 7f, vertices[0].z);
+                hm.m_renderMesh.SetVertices(vertices);
                 hm.RebuildRenderMesh();
                 Assert.Equal(7f, FirstHeight(hm));
+                TerrainRenderShortcuts.SkipUnchanged.Value = false;
+                hm.RebuildRenderMesh();
+                Assert.Equal(0f, FirstHeight(hm));
             }
             finally
             {
@@ -286,11 +289,13 @@ namespace OblaLin.Tests
             }
         }
 
-        // J041: a full Generate starts a worker job; the render rebuild then takes the worker's colours, UVs and normals.
+        // J041: a full Generate starts a worker job; the render rebuild's self-test finds the worker's colours and UVs equal to the game's.
         [Fact]
         public void J041_TerrainRenderDataOffMainThread()
         {
             Heightmap hm = DrawnMap(new Vector3(3000f, 0f, -1000f), false);
+            hm.m_cornerBiomes[1] = new BiomeSector { m_biome = Heightmap.Biome.Ocean };
+            TerrainRenderShortcuts.VerifyOffMain.Value = true;
             try
             {
                 hm.m_regenRequest = Heightmap.RegenRequest.All;
@@ -299,39 +304,51 @@ namespace OblaLin.Tests
                 var jobs = (Dictionary<Heightmap, TerrainRenderShortcuts.Job>)HarmonyLib.AccessTools.Field(typeof(TerrainRenderShortcuts), "s_jobs").GetValue(null);
                 for (int i = 0; i < 500 && jobs.TryGetValue(hm, out var job) && !job.Done; i++) Thread.Sleep(10);
                 hm.RebuildRenderMesh();
-                List<Vector2> uvs = new List<Vector2>();
-                hm.m_renderMesh.GetUVs(0, uvs);
-                Assert.Equal(33 * 33, uvs.Count);
-                Assert.Equal(new Vector2(1f, 0.5f), uvs[16 * 33 + 32]);
-                Assert.Equal(33 * 33, Normals(hm).Count);
+                // The 30 s census: a long frame closes its window, the next (skipped) rebuild logs it.
+                LongFrame();
+                hm.RebuildRenderMesh();
+                Assert.True(GameFixture.Logged("self-test: 1 compared, 0 differed"));
             }
             finally
             {
+                TerrainRenderShortcuts.VerifyOffMain.Value = false;
                 hm.m_regenRequest = Heightmap.RegenRequest.None;
                 Object.DestroyImmediate(hm.gameObject);
             }
         }
 
-        // J042: tiles with the same biome corners share one colour table, replayed vertex by vertex: same colours as vanilla.
+        // J042: tiles with the same biome corners share one colour table, replayed vertex by vertex (a tile of
+        // other biomes gets its own): same colours as vanilla, and the 30 s report counts the replays.
         [Fact]
         public void J042_TileColourTablesShared()
         {
-            Heightmap a = DrawnMap(new Vector3(3000f, 0f, 0f), false);
-            Heightmap b = DrawnMap(new Vector3(3032f, 0f, 0f), false);
-            b.m_cornerBiomes = a.m_cornerBiomes;
+            Heightmap[] maps = new Heightmap[4];
+            for (int i = 0; i < 4; i++)
+            {
+                maps[i] = DrawnMap(new Vector3(3000f + 32f * i, 0f, 0f), false);
+                maps[i].m_cornerBiomes[2] = new BiomeSector { m_biome = i < 2 ? Heightmap.Biome.DeepNorth : Heightmap.Biome.AshLands };
+            }
             try
             {
-                a.RebuildRenderMesh();
-                b.RebuildRenderMesh();
-                List<Color32> colours = new List<Color32>();
-                b.m_renderMesh.GetColors(colours);
-                Assert.Equal((Color32)new Color(5f / 32f, 3f / 32f, 0f, 1f), colours[3 * 33 + 5]);
-                Assert.Contains(GameFixture.Lines, l => l.StartsWith("[Info") && l.Contains("Cached Terrain Tile Colours is on"));
+                LongFrame();
+                foreach (Heightmap hm in maps)
+                {
+                    hm.RebuildRenderMesh();
+                }
+                LongFrame();
+                List<Color32>[] colours = maps.Select(hm => { List<Color32> c = new List<Color32>(); hm.m_renderMesh.GetColors(c); return c; }).ToArray();
+                maps[0].m_cornerBiomes[3] = maps[0].m_cornerBiomes[2];
+                maps[0].RebuildRenderMesh();
+                Assert.True(GameFixture.Logged("[TileColours] last 30 s: 4 near tile rebuild(s), 2 from a cached table, 2 table(s) filled"));
+                Assert.Equal(colours[1], colours[0]);
+                Assert.NotEqual(colours[2][32 * 33], colours[0][32 * 33]);
             }
             finally
             {
-                Object.DestroyImmediate(a.gameObject);
-                Object.DestroyImmediate(b.gameObject);
+                foreach (Heightmap hm in maps)
+                {
+                    Object.DestroyImmediate(hm.gameObject);
+                }
             }
         }
 
@@ -709,6 +726,14 @@ namespace OblaLin.Tests
             BiomeSector sector = new BiomeSector();
             hm.m_cornerBiomes = new[] { sector, sector, sector, sector };
             return hm;
+        }
+
+        // A game-time report window (Time.unscaledTime) run past its 30 s in one long frame.
+        private static void LongFrame()
+        {
+            Time.fixedDeltaTime = 31f;
+            try { GameHost.Frames(1); }
+            finally { Time.fixedDeltaTime = 0.02f; }
         }
 
         private static float FirstHeight(Heightmap hm)
