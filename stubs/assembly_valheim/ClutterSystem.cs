@@ -47,11 +47,13 @@ public class ClutterSystem : MonoBehaviour
         }
     }
 
+    // GrassRebuildSpread: the flag is taken before UpdateGrass, so a rebuild asked for during it carries to the next frame.
     private void Update()
     {
         Vector3 center = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
-        UpdateGrass(Time.deltaTime, m_forceRebuild, center);
+        bool rebuildAll = m_forceRebuild;
         m_forceRebuild = false;
+        UpdateGrass(Time.deltaTime, rebuildAll, center);
     }
 
     private void LateUpdate()

@@ -546,23 +546,33 @@ namespace OblaLin.Tests
             }
         }
 
-        // J050: with the time budget on, a frame never rebuilds more than the patch cap, and at least one.
+        // J050: with the time budget on (and room in it), a frame of the game rebuilds the patch cap, and the next frame goes on.
         [Fact]
         public void J050_GrassRebuildBudgetCapsPatchesPerFrame()
         {
             ClutterSystem cs = ClutterSystem.instance;
+            Vector3 center = ZNet.instance.GetReferencePosition();
             ClearGrass(cs);
             GrassRebuildSpread.MaxPerFrame.Value = 2;
+            GrassRebuildSpread.BudgetMs.Value = 8f;
+            FrameBudget.Pool.Value = false;
+            FrameBudget.Parity.Value = false;
             try
             {
-                cs.UpdateGrass(0.02f, true, Far);
-                cs.ResetGrass(Far, 100f);
-                cs.UpdateGrass(0.02f, true, Far);
-                Assert.InRange(cs.m_patches.Values.Count(p => !p.m_reset), 1, 2);
+                cs.UpdateGrass(0.02f, true, center);
+                cs.ResetGrass(center, 100f);
+                cs.m_forceRebuild = true;
+                GameHost.Frames(1);
+                Assert.Equal(2, cs.m_patches.Values.Count(p => !p.m_reset));
+                GameHost.Frames(1);
+                Assert.Equal(4, cs.m_patches.Values.Count(p => !p.m_reset));
             }
             finally
             {
                 GrassRebuildSpread.MaxPerFrame.Value = 16;
+                GrassRebuildSpread.BudgetMs.Value = 1.5f;
+                FrameBudget.Pool.Value = true;
+                FrameBudget.Parity.Value = true;
                 ClearGrass(cs);
             }
         }
