@@ -173,7 +173,13 @@ public class ZoneSystem : MonoBehaviour
         }
         if (mode == SpawnMode.Full || mode == SpawnMode.Ghost)
         {
-            PlaceLocations(zoneID);
+            // ZoneSpawnMarkers: a refused location leaves the zone unspawned, to be tried again.
+            if (!PlaceLocations(zoneID))
+            {
+                Destroy(root);
+                root = null;
+                return false;
+            }
             PlaceVegetation(zoneID, hmap);
             PlaceZoneCtrl(zoneID);
             m_generatedZones.Add(zoneID);
@@ -181,17 +187,19 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    public void PlaceLocations(Vector2s zoneID)
+    public bool PlaceLocations(Vector2s zoneID)
     {
         if (m_locationInstances.TryGetValue(zoneID, out LocationInstance location) && !location.m_placed)
         {
+            if (!PokeCanSpawnLocation(location.m_location))
+            {
+                return false;
+            }
             location.m_placed = true;
             m_locationInstances[zoneID] = location;
-            if (PokeCanSpawnLocation(location.m_location))
-            {
-                SpawnLocation(location.m_location, location.m_position);
-            }
+            SpawnLocation(location.m_location, location.m_position);
         }
+        return true;
     }
 
     public void PlaceVegetation(Vector2s zoneID, Heightmap hmap)

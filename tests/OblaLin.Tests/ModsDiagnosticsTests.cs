@@ -366,15 +366,31 @@ namespace OblaLin.Tests
             }
         }
 
-        // J182: zone spawns are counted and reported every 30 s of game time from CreateLocalZones.
+        // J182: zone spawns are counted and reported every 30 s from CreateLocalZones; a zone whose location is held back counts as refused by it.
         [Fact]
         public void J182_ZoneSpawnCountsReported()
         {
-            GameHost.Frames(1);
-            ZoneSystem.instance.SpawnZone(new Vector2s(120, 120), ZoneSystem.SpawnMode.Client, out GameObject root);
-            LongFrame();
-            Assert.Contains(GameFixture.Lines.ToArray(), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"\[ZoneSpawn\] last 30 s: zones spawned [1-9]\d* \(of [1-9]"));
-            if (root != null) UnityEngine.Object.DestroyImmediate(root);
+            var zs = ZoneSystem.instance;
+            Vector3 at = ZNet.instance.GetReferencePosition();
+            Vector2s held = new Vector2s(120, 120), plain = new Vector2s(121, 120);
+            var loc = new ZoneSystem.ZoneLocation { m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { m_assetID = "t182" } };
+            zs.m_locationInstances[held] = new ZoneSystem.LocationInstance { m_location = loc };
+            try
+            {
+                SetStatic(typeof(ZoneSpawnMarkers), "s_nextLog", 0.001f);
+                zs.CreateLocalZones(at);
+                new ZoneSystem.LocationPrefabLoadData { PrefabAssetID = "t182", IsLoaded = true }.OnPrefabLoaded();
+                zs.SpawnZone(held, ZoneSystem.SpawnMode.Full, out _);
+                zs.SpawnZone(plain, ZoneSystem.SpawnMode.Full, out _);
+                SetStatic(typeof(ZoneSpawnMarkers), "s_nextLog", 0.001f);
+                zs.CreateLocalZones(at);
+                Assert.True(Logged("[ZoneSpawn] last 30 s: zones spawned 1 (of 2 tries; refused: terrain not ready yet 0 = vanilla async heightmap request, location not ready 1 ="));
+            }
+            finally
+            {
+                zs.m_locationInstances.Remove(held);
+                zs.m_generatedZones.Remove(plain);
+            }
         }
 
         // J183: UpdateGrass is timed separately while the player stands and while it moves.
