@@ -57,7 +57,12 @@ namespace UnityEngine
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static AssetBundleCreateRequest LoadFromFileAsync(string path, uint crc, ulong offset) => new AssetBundleCreateRequest();
 
-        public static AssetBundleRecompressOperation RecompressAssetBundleAsync(string inputPath, string outputPath, BuildCompression method, uint expectedCRC, ThreadPriority priority) => new AssetBundleRecompressOperation();
+        // StartupBundleCache: the recompressed bundle is written (as a copy of the input) and reported done.
+        public static AssetBundleRecompressOperation RecompressAssetBundleAsync(string inputPath, string outputPath, BuildCompression method, uint expectedCRC, ThreadPriority priority)
+        {
+            System.IO.File.Copy(inputPath, outputPath, true);
+            return new AssetBundleRecompressOperation { success = true, result = AssetBundleLoadResult.Success };
+        }
     }
 
     public static class Resources

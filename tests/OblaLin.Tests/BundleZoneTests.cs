@@ -18,27 +18,33 @@ namespace OblaLin.Tests
 
         private static void Loaded(string path) => s_loaded = path;
 
-        // J007: a mod bundle with a copy from the last launch loads from the copy; once the mod's file changes, from the mod's file.
+        // J007: a mod's LZMA bundle loaded this launch gets an LZ4 copy once the menu is up, and later loads come from it; once the mod's file changes, from the mod's file.
         [Fact]
         public void J007_ModBundleLoadsFromItsLz4Copy()
         {
             string dir = Path.Combine(Paths.PluginPath, "t-bundles");
             string bundle = Path.Combine(dir, "mod.assets");
-            string cache = Path.Combine(Paths.CachePath, "OblaLin", "bundles");
-            string copy = Path.Combine(cache, "t-mod.lz4bundle");
             Directory.CreateDirectory(dir);
-            Directory.CreateDirectory(cache);
-            File.WriteAllText(bundle, "lzma");
-            File.WriteAllText(copy, "lz4");
-            var fi = new FileInfo(bundle);
-            File.WriteAllText(Path.Combine(cache, "index.txt"), string.Join("\t", Path.GetFullPath(bundle), "t-mod.lz4bundle", fi.Length, fi.LastWriteTimeUtc.Ticks, 0, 100) + "\n");
+            // A bundle header whose flags say LZMA.
+            File.WriteAllBytes(bundle, System.Text.Encoding.ASCII.GetBytes("UnityFS\0\0\0\0\u0008" + "5.x.x\0" + "2022.3\0" + new string('\0', 16) + "\0\0\0\u0001"));
             var h = new Harmony("test.bundles");
             h.Patch(AccessTools.Method(typeof(AssetBundle), "LoadFromFile", new[] { typeof(string) }), postfix: new HarmonyMethod(typeof(BundleZoneTests), nameof(Loaded)));
+            FejdStartup menu = FejdStartup.instance;
+            var go = new GameObject("t-menu");
             try
             {
                 AssetBundle.LoadFromFile(bundle);
-                Assert.Equal(copy, s_loaded);
-                File.SetLastWriteTimeUtc(bundle, fi.LastWriteTimeUtc.AddMinutes(1));
+                Assert.Equal(Path.GetFullPath(bundle), Path.GetFullPath(s_loaded));
+                // The menu of the next launch (copies are made once a launch).
+                AccessTools.Field(typeof(StartupBundleCache), "s_started").SetValue(null, false);
+                go.AddComponent<FejdStartup>();
+                GameHost.Frames(1);
+                AssetBundle.LoadFromFile(bundle);
+                string copy = s_loaded;
+                Assert.Equal(Path.Combine(Paths.CachePath, "OblaLin", "bundles"), Path.GetDirectoryName(copy));
+                Assert.Equal(File.ReadAllBytes(bundle), File.ReadAllBytes(copy));
+                Assert.Contains(Path.GetFullPath(bundle) + "\t" + Path.GetFileName(copy), File.ReadAllText(Path.Combine(Path.GetDirectoryName(copy), "index.txt")));
+                File.SetLastWriteTimeUtc(bundle, File.GetLastWriteTimeUtc(bundle).AddMinutes(1));
                 AssetBundle.LoadFromFile(bundle);
                 Assert.Equal(Path.GetFullPath(bundle), Path.GetFullPath(s_loaded));
                 Assert.False(File.Exists(copy));
@@ -47,6 +53,8 @@ namespace OblaLin.Tests
             finally
             {
                 h.UnpatchAll("test.bundles");
+                UnityEngine.Object.DestroyImmediate(go);
+                FejdStartup.instance = menu;
                 Directory.Delete(dir, true);
             }
         }
