@@ -3,8 +3,10 @@ using UnityEngine;
 
 public class Bed : MonoBehaviour
 {
+    // LoadingWait: current while the local profile's custom spawn point is this bed.
     public bool IsCurrent()
     {
-        return false;
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        return profile != null && profile.HaveCustomSpawnPoint() && profile.GetCustomSpawnPoint() == transform.position;
     }
 }

@@ -66,12 +66,29 @@ public class Game : MonoBehaviour
         m_respawnWait += dt;
         point = Vector3.zero;
         usedLogoutPoint = false;
+        // BedSpawnKeep: a respawn at the custom spawn point lands on the bed found there.
+        Bed bed = m_playerProfile != null && m_playerProfile.HaveCustomSpawnPoint() ? FindBedNearby(m_playerProfile.GetCustomSpawnPoint(), 5f) : null;
+        if (bed != null)
+        {
+            point = bed.transform.position;
+        }
         return m_respawnWait > m_respawnLoadDuration;
     }
 
+    // The nearest loaded bed within maxDistance of the point.
     private Bed FindBedNearby(Vector3 point, float maxDistance)
     {
-        return null;
+        Bed nearest = null;
+        foreach (Bed bed in FindObjectsByType<Bed>(FindObjectsSortMode.None))
+        {
+            float distance = Vector3.Distance(bed.transform.position, point);
+            if (distance <= maxDistance)
+            {
+                nearest = bed;
+                maxDistance = distance;
+            }
+        }
+        return nearest;
     }
 
     private void SpawnPlayer(Vector3 spawnPoint)

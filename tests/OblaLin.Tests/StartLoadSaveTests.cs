@@ -151,11 +151,13 @@ namespace OblaLin.Tests
         {
             var game = Game.instance;
             var saved = game.m_playerProfile;
-            var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(-9000f, 0f, 9000f), 0);
+            Vector3 at = new Vector3(-9000f, 0f, 9000f);
+            var zdo = ZDOMan.instance.CreateNewZDO(at, 0);
             Vector3 refPos = ZNet.instance.GetReferencePosition();
+            var bed = new GameObject("t1-bed").AddComponent<Bed>();
             try
             {
-                game.m_playerProfile = ProfileAt(new Vector3(-9000f, 0f, 9000f), false);
+                game.m_playerProfile = ProfileAt(at, false);
                 game.m_respawnAfterDeath = false;
                 Plugin.LoadingWait.Value = false;
                 game.m_respawnWait = 1f;
@@ -164,14 +166,24 @@ namespace OblaLin.Tests
                 game.m_respawnWait = 1f;
                 Assert.True(game.FindSpawnPoint(out _, out _, 0.02f));
                 Assert.True(Logged(l => l.Contains("loading wait: logout point area ready with ")));
+                // A bed spawn waits while the loaded bed is not the current one, and ends once it is.
+                game.m_playerProfile = ProfileAt(at, true);
+                game.m_respawnAfterDeath = true;
+                bed.transform.position = at + new Vector3(3f, 0f, 0f);
+                game.m_respawnWait = 0.6f;
+                Assert.False(game.FindSpawnPoint(out _, out _, 0.02f));
+                bed.transform.position = at;
+                Assert.True(game.FindSpawnPoint(out _, out _, 0.02f));
             }
             finally
             {
                 Plugin.LoadingWait.Value = true;
                 game.m_playerProfile = saved;
+                game.m_respawnAfterDeath = false;
                 game.m_respawnWait = 0f;
                 ZDOMan.instance.DestroyZDO(zdo);
                 ZNet.instance.SetReferencePosition(refPos);
+                UnityEngine.Object.DestroyImmediate(bed.gameObject);
             }
         }
 
@@ -181,6 +193,7 @@ namespace OblaLin.Tests
             var game = Game.instance;
             var saved = game.m_playerProfile;
             Vector3 refPos = ZNet.instance.GetReferencePosition();
+            Bed bed = null;
             try
             {
                 game.m_playerProfile = ProfileAt(new Vector3(-700f, 0f, 300f), true);
@@ -191,9 +204,16 @@ namespace OblaLin.Tests
                 Assert.True(Logged(l => l.Contains("bed not found yet at spawn point (-700,300)")));
                 game.m_respawnWait = 2f * game.m_respawnLoadDuration;
                 Assert.True(game.FindSpawnPoint(out _, out _, 0.02f));
+                // The bed loads late: the respawn lands on it.
+                bed = new GameObject("t1-bed").AddComponent<Bed>();
+                bed.transform.position = new Vector3(-700f, 0f, 300f);
+                game.m_respawnWait = game.m_respawnLoadDuration + 1f;
+                Assert.True(game.FindSpawnPoint(out point, out _, 0.02f));
+                Assert.Equal(bed.transform.position, point);
             }
             finally
             {
+                if (bed != null) UnityEngine.Object.DestroyImmediate(bed.gameObject);
                 game.m_playerProfile = saved;
                 game.m_respawnAfterDeath = false;
                 game.m_respawnWait = 0f;
