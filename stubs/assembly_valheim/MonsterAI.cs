@@ -17,6 +17,7 @@ public class MonsterAI : BaseAI
 
     public void ResetPatrolPoint()
     {
+        m_nview.GetZDO().Set(ZDOVars.s_patrol, false);
     }
 
     // FightFrame: an allocating Physics.OverlapSphere(Vector3, float, int).

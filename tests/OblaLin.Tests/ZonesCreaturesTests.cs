@@ -180,22 +180,25 @@ namespace OblaLin.Tests
             }
         }
 
-        // J075: taming clears the patrol point its spawner gave it (owner only), with a Debug line.
+        // J075: taming clears the patrol point its spawner gave it (owner only); off, the creature keeps it.
         [Fact]
         public void J075_TamedCreatureForgetsSpawner()
         {
             var c = Creature(new Vector3(22f, 0f, 10f));
             try
             {
-                c.name = "t3_tame";
                 ZDO zdo = c.m_nview.GetZDO();
                 zdo.Set(ZDOVars.s_patrol, true);
-                zdo.Set(ZDOVars.s_patrolPoint, new Vector3(100f, 0f, 10f));
                 ((MonsterAI)c.m_baseAI).MakeTame();
-                Assert.True(Logged("tamed t3_tame: cleared its spawner patrol point (100,10, 78 m away)"));
+                Assert.False(zdo.GetBool(ZDOVars.s_patrol));
+                Plugin.TamedForgetSpawnPoint.Value = false;
+                zdo.Set(ZDOVars.s_patrol, true);
+                ((MonsterAI)c.m_baseAI).MakeTame();
+                Assert.True(zdo.GetBool(ZDOVars.s_patrol));
             }
             finally
             {
+                Plugin.TamedForgetSpawnPoint.Value = true;
                 Gone(c);
             }
         }
@@ -582,23 +585,34 @@ namespace OblaLin.Tests
             }
         }
 
-        // J072: the character tick sampler is off by default, so its class stays unpatched; the sleeping steps are still tallied for it.
+        // J072: "Character Tick Sampler" is off by default, so its classes stay unpatched; on at patching (a restart),
+        // every 10 s one Debug line gives the character tick split (the one body step of four that ran) and the sleeping steps skipped.
         [Fact]
         public void J072_GroundCheckSamplerTallies()
         {
             var patches = HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(MonoUpdaters), "FixedUpdate"));
             Assert.DoesNotContain(patches.Postfixes, p => p.PatchMethod.DeclaringType == typeof(GroundCheckReuse));
+            var h = new HarmonyLib.Harmony(Plugin.PluginGuid);
             var c = Creature(new Vector3(24f, 0f, 10f));
-            int seen = GroundCheckReuse.SleepingSeen, skipped = GroundCheckReuse.SleepingSkipped;
+            GroundCheckReuse.Sampler.Value = true;
             try
             {
+                h.CreateClassProcessor(typeof(GroundCheckReuse)).Patch();
+                h.CreateClassProcessor(typeof(PerfProbes)).Patch();
                 c.m_baseAI.m_sleeping = true;
+                GroundCheckReuse.SleepingSeen = GroundCheckReuse.SleepingSkipped = 0;
                 Steps(c, 4);
-                Assert.Equal(seen + 4, GroundCheckReuse.SleepingSeen);
-                Assert.Equal(skipped + 3, GroundCheckReuse.SleepingSkipped);
+                // The window ends now: the next frame's report covers these steps.
+                typeof(GroundCheckReuse).GetField("s_next", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                    .SetValue(null, Time.realtimeSinceStartup);
+                GameHost.Frames(1);
+                Assert.Contains(Lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"tick sampler 10\.\d s: character ticks: owned [\d.]+ ms/s over 1 calls .*; sleeping creatures: 3 of 4 step\(s\) skipped"));
             }
             finally
             {
+                SafePatching.RollBackClass(h, typeof(GroundCheckReuse));
+                SafePatching.RollBackClass(h, typeof(PerfProbes));
+                GroundCheckReuse.Sampler.Value = false;
                 Gone(c);
             }
         }
