@@ -45,24 +45,26 @@ namespace OblaLin.Tests
             finally { StaleInstanceUnregister.Enabled.Value = true; }
         }
 
-        // J151 rule: an entry that already points at a replacement view for the same ZDO is kept.
+        // J151 rule: an object recreated for the same ZDO keeps its entry when the old view goes; once the new one goes unregistered, its entry goes too.
         [Fact]
         public void J151_ReplacementEntryKept()
         {
             var map = ZNetScene.instance.m_instances;
             ZNetView old = NewView("stale_replaced");
-            ZNetView replacement = NewView("stale_replacement");
             ZDO zdo = old.GetZDO();
-            map[zdo] = replacement;
+            ZNetView.m_initZDO = zdo;
+            ZNetView replacement = NewView("stale_replacement");
             try
             {
                 UnityEngine.Object.DestroyImmediate(old.gameObject);
                 Assert.Same(replacement, map[zdo]);
+                Assert.True(zdo.Created);
+                UnityEngine.Object.DestroyImmediate(replacement.gameObject);
+                Assert.False(map.ContainsKey(zdo));
             }
             finally
             {
                 map.Remove(zdo);
-                ZNetScene.instance.Destroy(replacement.gameObject);
             }
         }
 
@@ -134,25 +136,31 @@ namespace OblaLin.Tests
             Assert.Equal(timed + 1, Count("hourly cleanup (UnloadUnusedAssets): the call took"));
         }
 
-        // J173: the game's cleanup asked for while the player moves is held, then run once the screen goes black (teleport).
+        private static int s_unloads;
+        private static void Unloaded() => s_unloads++;
+
+        // J173: the game's cleanup asked for while the player moves is held (no unload), then runs once the screen goes black (teleport).
         [Fact]
         public void J173_AssetCleanupHeldWhileMoving()
         {
             Player p = Player.m_localPlayer;
-            int released = Count("asset cleanup released after");
+            var unload = typeof(Resources).GetMethod(nameof(Resources.UnloadUnusedAssets));
+            var h = new HarmonyLib.Harmony("test.unload");
+            h.Patch(unload, postfix: new HarmonyLib.HarmonyMethod(typeof(NetPathBudgetTests), nameof(Unloaded)));
+            s_unloads = 0;
             p.m_currentVel = new Vector3(5f, 0f, 0f);
             try
             {
                 Game.instance.CollectResources(true);
-                Assert.Contains(GameFixture.Lines, l => l.Contains("asset cleanup held: the game asked for its memory cleanup"));
                 Game.instance.Update();
-                Assert.Equal(released, Count("asset cleanup released after"));
+                Assert.Equal(0, s_unloads);
                 p.m_teleporting = true;
                 Game.instance.Update();
-                Assert.Equal(released + 1, Count("asset cleanup released after"));
+                Assert.Equal(1, s_unloads);
             }
             finally
             {
+                h.UnpatchAll("test.unload");
                 p.m_currentVel = Vector3.zero;
                 p.m_teleporting = false;
             }
@@ -602,7 +610,8 @@ namespace OblaLin.Tests
             }
         }
 
-        // J167: spread work shares one per-frame pool: on a tight frame a worker's take is cut to the pool and runs only in its parity slot; off, it takes its own key.
+        // J167: spread work shares one per-frame pool: on a tight frame a worker's take is cut to what the pool has left (a deferrable one
+        // to half), what one worker used is gone for the next, and deferrable work runs only in its parity slot; off, each takes its own key.
         [Fact]
         public void J167_SharedFrameBudgetPool()
         {
@@ -611,8 +620,11 @@ namespace OblaLin.Tests
             {
                 GameHost.Frames(3);
                 Assert.True(FrameHeadroom.Tight);
-                Assert.Contains(GameFixture.Lines, l => l.Contains("[Budget] OblaLin: first tight frame"));
-                Assert.True(FrameHeadroom.Take("t6", 100f) < 100f);
+                float pool = FrameHeadroom.PoolLeftMs;
+                Assert.Equal(pool, FrameHeadroom.Take("t6", 100f));
+                Assert.Equal(pool / 2f, FrameHeadroom.Take("t6", 100f, false), 4);
+                FrameHeadroom.Used("t6", System.Diagnostics.Stopwatch.Frequency / 10000);
+                Assert.Equal(pool - 0.1f, FrameHeadroom.Take("t7", 100f), 4);
                 int runs = 0;
                 for (int i = 0; i < 3; i++)
                 {
