@@ -25,9 +25,10 @@ namespace OblaLin.Tests
             string root = Path.Combine(Path.GetTempPath(), "oblalin-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "BepInEx.cfg"), "[Logging.Disk]\nLogLevels = All\n");
-            // A settings file from an older version, with the two retired [Terrain] keys (J001).
+            // A settings file from an older version, with the two retired [Terrain] keys (J001), and the character tick
+            // sampler turned on, as a user turns it on before a start (J185).
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.Fire.OblaLin.cfg"),
-                "[Terrain]\n\nSmooth the 64 m terrain crease = false\n\nFast Border Tangents = false\n");
+                "[Terrain]\n\nSmooth the 64 m terrain crease = false\n\nFast Border Tangents = false\n\n[Debugging]\n\nCharacter Tick Sampler = true\n");
             Logger.Listeners.Add(this);
             // One part of a feature group can't patch the game, as after a game update (J002).
             var fault = new Harmony("test.fault");

@@ -452,28 +452,33 @@ namespace OblaLin.Tests
             }
         }
 
-        // J185: with the sampler on when patched, the character tick steps are timed and listed every 10 s.
+        private static void SlowImpact() => System.Threading.Thread.Sleep(25);
+
+        // J185: with "Character Tick Sampler" on at the start, a creature's tick steps are timed and listed every 10 s, and an
+        // impact over 20 ms is named.
         [Fact]
         public void J185_CharacterStepsSampled()
         {
-            GroundCheckReuse.Sampler.Value = true;
             var h = new Harmony("test.sampler");
+            h.Patch(AccessTools.Method(typeof(ImpactEffect), "OnCollisionEnter"), prefix: new HarmonyMethod(typeof(ModsDiagnosticsTests), nameof(SlowImpact)));
             var go = new GameObject("Sampled");
-            var c = go.AddComponent<Humanoid>();
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Humanoid>();
+            var rock = new GameObject("rock").AddComponent<ImpactEffect>();
             try
             {
-                h.CreateClassProcessor(typeof(CharacterPathProbe)).Patch();
-                c.CalculateLiquidDepth();
-                c.UpdateGroundTilt(0.02f);
+                GameHost.Frames(2);
                 SetStatic(typeof(CharacterPathProbe), "s_next", 0.001f);
-                c.CalculateLiquidDepth();
-                Assert.Contains(GameFixture.Lines.ToArray(), l => l.Contains("character steps") && System.Text.RegularExpressions.Regex.IsMatch(l, @"UpdateGroundTilt [\d.]+ \| [\d.]+ \((1/0|0/1)\)"));
+                GameHost.Frames(1);
+                Assert.Contains(GameFixture.Lines.ToArray(), l => l.Contains("character steps") && System.Text.RegularExpressions.Regex.IsMatch(l, @"UpdateGroundTilt [\d.]+ \| [\d.]+ \(\d+/[1-9]"));
+                AccessTools.Method(typeof(ImpactEffect), "OnCollisionEnter").Invoke(rock, new object[] { new Collision { relativeVelocity = new Vector3(3f, 0f, 4f) } });
+                Assert.True(Logged(": rock hit ? at 5.0 m/s; routed RPCs handled inside it 0"));
             }
             finally
             {
                 h.UnpatchAll("test.sampler");
-                GroundCheckReuse.Sampler.Value = false;
                 UnityEngine.Object.DestroyImmediate(go);
+                UnityEngine.Object.DestroyImmediate(rock.gameObject);
             }
         }
 

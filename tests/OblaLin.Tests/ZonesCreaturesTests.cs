@@ -585,20 +585,14 @@ namespace OblaLin.Tests
             }
         }
 
-        // J072: "Character Tick Sampler" is off by default, so its classes stay unpatched; on at patching (a restart),
-        // every 10 s one Debug line gives the character tick split (the one body step of four that ran) and the sleeping steps skipped.
+        // J072: with "Character Tick Sampler" on at the start, every 10 s one Debug line gives the character tick split and
+        // the sleeping steps skipped.
         [Fact]
         public void J072_GroundCheckSamplerTallies()
         {
-            var patches = HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(MonoUpdaters), "FixedUpdate"));
-            Assert.DoesNotContain(patches.Postfixes, p => p.PatchMethod.DeclaringType == typeof(GroundCheckReuse));
-            var h = new HarmonyLib.Harmony(Plugin.PluginGuid);
             var c = Creature(new Vector3(24f, 0f, 10f));
-            GroundCheckReuse.Sampler.Value = true;
             try
             {
-                h.CreateClassProcessor(typeof(GroundCheckReuse)).Patch();
-                h.CreateClassProcessor(typeof(PerfProbes)).Patch();
                 c.m_baseAI.m_sleeping = true;
                 GroundCheckReuse.SleepingSeen = GroundCheckReuse.SleepingSkipped = 0;
                 Steps(c, 4);
@@ -606,13 +600,10 @@ namespace OblaLin.Tests
                 typeof(GroundCheckReuse).GetField("s_next", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
                     .SetValue(null, Time.realtimeSinceStartup);
                 GameHost.Frames(1);
-                Assert.Contains(Lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"tick sampler 10\.\d s: character ticks: owned [\d.]+ ms/s over 1 calls .*; sleeping creatures: 3 of 4 step\(s\) skipped"));
+                Assert.Contains(Lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"tick sampler 10\.\d s: character ticks: owned [\d.]+ ms/s over [1-9]\d* calls .*; sleeping creatures: 3 of 4 step\(s\) skipped"));
             }
             finally
             {
-                SafePatching.RollBackClass(h, typeof(GroundCheckReuse));
-                SafePatching.RollBackClass(h, typeof(PerfProbes));
-                GroundCheckReuse.Sampler.Value = false;
                 Gone(c);
             }
         }
