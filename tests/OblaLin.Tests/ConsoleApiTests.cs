@@ -366,14 +366,32 @@ namespace OblaLin.Tests
             }
         }
 
-        // J205: a keep-alive area registers (logged) and unregisters; nothing reads it.
+        // J205: past its time, an empty zone inside a registered keep-alive area stays loaded while one outside expires; the
+        // registration is logged and can be taken back.
         [Fact]
         public void J205_AreaKeepAliveRegistry()
         {
-            Assert.True(FixesApi.RegisterAreaKeepAlive("t_area", p => true));
-            Assert.True(Logged("[OblaLin] keep-alive area registered by t_area (1 in all)"));
-            Assert.True(FixesApi.UnregisterAreaKeepAlive("t_area"));
-            Assert.False(FixesApi.UnregisterAreaKeepAlive("t_area"));
+            ZoneSystem zs = ZoneSystem.instance;
+            Vector2s inside = new Vector2s(150, 150), outside = new Vector2s(152, 150);
+            foreach (Vector2s id in new[] { inside, outside }) zs.m_zones[id] = new ZoneSystem.ZoneData { m_ttl = 100f };
+            try
+            {
+                Assert.True(FixesApi.RegisterAreaKeepAlive("t_area", p => Vector3.Distance(p, ZoneSystem.GetZonePos(inside)) < 32f));
+                Assert.True(Logged("[OblaLin] keep-alive area registered by t_area (1 in all)"));
+                zs.UpdateTTL(0.02f);
+                Assert.True(zs.m_zones.ContainsKey(inside));
+                Assert.False(zs.m_zones.ContainsKey(outside));
+                Assert.True(FixesApi.UnregisterAreaKeepAlive("t_area"));
+                Assert.False(FixesApi.UnregisterAreaKeepAlive("t_area"));
+                zs.UpdateTTL(0.02f);
+                Assert.False(zs.m_zones.ContainsKey(inside));
+            }
+            finally
+            {
+                FixesApi.UnregisterAreaKeepAlive("t_area");
+                zs.m_zones.Remove(inside);
+                zs.m_zones.Remove(outside);
+            }
         }
 
         // J206: the feature flags: API version 7, fire-particle culling ran at start, piece grouping wanted and active while its option is on.
