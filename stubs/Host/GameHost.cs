@@ -117,7 +117,7 @@ public static class GameHost
         main.SetActive(true);
         ZNet.m_world = new World { m_name = "HostWorld" };
         // The zone the player stands in: its terrain tile and its spawner (ff_love_potion_spawns_test rolls through one).
-        new GameObject("_ZoneTile").AddComponent<Heightmap>();
+        new GameObject("_ZoneTile", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider)).AddComponent<Heightmap>();
         var zone = new GameObject("_ZoneCtrl");
         zone.AddComponent<ZNetView>();
         zone.AddComponent<SpawnSystem>();
