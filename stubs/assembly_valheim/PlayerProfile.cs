@@ -1,6 +1,8 @@
 // Stand-in for the game's PlayerProfile (assembly_valheim): only what OblaLin uses.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
 using UnityEngine;
 
 public class PlayerProfile
@@ -117,13 +119,98 @@ public class PlayerProfile
         return SavePlayerToDisk();
     }
 
-    // SavePath's format check looks for the constants 47 (version), 205 (stats) and 53 (global keys) here.
+    // The character file: body length, body, hash length, hash, with the body in the layout SavePath's off-thread save
+    // writes (its format check looks for the constants 47 (version), 205 (stats) and 53 (global keys) here).
     private bool SavePlayerToDisk()
     {
         ZPackage pkg = new ZPackage();
         pkg.Write(47);
         pkg.Write(205);
-        pkg.Write(53);
+        pkg.Write(m_playerStats.Length);
+        foreach (PlayerStats stats in m_playerStats)
+        {
+            for (int s = 0; s < 205; s++)
+            {
+                pkg.Write(stats.m_stats[(PlayerStatType)s]);
+            }
+            WriteDict(pkg, stats.m_knownWorlds);
+            WriteDict(pkg, stats.m_knownWorldKeys);
+            WriteDict(pkg, stats.m_knownCommands);
+            pkg.Write(stats.m_enemyStats.Length);
+            foreach (Dictionary<string, float> enemies in stats.m_enemyStats)
+            {
+                WriteDict(pkg, enemies);
+            }
+            WriteDict(pkg, stats.m_itemPickupStats);
+            WriteDict(pkg, stats.m_itemCraftStats);
+            WriteDict(pkg, stats.m_pickableStats);
+            WriteDict(pkg, stats.m_foodEatenStats);
+            WriteDict(pkg, stats.m_piecesPlacedStats);
+        }
+        pkg.Write(m_firstSpawn);
+        pkg.Write(m_worldData.Count);
+        foreach (KeyValuePair<long, WorldPlayerData> entry in m_worldData)
+        {
+            WorldPlayerData data = entry.Value;
+            pkg.Write(entry.Key);
+            pkg.Write(data.m_haveCustomSpawnPoint);
+            pkg.Write(data.m_spawnPoint);
+            pkg.Write(data.m_haveLogoutPoint);
+            pkg.Write(data.m_logoutPoint);
+            pkg.Write(data.m_haveDeathPoint);
+            pkg.Write(data.m_deathPoint);
+            pkg.Write(data.m_homePoint);
+            pkg.Write(data.m_mapData != null);
+            if (data.m_mapData != null)
+            {
+                pkg.Write(data.m_mapData);
+            }
+        }
+        pkg.Write(m_playerName);
+        pkg.Write(m_playerID);
+        pkg.Write(m_startSeed);
+        int seconds = (int)(DateTime.Now - m_lastSaveLoad).TotalSeconds;
+        m_lastSaveLoad = DateTime.Now;
+        pkg.Write(m_usedCheats);
+        pkg.Write(new DateTimeOffset(m_dateCreated).ToUnixTimeSeconds());
+        if (ZNet.instance != null && ZoneSystem.instance != null && ZNet.World != null)
+        {
+            int difficulty = Achievements.GetCurrentAchievementDifficultyIndex();
+            Utils.IncrementOrSet(m_playerStats[0].m_knownWorlds, ZNet.instance.GetWorldName(), seconds);
+            Utils.IncrementOrSet(m_playerStats[difficulty].m_knownWorlds, ZNet.instance.GetWorldName(), seconds);
+            for (int k = 0; k < 53; k++)
+            {
+                GlobalKeys key = (GlobalKeys)k;
+                string entry = key.ToString().ToLower() + " " + (ZoneSystem.instance.GetGlobalKey(key, out string value) ? value : "default");
+                Utils.IncrementOrSet(m_playerStats[0].m_knownWorldKeys, entry, seconds);
+                Utils.IncrementOrSet(m_playerStats[difficulty].m_knownWorldKeys, entry, seconds);
+            }
+        }
+        pkg.Write(m_playerData != null);
+        if (m_playerData != null)
+        {
+            pkg.Write(m_playerData);
+        }
+        byte[] body = pkg.GetArray();
+        byte[] hash = SHA512.Create().ComputeHash(body);
+        string folder = SaveSystem.GetCharacterFolderPath(m_fileSource);
+        Directory.CreateDirectory(folder);
+        FileWriter writer = new FileWriter(folder + m_filename + ".fch", Splatform.CloudStorageFileGrouping.Character, FileHelpers.FileHelperType.Binary, m_fileSource);
+        writer.m_binary.Write(body.Length);
+        writer.m_binary.Write(body);
+        writer.m_binary.Write(hash.Length);
+        writer.m_binary.Write(hash);
+        writer.Finish();
         return true;
+    }
+
+    private static void WriteDict(ZPackage pkg, Dictionary<string, float> dict)
+    {
+        pkg.Write(dict.Count);
+        foreach (KeyValuePair<string, float> entry in dict)
+        {
+            pkg.Write(entry.Key);
+            pkg.Write(entry.Value);
+        }
     }
 }

@@ -12,6 +12,6 @@ public class World
 
     public string GetSaveDirectory(FileHelpers.FileSource source)
     {
-        return Utils.GetSaveDataPath(source) + "/worlds_local";
+        return Utils.GetSaveDataPath(source) + "/worlds_local/" + m_name + "/";
     }
 }

@@ -141,9 +141,11 @@ public class ZDO
         return ZDOExtraData.s_connections.TryGetValue(m_uid, out ZDOID target) ? target : ZDOID.None;
     }
 
+    // A changed object's chunk is written by the next save.
     private void Changed()
     {
         DataRevision++;
+        ZDOMan.instance?.SetDirtySector(this);
     }
 
     public void Set(int hash, float value) { ZDOExtraData.Add(m_uid, hash, value); Changed(); }

@@ -105,10 +105,12 @@ public static class ZDOExtraData
         s_saveConnections = new Dictionary<ZDOID, ZDOConnectionHashData>(s_connectionsHashData);
     }
 
-    // Called by the save writer once per saved object.
+    // Called by the save writer once per saved object: whether the object has data to write.
     public static bool GetSaveData(ZDOID zid)
     {
-        return s_saveFloats != null && (s_saveFloats.ContainsKey(zid) || s_saveInts.ContainsKey(zid) || s_saveStrings.ContainsKey(zid));
+        return s_saveFloats != null && (s_saveFloats.ContainsKey(zid) || s_saveVec3s.ContainsKey(zid) || s_saveQuats.ContainsKey(zid)
+            || s_saveInts.ContainsKey(zid) || s_saveLongs.ContainsKey(zid) || s_saveStrings.ContainsKey(zid)
+            || s_saveByteArrays.ContainsKey(zid) || s_saveConnections.ContainsKey(zid));
     }
 
     public static void ClearSave()

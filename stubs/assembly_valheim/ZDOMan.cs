@@ -1,6 +1,7 @@
 // Stand-in for the game's ZDOMan (assembly_valheim): only what OblaLin uses.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class ZDOMan
@@ -48,10 +49,11 @@ public class ZDOMan
         instance = this;
     }
 
+    // Whether the next save writes the portals: by this one's successor while a save runs.
     public bool DirtyPortalObjects
     {
-        get { return m_dirtyPortalObjects[0]; }
-        set { m_dirtyPortalObjects[0] = value; }
+        get { return m_dirtyPortalObjects[m_currentSaveState == SaveState.Saving ? 1 : 0]; }
+        set { m_dirtyPortalObjects[m_currentSaveState == SaveState.Saving ? 1 : 0] = value; }
     }
 
     public static long GetSessionID()
@@ -103,8 +105,10 @@ public class ZDOMan
         zdo.Reset();
     }
 
+    // The chunk is written by the next save: by this one's successor while a save runs.
     public void SetDirtySector(ZDO zdo)
     {
+        m_dirtyChunks[m_currentSaveState == SaveState.Saving ? 1 : 0].Add(ZoneSystem.GetZonesChunk(zdo.GetSectorIndex()));
     }
 
     public void InitialAddToSector(ZDO zdo)
@@ -213,8 +217,19 @@ public class ZDOMan
         }
     }
 
+    // After a finished save, what was marked while it ran is what the next one writes.
     private void UpdateSaveState()
     {
+        if (!m_endSave.HasValue)
+        {
+            return;
+        }
+        m_dirtyChunks[0].Clear();
+        m_dirtyChunks[0].UnionWith(m_dirtyChunks[1]);
+        m_dirtyChunks[1].Clear();
+        m_dirtyPortalObjects[0] = m_dirtyPortalObjects[1];
+        m_dirtyPortalObjects[1] = false;
+        m_currentSaveState = SaveState.NotSaving;
         m_endSave = null;
     }
 
@@ -226,15 +241,43 @@ public class ZDOMan
     {
     }
 
+    // One chunk of 8 x 8 sectors per file (DecideChunkSize merges none): the persistent objects of every chunk that
+    // is marked or has no file yet, portals in their own chunk when marked.
     private void GetSaveClonePerChunk()
     {
         m_saveData = new SaveData();
-        foreach (ZDO zdo in m_objectsByID.Values)
+        Dictionary<ZoneSystem.ChunkIndex, List<ZDO>> chunks = new Dictionary<ZoneSystem.ChunkIndex, List<ZDO>>();
+        List<int> portals = Game.instance != null ? Game.instance.PortalPrefabHash : new List<int>();
+        for (uint sector = 0; sector < m_objectsBySector.Length; sector++)
         {
-            if (zdo.Persistent)
+            if (m_objectsBySector[sector] == null)
             {
-                m_saveData.m_objectsByChunk.Add(new Tuple<ZoneSystem.ChunkIndex, List<ZDO>>(default(ZoneSystem.ChunkIndex), new List<ZDO> { zdo }));
+                continue;
             }
+            ZoneSystem.ChunkIndex chunk = ZoneSystem.GetZonesChunk(new ZoneSystem.SectorIndex(sector));
+            if (!m_dirtyChunks[0].Contains(chunk) && m_chunkSaveMapping.Chunks.ContainsKey(chunk))
+            {
+                continue;
+            }
+            foreach (ZDO zdo in m_objectsBySector[sector])
+            {
+                if (zdo.Persistent && !portals.Contains(zdo.GetPrefab()))
+                {
+                    if (!chunks.TryGetValue(chunk, out List<ZDO> list))
+                    {
+                        list = chunks[chunk] = new List<ZDO>();
+                    }
+                    list.Add(zdo.Clone());
+                }
+            }
+        }
+        if (DirtyPortalObjects)
+        {
+            chunks[ZoneSystem.ChunkPortal] = m_portalObjects.Values.SelectMany(list => list).Select(zdo => zdo.Clone()).ToList();
+        }
+        foreach (KeyValuePair<ZoneSystem.ChunkIndex, List<ZDO>> chunk in chunks)
+        {
+            m_saveData.m_objectsByChunk.Add(new Tuple<ZoneSystem.ChunkIndex, List<ZDO>>(chunk.Key, chunk.Value));
         }
     }
 
@@ -254,6 +297,6 @@ public class ZDOMan
     {
         m_saveData = null;
         ZDOExtraData.ClearSave();
-        m_currentSaveState = SaveState.NotSaving;
+        m_endSave = DateTime.Now;
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's ZNet (assembly_valheim): only what OblaLin uses.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using UnityEngine;
 
@@ -191,18 +192,79 @@ public class ZNet : MonoBehaviour
         }
     }
 
+    // Writes each chunk of the save to its own file in the world's folder, in the form ZDOMan.LoadChunks reads, and
+    // names it in the chunk mapping.
     private void SaveWorldThread()
     {
         ZDOMan zdoMan = ZDOMan.instance;
+        string dir = m_world.GetSaveDirectory(m_world.m_fileSource);
+        Directory.CreateDirectory(dir);
         foreach (Tuple<ZoneSystem.ChunkIndex, List<ZDO>> chunk in zdoMan.m_saveData.m_objectsByChunk)
         {
+            ZPackage pkg = new ZPackage();
+            pkg.Write((short)Version.World.MinimapWorldGenVersion);
+            pkg.Write(chunk.Item2.Count);
             foreach (ZDO zdo in chunk.Item2)
             {
-                ZDOExtraData.GetSaveData(zdo.m_uid);
+                SaveZDO(pkg, zdo);
             }
+            string name = string.Format("chunk_{0}_{1}_{2}", chunk.Item1.X, chunk.Item1.Y, chunk.Item1.Size);
+            File.WriteAllBytes(dir + name, pkg.GetArray());
+            zdoMan.m_chunkSaveMapping.Chunks[chunk.Item1] = name;
         }
         zdoMan.SaveCleanup();
         ConsiderAutoBackup(GetWorldName(), SaveDataType.World, DateTime.Now);
+    }
+
+    // The layout ZDO.Load reads, with the object's data from the save copies of its tables.
+    private static void SaveZDO(ZPackage pkg, ZDO zdo)
+    {
+        ZDOID id = zdo.m_uid;
+        bool data = ZDOExtraData.GetSaveData(id);
+        int flags = (zdo.Persistent ? 256 : 0) | (zdo.Distant ? 512 : 0) | ((int)zdo.Type << 10) | (zdo.m_rotation != Vector3.zero ? 4096 : 0);
+        if (data)
+        {
+            flags |= (ZDOExtraData.s_saveConnections.ContainsKey(id) ? 1 : 0) | (ZDOExtraData.s_saveFloats.ContainsKey(id) ? 2 : 0)
+                | (ZDOExtraData.s_saveVec3s.ContainsKey(id) ? 4 : 0) | (ZDOExtraData.s_saveQuats.ContainsKey(id) ? 8 : 0)
+                | (ZDOExtraData.s_saveInts.ContainsKey(id) ? 16 : 0) | (ZDOExtraData.s_saveLongs.ContainsKey(id) ? 32 : 0)
+                | (ZDOExtraData.s_saveStrings.ContainsKey(id) ? 64 : 0) | (ZDOExtraData.s_saveByteArrays.ContainsKey(id) ? 128 : 0);
+        }
+        pkg.Write((ushort)flags);
+        pkg.Write(zdo.m_position);
+        pkg.Write(zdo.m_prefab);
+        if ((flags & 4096) != 0)
+        {
+            pkg.Write((short)zdo.m_rotation.x);
+            pkg.Write((short)zdo.m_rotation.y);
+            pkg.Write((short)zdo.m_rotation.z);
+        }
+        if ((flags & 1) != 0)
+        {
+            ZDOConnectionHashData connection = ZDOExtraData.s_saveConnections[id];
+            pkg.Write((byte)connection.m_type);
+            pkg.Write(connection.m_hash);
+        }
+        WriteTable(id, ZDOExtraData.s_saveFloats, pkg, pkg.Write);
+        WriteTable(id, ZDOExtraData.s_saveVec3s, pkg, pkg.Write);
+        WriteTable(id, ZDOExtraData.s_saveQuats, pkg, pkg.Write);
+        WriteTable(id, ZDOExtraData.s_saveInts, pkg, pkg.Write);
+        WriteTable(id, ZDOExtraData.s_saveLongs, pkg, pkg.Write);
+        WriteTable(id, ZDOExtraData.s_saveStrings, pkg, pkg.Write);
+        WriteTable(id, ZDOExtraData.s_saveByteArrays, pkg, pkg.Write);
+    }
+
+    private static void WriteTable<T>(ZDOID id, Dictionary<ZDOID, BinarySearchDictionary<int, T>> table, ZPackage pkg, Action<T> write)
+    {
+        if (table == null || !table.TryGetValue(id, out BinarySearchDictionary<int, T> values))
+        {
+            return;
+        }
+        pkg.Write(values.Count);
+        foreach (KeyValuePair<int, T> value in values)
+        {
+            pkg.Write(value.Key);
+            write(value.Value);
+        }
     }
 
     public static bool ConsiderAutoBackup(string saveName, SaveDataType dataType, DateTime now)

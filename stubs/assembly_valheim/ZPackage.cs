@@ -56,6 +56,8 @@ public class ZPackage
     public void Write(bool value) { m_writer.Write(value); }
     public void Write(string value) { m_writer.Write(value ?? ""); }
     public void Write(byte[] value) { m_writer.Write(value.Length); m_writer.Write(value); }
+    public void Write(byte value) { m_writer.Write(value); }
+    public void Write(Quaternion value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); m_writer.Write(value.w); }
     public void Write(Vector3 value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); }
     public void Write(ZDOID value) { m_writer.Write(value.UserID); m_writer.Write(value.ID); }
 
