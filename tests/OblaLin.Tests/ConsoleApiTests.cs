@@ -146,8 +146,9 @@ namespace OblaLin.Tests
                 Cheat("fgn_tamecheck start");
             }
         }
-        // J200: the save-spread rig: setup marks 24 objects on the 8 km ring and saves, run arms a spread save and logs
-        // its cases, check finds every marker the expected number of times in the loaded world, clean removes them.
+        // J200: the save-spread rig: setup marks 24 objects on the 8 km ring and saves, run arms a spread save, logs its
+        // cases and finds every marker the expected number of times in the chunk files it wrote, check does so in the
+        // loaded world, clean removes them.
         [Fact]
         public void J200_SaveSpreadTestRig()
         {
@@ -158,17 +159,16 @@ namespace OblaLin.Tests
                 Assert.StartsWith("[OblaLin] 24 marked objects in regions A B C D F H, saved.", Cheat("ff_savespread_test setup"));
                 Assert.StartsWith("[OblaLin] spread save started;", Cheat("ff_savespread_test run"));
                 for (int i = 0; i < 200 && !Logged("[SaveSpreadTest] M8 create in "); i++) GameHost.Frames(1);
-                Assert.True(Logged("[SaveSpreadTest] M1 clean->cut (case a): marker "));
+                Assert.True(Logged("[SaveSpreadTest] M1 clean->cut (case a): marker ") && Logged(" B(clean) -> "));
+                for (int i = 0; i < 200 && !Logged("in the chunk files of the spread save"); i++) { GameHost.Frames(1); System.Threading.Thread.Sleep(5); }
+                Assert.True(Logged("[SaveSpreadTest] PASS: all 25 markers found the expected number of times in the chunk files of the spread save"));
+                Assert.False(Logged("[SaveSpreadTest] FAIL"));
                 Assert.Equal("[OblaLin] check written to the log ([SaveSpreadTest])", Cheat("ff_savespread_test check"));
                 Assert.True(Logged("[SaveSpreadTest] PASS: all 25 markers found the expected number of times in the loaded world"));
             }
             finally
             {
                 Cheat("ff_savespread_test clean");
-                // The stand-in's world save writes no chunk files, so the rig's file check reads none and reports its
-                // markers lost: those lines say nothing about the plug-in and are taken out of the shared log.
-                System.Threading.Thread.Sleep(200);
-                lock (GameFixture.Lines) GameFixture.Lines.RemoveAll(l => l.Contains("[SaveSpreadTest] FAIL"));
             }
         }
 

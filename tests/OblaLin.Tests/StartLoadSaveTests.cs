@@ -268,29 +268,51 @@ namespace OblaLin.Tests
             Assert.True(Logged(l => l.Contains("Skip Objects With Missing Prefabs is on")));
         }
 
+        // J028: the timing line of a save that writes a new chunk counts its files' bytes.
         [Fact]
         public void J028_WorldSaveLogsItsTiming()
         {
-            ZNet.instance.SaveWorld(true);
-            Assert.True(Logged(l => l.Contains("[Save] world save took ") && l.Contains("whole save on the main thread (sync)")));
+            var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(-2600f, 0f, 2600f), 1);
+            zdo.Persistent = true;
+            try
+            {
+                ZNet.instance.SaveWorld(true);
+                string line = GameFixture.Lines.Last(l => l.Contains("[Save] world save took "));
+                Assert.Contains("whole save on the main thread (sync)", line);
+                Assert.DoesNotContain("bytes 0)", line);
+            }
+            finally
+            {
+                ZDOMan.instance.DestroyZDO(zdo);
+            }
         }
 
+        // J029: a persistent object the server receives is in the next save; a received portal also marks the portals.
         [Fact]
-        public void J029_ServerMarksReceivedPortalDirty()
+        public void J029_ServerMarksReceivedChangesForTheNextSave()
         {
             var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(-2500f, 0f, 2500f), 0x9071a1);
             zdo.Persistent = true;
-            Game.instance.PortalPrefabHash.Add(0x9071a1);
             var pkg = new ZPackage();
             pkg.Write(0);
-            try
+            bool Received()
             {
-                ClientChangesSaved.Enabled.Value = false;
-                ZDOMan.instance.DirtyPortalObjects = false;
                 pkg.SetPos(0);
                 zdo.Deserialize(pkg);
-                Assert.False(ZDOMan.instance.DirtyPortalObjects);
+                ZDOMan.instance.PrepareSave();
+                bool saved = ZDOMan.instance.m_saveData.m_objectsByChunk.Any(c => c.Item2.Any(z => z.m_uid == zdo.m_uid));
+                ZDOMan.instance.SaveCleanup();
+                return saved;
+            }
+            try
+            {
+                ZNet.instance.SaveWorld(true);
+                ClientChangesSaved.Enabled.Value = false;
+                Assert.False(Received());
                 ClientChangesSaved.Enabled.Value = true;
+                Assert.True(Received());
+                Game.instance.PortalPrefabHash.Add(0x9071a1);
+                ZDOMan.instance.DirtyPortalObjects = false;
                 pkg.SetPos(0);
                 zdo.Deserialize(pkg);
                 Assert.True(ZDOMan.instance.DirtyPortalObjects);
@@ -337,11 +359,14 @@ namespace OblaLin.Tests
             try
             {
                 game.m_playerProfile = new PlayerProfile { m_filename = "t1char", m_fileSource = FileHelpers.FileSource.Local };
+                // The game's save writes the file before it returns; the fix writes it on a worker frames later.
                 SavePath.CharacterOffMain.Value = false;
                 game.SavePlayerProfile(false, false);
-                Assert.False(File.Exists(file));
+                Assert.True(File.Exists(file));
+                File.Delete(file);
                 SavePath.CharacterOffMain.Value = true;
                 game.SavePlayerProfile(false, false);
+                Assert.False(File.Exists(file));
                 GameHost.Frames(3);
                 ZNet.instance.Shutdown();
                 Assert.True(File.Exists(file));
