@@ -370,29 +370,39 @@ namespace OblaLin.Tests
             }
         }
 
+        private static int s_diskSaves;
+
+        private static void DiskSave() => s_diskSaves++;
+
+        // J025: off, the game's own save writes the character file on the calling (main) thread; on, the game's write does
+        // not run there and the file is written off it, by the time the world shuts down.
         [Fact]
         public void J025_CharacterFileWrittenOffTheMainThread()
         {
             var game = Game.instance;
             var saved = game.m_playerProfile;
             string file = SaveSystem.GetCharacterFolderPath(FileHelpers.FileSource.Local) + "t1char.fch";
+            var h = new HarmonyLib.Harmony("test.charsave");
+            h.Patch(HarmonyLib.AccessTools.Method(typeof(PlayerProfile), "SavePlayerToDisk"), new HarmonyLib.HarmonyMethod(typeof(StartLoadSaveTests), nameof(DiskSave)));
             try
             {
                 game.m_playerProfile = new PlayerProfile { m_filename = "t1char", m_fileSource = FileHelpers.FileSource.Local };
-                // The game's save writes the file before it returns; the fix writes it on a worker frames later.
                 SavePath.CharacterOffMain.Value = false;
+                s_diskSaves = 0;
                 game.SavePlayerProfile(false, false);
+                Assert.Equal(1, s_diskSaves);
                 Assert.True(File.Exists(file));
                 File.Delete(file);
                 SavePath.CharacterOffMain.Value = true;
                 game.SavePlayerProfile(false, false);
-                Assert.False(File.Exists(file));
                 GameHost.Frames(3);
                 ZNet.instance.Shutdown();
                 Assert.True(File.Exists(file));
+                Assert.Equal(1, s_diskSaves);
             }
             finally
             {
+                h.UnpatchAll("test.charsave");
                 SavePath.CharacterOffMain.Value = true;
                 game.m_playerProfile = saved;
                 File.Delete(file);
