@@ -82,10 +82,12 @@ namespace UnityEngine
         public void SetBool(int id, bool value) { m_bools[id] = value; }
         public bool GetBool(int id) => m_bools.TryGetValue(id, out bool b) && b;
         public bool GetBool(string name) => GetBool(StringToHash(name));
-        public void SetFloat(int id, float value) { }
-        public float GetFloat(int id) => 0f;
-        public void SetInteger(int id, int value) { }
-        public int GetInteger(int id) => 0;
+        private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
+        public void SetFloat(int id, float value) { m_floats[id] = value; }
+        public float GetFloat(int id) => m_floats.TryGetValue(id, out float f) ? f : 0f;
+        private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
+        public void SetInteger(int id, int value) { m_ints[id] = value; }
+        public int GetInteger(int id) => m_ints.TryGetValue(id, out int i) ? i : 0;
         public void SetTrigger(string name) { }
         public bool IsInTransition(int layerIndex) => false;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;

@@ -132,10 +132,19 @@ public class Player : Humanoid
         }
     }
 
+    // The first inventory item that one of the recipe's requirements names, or null when the inventory holds none.
     public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount, int craftMultiplier)
     {
         amount = 0;
         extraAmount = 0;
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (req == null || req.m_resItem == null) continue;
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+            {
+                if (item.m_shared.m_name == req.m_resItem.m_itemData.m_shared.m_name) return item;
+            }
+        }
         return null;
     }
 

@@ -52,8 +52,17 @@ public class Smelter : MonoBehaviour
         return false;
     }
 
+    // An allowed ore goes to the end of the queue: "item<n>" under the queue count.
     public void RPC_AddOre(long sender, string name, bool flag)
     {
+        if (!IsItemAllowed(name))
+        {
+            return;
+        }
+        ZDO zdo = m_nview.GetZDO();
+        int queued = zdo.GetInt(ZDOVars.s_queued, 0);
+        zdo.Set(("item" + queued).GetStableHashCode(), name);
+        zdo.Set(ZDOVars.s_queued, queued + 1);
     }
 
     public void RPC_AddFuel(long sender)
@@ -76,9 +85,14 @@ public class Smelter : MonoBehaviour
     {
     }
 
+    // The time since the stored start time (none stored: now), which becomes the new start time.
     public double GetDeltaTime()
     {
-        return 0.0;
+        ZDO zdo = m_nview.GetZDO();
+        System.DateTime now = ZNet.instance.GetTime();
+        double dt = (now - new System.DateTime(zdo.GetLong(ZDOVars.s_startTime, now.Ticks))).TotalSeconds;
+        zdo.Set(ZDOVars.s_startTime, now.Ticks);
+        return dt;
     }
 
     public float GetAccumulator()
@@ -118,15 +132,32 @@ public class Smelter : MonoBehaviour
 
     public string GetQueuedOre()
     {
-        return "";
+        return GetQueueSize() > 0 ? m_nview.GetZDO().GetString("item0".GetStableHashCode(), "") : "";
     }
 
+    // The first ore leaves the queue; the rest move up one place.
     public void RemoveOneOre()
     {
+        ZDO zdo = m_nview.GetZDO();
+        int queued = GetQueueSize();
+        if (queued == 0)
+        {
+            return;
+        }
+        for (int i = 1; i < queued; i++)
+        {
+            zdo.Set(("item" + (i - 1)).GetStableHashCode(), zdo.GetString(("item" + i).GetStableHashCode(), ""));
+        }
+        zdo.Set(("item" + (queued - 1)).GetStableHashCode(), "");
+        zdo.Set(ZDOVars.s_queued, queued - 1);
     }
 
+    // What the station made: the finished ore's name under "spawnOre" and the count under "spawnAmount".
     public void QueueProcessed(string ore)
     {
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set("spawnOre".GetStableHashCode(), ore);
+        zdo.Set("spawnAmount".GetStableHashCode(), zdo.GetInt("spawnAmount".GetStableHashCode(), 0) + 1);
     }
 
     public void SpawnProcessed()

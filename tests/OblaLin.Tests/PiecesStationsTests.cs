@@ -534,26 +534,29 @@ namespace OblaLin.Tests
             }
         }
 
-        // J108: a smelter's two-minute catch-up runs in memory and is written once: fuel burnt, accumulator spent.
+        // J108: a smelter away for two minutes catches up in memory from its own queue: three ores made, their fuel burnt.
         [Fact]
         public void J108_SmelterCatchUpInMemory()
         {
             var s = Smelter();
-            s.m_maxOre = 0;
+            var copper = new GameObject("TestOreCopper").AddComponent<ItemDrop>();
+            s.m_conversion.Add(new Smelter.ItemConversion { m_from = copper });
             var zdo = s.m_nview.GetZDO();
             zdo.Set(ZDOVars.s_fuel, 5f);
-            zdo.Set(ZDOVars.s_accTime, 120f);
+            zdo.Set(ZDOVars.s_startTime, ZNet.instance.GetTime().AddSeconds(-120).Ticks);
+            for (int i = 0; i < 3; i++) s.RPC_AddOre(0L, "TestOreCopper", false);
             try
             {
                 StationsAndArrival0199.CatchUp.Value = true;
                 s.UpdateSmelter();
-                Assert.Equal(0f, zdo.GetFloat(ZDOVars.s_fuel, -1f));
-                Assert.True(zdo.GetFloat(ZDOVars.s_accTime, -1f) < 1f);
+                Assert.Equal(0, s.GetQueueSize());
+                Assert.Equal(2f, s.GetFuel(), 3);
+                Assert.Equal(3, zdo.GetInt("spawnAmount".GetStableHashCode()));
             }
             finally
             {
                 StationsAndArrival0199.CatchUp.Value = false;
-                Gone(s);
+                Gone(s, copper);
             }
         }
 
@@ -693,6 +696,18 @@ namespace OblaLin.Tests
                 Assert.Empty(effects.m_effectPrefabs);
                 foreach (string key in new[] { "creature spawner 'BrokenModThing'", "station extension 'BrokenModThing'", "a hit arrived for 'BrokenModThing'", "an effect list on 'BrokenModThing'" })
                     Assert.Contains(GameFixture.Lines, l => l.StartsWith("[Info") && l.Contains("crash guard: " + key));
+                // An any-one-of recipe runs the game's own amount while the player holds an ingredient; the guard takes it once none is held.
+                var ore = go.AddComponent<ItemDrop>();
+                ore.m_itemData.m_shared.m_name = "$item_testore";
+                var recipe = new Recipe { name = "BrokenModRecipe", m_requireOnlyOneIngredient = true, m_amount = 2,
+                    m_resources = new[] { new Piece.Requirement { m_resItem = ore } } };
+                var held = new ItemDrop.ItemData { m_shared = { m_name = "$item_testore" } };
+                Player.m_localPlayer.GetInventory().m_inventory.Add(held);
+                Assert.Equal(6, recipe.GetAmount(1, out _, out _, 3));
+                Assert.False(GameFixture.Logged("recipe 'BrokenModRecipe'"));
+                Player.m_localPlayer.GetInventory().m_inventory.Remove(held);
+                Assert.Equal(6, recipe.GetAmount(1, out _, out _, 3));
+                Assert.True(GameFixture.Logged("recipe 'BrokenModRecipe' (any-one-of ingredients, 0 with no item) has no usable ingredient in the inventory"));
             }
             finally
             {

@@ -745,8 +745,9 @@ namespace OblaLin.Tests
             z.m_nview = go.AddComponent<ZNetView>();
             z.m_nview.GetZDO().SetOwner(999L);
             z.m_animator = go.AddComponent<Animator>();
+            int hash = ZSyncAnimation.GetHash("t3b");
             z.m_syncBools.Add("t3b");
-            z.m_boolHashes = new[] { 0 };
+            z.m_boolHashes = new[] { hash };
             z.m_boolDefaults = new[] { false };
             try
             {
@@ -755,6 +756,10 @@ namespace OblaLin.Tests
                 z.SyncParameters();
                 Assert.True(Tally(typeof(SyncedAnimatorCache), "s_skipped") > skipped);
                 Assert.True(Logged("Skip Unchanged Synced Animator Values on"));
+                // A value that changes on the ZDO is still written.
+                z.m_nview.GetZDO().Set(hash, true);
+                z.SyncParameters();
+                Assert.True(z.m_animator.GetBool(hash));
                 SyncedAnimatorCache.Enabled.Value = false;
                 skipped = Tally(typeof(SyncedAnimatorCache), "s_skipped");
                 z.SyncParameters();
