@@ -795,7 +795,8 @@ namespace OblaLin.Fixes
                     // rebuild since those owners appeared), the tile is rebuilt.
                     bool colourKept = !s_colourPostfixes ||
                         (last.ColorsValid && last.Colors != null && last.Colors.Length == (__instance.m_width + 1) * (__instance.m_width + 1));
-                    if (last.Valid && last.Inputs == __state.Inputs && colourKept && StillShows(__instance))
+                    // The crease probe's rebuilds (TerrainSeamNormals.Immediate) are real rebuilds, never skipped.
+                    if (last.Valid && last.Inputs == __state.Inputs && colourKept && StillShows(__instance) && !TerrainSeamNormals.Immediate)
                     {
                         if (VerifySkips.Value && last.OutputValid)
                         {

@@ -438,11 +438,16 @@ namespace OblaLin.Tests
                 b.RebuildCollisionMesh();
                 Assert.False(Probe.CreaseBegin(new Vector3(-5000f, 0f, 5000f), 50f, out string why));
                 Assert.StartsWith("no drawn vanilla terrain tile within 50 m", why);
+                // Both tiles drawn as in play, their borders smoothed, then the probe with the default settings.
+                a.RebuildRenderMesh();
+                b.RebuildRenderMesh();
+                GameHost.Frames(2);
                 Assert.True(Probe.CreaseBegin(a.transform.position, 50f, out why));
+                Assert.True(Probe.CreaseMeasure(out string line) < 0.01f);
                 // Off, each tile's normals come from its own heights: a crease at the border. On, the border normals
                 // are taken across the seam (tilted towards the raised tile) and match.
                 Probe.CreaseRebuild(false);
-                Assert.True(Probe.CreaseMeasure(out string line) > 30f);
+                Assert.True(Probe.CreaseMeasure(out line) > 30f);
                 Probe.CreaseRebuild(true);
                 Assert.True(Probe.CreaseMeasure(out line) < 0.01f);
                 Assert.Contains("(tiles 5000,-5000 | 5032,-5000), slope 0.00, height gap 0.000 m: 33 shared vertices", line);
