@@ -39,6 +39,7 @@ namespace OblaLin.Tests
             GameHost.Start(root, Array.ConvertAll(mods, m => Path.Combine(AppContext.BaseDirectory, m + ".dll")), false);
             GameHost.Frames(3);
             StartLines = Lines.ToArray();
+            GroupPatchesAtStart = GroupPatches();
             // The group's parts are put back for the tests of its job.
             fault.UnpatchAll("test.fault");
             var plugin = new Harmony(Plugin.PluginGuid);
@@ -48,6 +49,12 @@ namespace OblaLin.Tests
         }
 
         public const string FailedGroup = "Mist Checks From One Snapshot";
+        public static int GroupPatchesAtStart;
+
+        // The plug-in's patches on the game's methods that come from the failed group's parts.
+        public static int GroupPatches() => Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+            .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
+            .Count(p => p.owner == Plugin.PluginGuid && FeatureGroupAttribute.Of(p.PatchMethod.DeclaringType) == FailedGroup);
 
         private static void FailOnePart(Type ___containerType)
         {

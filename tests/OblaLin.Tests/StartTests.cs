@@ -27,6 +27,8 @@ namespace OblaLin.Tests
             Assert.Equal(new[] { GameFixture.FailedGroup }, SafePatching.DisabledGroups);
             Assert.Contains(start, l => l.Contains("feature group 'Mist Checks From One Snapshot' rolled back: part 'MistChecks.DemisterPatch' failed to patch")
                 && l.Contains("; 5 applied part(s) removed"));
+            Assert.Equal(0, GameFixture.GroupPatchesAtStart);
+            Assert.True(GameFixture.GroupPatches() > 0);
             Assert.Contains(start, l => l.Contains("patched 272 fix class(es)") && l.Contains("1 fix class(es) could not apply and are off this session"));
             Assert.Equal(3, start.Count(l => l.StartsWith("[Warning") || l.StartsWith("[Error")));
         }
