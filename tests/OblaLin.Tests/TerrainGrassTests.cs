@@ -289,25 +289,40 @@ namespace OblaLin.Tests
             }
         }
 
-        // J041: a full Generate starts a worker job; the render rebuild's self-test finds the worker's colours and UVs equal to the game's.
+        // J041: a full Generate starts a worker job; the render rebuild's self-test finds the worker's colours and UVs equal
+        // to the game's; with the self-test off, the rebuild shows the worker's data in place of the game's own build.
         [Fact]
         public void J041_TerrainRenderDataOffMainThread()
         {
             Heightmap hm = DrawnMap(new Vector3(3000f, 0f, -1000f), false);
             hm.m_cornerBiomes[1] = new BiomeSector { m_biome = Heightmap.Biome.Ocean };
             TerrainRenderShortcuts.VerifyOffMain.Value = true;
-            try
+            var jobs = (Dictionary<Heightmap, TerrainRenderShortcuts.Job>)HarmonyLib.AccessTools.Field(typeof(TerrainRenderShortcuts), "s_jobs").GetValue(null);
+            var used = HarmonyLib.AccessTools.Field(typeof(TerrainRenderShortcuts), "s_offMainUsed");
+            // The rebuild takes the worker's data only once the worker is done.
+            void GenerateAndWait()
             {
                 hm.m_regenRequest = Heightmap.RegenRequest.All;
                 hm.Generate();
-                // The rebuild takes the worker's data only once the worker is done.
-                var jobs = (Dictionary<Heightmap, TerrainRenderShortcuts.Job>)HarmonyLib.AccessTools.Field(typeof(TerrainRenderShortcuts), "s_jobs").GetValue(null);
                 for (int i = 0; i < 500 && jobs.TryGetValue(hm, out var job) && !job.Done; i++) Thread.Sleep(10);
+            }
+            try
+            {
+                GenerateAndWait();
                 hm.RebuildRenderMesh();
                 // The 30 s census: a long frame closes its window, the next (skipped) rebuild logs it.
                 LongFrame();
                 hm.RebuildRenderMesh();
                 Assert.True(GameFixture.Logged("self-test: 1 compared, 0 differed"));
+                TerrainRenderShortcuts.VerifyOffMain.Value = false;
+                hm.m_cornerBiomes[1] = new BiomeSector { m_biome = Heightmap.Biome.AshLands };
+                GenerateAndWait();
+                int before = (int)used.GetValue(null);
+                hm.RebuildRenderMesh();
+                var colours = new List<Color32>();
+                hm.m_renderMesh.GetColors(colours);
+                Assert.Equal(before + 1, (int)used.GetValue(null));
+                Assert.Equal(Heightmap.GetBiomeColor(hm.m_cornerBiomes[1]), colours[hm.m_width]);
             }
             finally
             {
