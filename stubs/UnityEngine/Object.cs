@@ -190,7 +190,8 @@ namespace UnityEngine
         internal GameObject m_gameObject;
 
         public GameObject gameObject => m_gameObject;
-        public Transform transform => m_gameObject != null ? m_gameObject.transform : null;
+        // The engine's lookup is a native call: never inlined.
+        public Transform transform { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => m_gameObject != null ? m_gameObject.transform : null; }
         public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();

@@ -713,7 +713,8 @@ namespace OblaLin.Tests
             }
         }
 
-        // J081: every character's step moves its own transform, with the memo switching between characters.
+        // J081: every character's step moves its own transform, with the memo switching between characters; one
+        // character's repeated steps look its transform up fewer times with the memo on than off.
         [Fact]
         public void J081_TransformMemoSameMovement()
         {
@@ -729,9 +730,15 @@ namespace OblaLin.Tests
                 Assert.Equal(Quaternion.LookRotation(Vector3.right), a.transform.rotation);
                 Assert.Equal(Quaternion.LookRotation(Vector3.forward), b.transform.rotation);
                 Assert.True(Logged("Character Transform Memo: 1 read(s) in Character.UpdateWalking"));
+                var lookup = HarmonyLib.AccessTools.PropertyGetter(typeof(Component), nameof(Component.transform));
+                Action steps = () => { a.UpdateWalking(0.02f); a.UpdateWalking(0.02f); a.UpdateWalking(0.02f); };
+                int on = Watch(lookup, nameof(SeenLookup), steps).Count;
+                CharacterStepCaches.TransformMemo.Value = false;
+                Assert.True(on < Watch(lookup, nameof(SeenLookup), steps).Count);
             }
             finally
             {
+                CharacterStepCaches.TransformMemo.Value = true;
                 Gone(a, b);
             }
         }
@@ -778,6 +785,7 @@ namespace OblaLin.Tests
         private static void SeenDt(float dt) => s_seen.Add(dt);
         private static void SeenSkill(Skills.SkillType skill, float factor) => s_seen.Add(skill);
         private static void SeenFloat(float value) => s_seen.Add(value);
+        private static void SeenLookup() => s_seen.Add(null);
         private static void SlowSpawn() => System.Threading.Thread.Sleep(6);
         private static void SlowRoom() => System.Threading.Thread.Sleep(4);
         private static void SlowCreate() => System.Threading.Thread.Sleep(3);
