@@ -818,6 +818,8 @@ namespace UnityEngine.Scripting
         }
 
         public static Mode GCMode { get; set; } = Mode.Enabled;
+        // The engine's step is a native call: never inlined.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool CollectIncremental(ulong nanoseconds) => false;
     }
 }

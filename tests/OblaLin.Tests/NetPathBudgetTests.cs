@@ -691,19 +691,28 @@ namespace OblaLin.Tests
             }
         }
 
+        private static int s_steps;
+        private static void Stepped() => s_steps++;
+
         // J169: behind the loading screen the collector takes extra steps.
         [Fact]
         public void J169_GcQuietMomentSteps()
         {
             CanvasGroup screen = BlackScreen();
             GcMoments.QuietSteps.Value = true;
+            var h = new HarmonyLib.Harmony("test.gcstep");
+            h.Patch(typeof(GarbageCollector).GetMethod(nameof(GarbageCollector.CollectIncremental)),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(NetPathBudgetTests), nameof(Stepped)));
+            s_steps = 0;
             try
             {
                 GameHost.Frames(4);
+                Assert.True(s_steps > 0);
                 Assert.Contains(GameFixture.Lines, l => l.Contains("[GcQuiet] on: the garbage collector takes extra steps behind menus"));
             }
             finally
             {
+                h.UnpatchAll("test.gcstep");
                 GcMoments.QuietSteps.Value = false;
                 EndScreen(screen);
                 GameHost.Frames(1);
