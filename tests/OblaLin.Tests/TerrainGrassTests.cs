@@ -120,20 +120,29 @@ namespace OblaLin.Tests
             }
         }
 
-        // J035: a far tile that lost its render mesh is rebuilt at once (not queued) when a paint-only rebuild is asked.
+        private static Heightmap.RegenRequest s_built;
+        private static void Built(Heightmap __instance) => s_built = __instance.m_regenRequest;
+
+        // J035: a paint-only rebuild asked of a tile that lost its render mesh is built Full, also with the spread off.
         [Fact]
         public void J035_MeshlessPaintOnlyRebuildBuiltAtOnce()
         {
             Heightmap hm = Map(new Vector3(2000f, 0f, -2000f), false);
+            var h = new HarmonyLib.Harmony("test.generate");
+            h.Patch(HarmonyLib.AccessTools.Method(typeof(Heightmap), nameof(Heightmap.Generate)),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(TerrainGrassTests), nameof(Built)));
+            TerrainRebuildSpread.ConfigEnabled.Value = false;
             try
             {
                 hm.m_renderMesh = null;
-                hm.Regenerate();
-                Assert.NotNull(hm.m_renderMesh);
+                hm.Poke(false, true);
+                Assert.Equal(Heightmap.RegenRequest.Full, s_built);
                 Assert.True(hm.m_renderMesh.vertexCount > 0);
             }
             finally
             {
+                TerrainRebuildSpread.ConfigEnabled.Value = true;
+                h.UnpatchAll("test.generate");
                 Object.DestroyImmediate(hm.gameObject);
             }
         }
