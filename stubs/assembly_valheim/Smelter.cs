@@ -152,11 +152,10 @@ public class Smelter : MonoBehaviour
         zdo.Set(ZDOVars.s_queued, queued - 1);
     }
 
-    // What the station made: the finished ore's name under "spawnOre" and the count under "spawnAmount".
+    // What the station made is counted under "spawnAmount".
     public void QueueProcessed(string ore)
     {
         ZDO zdo = m_nview.GetZDO();
-        zdo.Set("spawnOre".GetStableHashCode(), ore);
         zdo.Set("spawnAmount".GetStableHashCode(), zdo.GetInt("spawnAmount".GetStableHashCode(), 0) + 1);
     }
 
