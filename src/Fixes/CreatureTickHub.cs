@@ -122,12 +122,12 @@ namespace OblaLin.Fixes
         private static class CharacterTick
         {
             [HarmonyPriority(200)]
-            private static bool Prefix(Character __instance, ref float dt, bool __runOriginal)
+            private static bool Prefix(Character __instance, ref float fixedDeltaTime, bool __runOriginal)
             {
                 if (!__runOriginal) return false;
                 // A Humanoid returns true here untouched; its bodies run in HumanoidTick, so they
                 // never run twice in one tick.
-                return (__instance is Humanoid) || BodyStep(__instance, ref dt);
+                return (__instance is Humanoid) || BodyStep(__instance, ref fixedDeltaTime);
             }
 
             /// <summary>

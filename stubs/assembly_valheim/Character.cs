@@ -46,16 +46,16 @@ public class Character : MonoBehaviour
         CustomFixedUpdate(Time.fixedDeltaTime);
     }
 
-    public virtual void CustomFixedUpdate(float dt)
+    public virtual void CustomFixedUpdate(float fixedDeltaTime)
     {
         CalculateLiquidDepth();
-        UpdateGroundTilt(dt);
-        UpdateWater(dt);
+        UpdateGroundTilt(fixedDeltaTime);
+        UpdateWater(fixedDeltaTime);
         UpdateContinousEffects();
-        UpdateHeatEffects(dt);
-        UpdateLookTransition(dt);
+        UpdateHeatEffects(fixedDeltaTime);
+        UpdateLookTransition(fixedDeltaTime);
         SetVisible(true);
-        UpdateWalking(dt);
+        UpdateWalking(fixedDeltaTime);
     }
 
     public void CalculateLiquidDepth()
