@@ -107,6 +107,7 @@ namespace OblaLin.Fixes
         private static bool s_server;
         private static long s_busyStart;
         private static long s_busyEnd;
+        private static long s_busySpan;
         private static int s_busyFrame = -1;
         private static int s_busyDoneFrame = -1;
         private static BusyHost s_host;
@@ -283,9 +284,9 @@ namespace OblaLin.Fixes
                 }
                 // The busy span is used only when the previous frame's end stamp arrived and
                 // follows its start. Otherwise the delta time stands.
-                if (s_busyDoneFrame == frame - 1 && s_busyEnd > s_busyStart)
+                if (s_busyDoneFrame == frame - 1 && s_busySpan > 0)
                 {
-                    dtMs = (float)((s_busyEnd - s_busyStart) * 1000.0 / Stopwatch.Frequency);
+                    dtMs = (float)(s_busySpan * 1000.0 / Stopwatch.Frequency);
                     if (!s_saidBusy)
                     {
                         s_saidBusy = true;
@@ -411,6 +412,7 @@ namespace OblaLin.Fixes
                 {
                     yield return w;
                     s_busyEnd = Stopwatch.GetTimestamp();
+                    s_busySpan = s_busyFrame == Time.frameCount ? s_busyEnd - s_busyStart : 0;
                     // The next frame's Roll accepts this only when it equals its own frame minus
                     // 1.
                     s_busyDoneFrame = Time.frameCount;
@@ -426,6 +428,7 @@ namespace OblaLin.Fixes
             private void LateUpdate()
             {
                 s_busyEnd = Stopwatch.GetTimestamp();
+                s_busySpan = s_busyFrame == Time.frameCount ? s_busyEnd - s_busyStart : 0;
                 s_busyDoneFrame = Time.frameCount;
             }
         }

@@ -612,9 +612,12 @@ namespace OblaLin.Tests
 
         // J167: spread work shares one per-frame pool: on a tight frame a worker's take is cut to what the pool has left (a deferrable one
         // to half), what one worker used is gone for the next, and deferrable work runs only in its parity slot; off, each takes its own key.
+        // The busy window measure (on by default) times the frame's main-thread span.
         [Fact]
         public void J167_SharedFrameBudgetPool()
         {
+            GameHost.Frames(2);
+            Assert.True(GameFixture.Logged("frame measure = BusyWindow"));
             FrameBudget.Busy.Value = false;
             try
             {
