@@ -223,6 +223,7 @@ namespace OblaLin.Fixes
                     lock (s_lock) s_index[src] = new Item { Source = src, Copy = final, Size = fi.Length, Ticks = fi.LastWriteTimeUtc.Ticks, LastUsed = DateTime.UtcNow.Ticks, UncachedMs = unc };
                     s_dirty = true;
                     made++;
+                    SaveIndex();
                     Plugin.Log.LogDebug("[Startup] bundle cache: made an LZ4 copy of " + Path.GetFileName(src) + " in " + sw.Elapsed.TotalSeconds.ToString("F1") + " s (used from the next launch)");
                 }
                 catch (Exception e) { Plugin.Log.LogDebug("[Startup] bundle cache: copy of " + Path.GetFileName(src) + " not kept: " + e.Message); }
