@@ -65,12 +65,12 @@ static class TailSurfaceSink
 {
     const float StepAt60 = 1f / 60f;
 
-    // the sink step reads m_gravity after the liquid level test
-    static readonly FieldInfo s_gravity = AccessTools.Field(typeof(Tail), "m_gravity");
+    // the in-water step reads m_gravityInWater after the liquid level test
+    static readonly FieldInfo s_gravity = AccessTools.Field(typeof(Tail), "m_gravityInWater");
     static readonly MethodInfo s_liquid = AccessTools.Method(typeof(Floating), nameof(Floating.GetLiquidLevel),
         new[] { typeof(Vector3), typeof(float), typeof(LiquidType) });
 
-    // after the m_gravity read of the sink step: load the stored liquid level and pass dt through CapDt
+    // after the m_gravityInWater read of the in-water step: load the stored liquid level and pass dt through CapDt
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         List<CodeInstruction> code = new List<CodeInstruction>(instructions);
@@ -82,7 +82,7 @@ static class TailSurfaceSink
         if (load != null)
             for (int k = callAt + 2; k < code.Count; k++)
                 if (code[k].opcode == OpCodes.Ldfld && code[k].operand is FieldInfo fi && fi == s_gravity) { gravity = k; break; }
-        // The six instructions before the m_gravity read and the two after must match the sink
+        // The six instructions before the m_gravityInWater read and the two after must match the in-water
         // step: local, two field addresses, dup, float load, this, then dt and multiply. Any other
         // shape leaves the method as the game wrote it.
         bool shaped = gravity >= 6 && gravity + 2 < code.Count && !(load is null)
@@ -96,11 +96,11 @@ static class TailSurfaceSink
             && code[gravity + 2].opcode == OpCodes.Mul;
         if (!shaped)
         {
-            Plugin.Log.LogWarning("[OblaLin] body chains float in water: Tail.CustomLateUpdate's above-water sink has an unexpected shape; its low-fps cap is left out (the game's sink).");
+            Plugin.Log.LogWarning("[OblaLin] body chains float in water: Tail.CustomLateUpdate's in-water step has an unexpected shape; its low-fps cap is left out (the game's step).");
             return code;
         }
         // Both inserts go at gravity + 2, so the order becomes Ldarg_1, liquid load, CapDt, Mul:
-        // dt is replaced by CapDt(dt, liquid) before it multiplies m_gravity.
+        // dt is replaced by CapDt(dt, liquid) before it multiplies m_gravityInWater.
         code.Insert(gravity + 2, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(TailSurfaceSink), nameof(CapDt))));
         code.Insert(gravity + 2, load);
         return code;

@@ -30,7 +30,7 @@ public class Tail : MonoBehaviour, IMonoUpdater
     }
 
     // TailFrameRate: exactly two ldfld m_smoothness. TailSurfaceSink: call Floating.GetLiquidLevel(Vector3,float,LiquidType)
-    // + stloc, then ldloc; ldflda; ldflda; dup; ldind.r4; ldarg.0; ldfld m_gravity; ldarg.1; mul.
+    // + stloc, then ldloc; ldflda; ldflda; dup; ldind.r4; ldarg.0; ldfld m_gravityInWater; ldarg.1; mul.
     public void CustomLateUpdate(float dt)
     {
         Vector3 target = transform.position;

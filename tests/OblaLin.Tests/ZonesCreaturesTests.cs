@@ -645,7 +645,7 @@ namespace OblaLin.Tests
             }
         }
 
-        // J077: a body chain under water rises instead of sinking (off: sinks); above water its sink step is capped at 1/60 s.
+        // J077: a body chain under water rises instead of sinking (off: sinks), its in-water step capped at 1/60 s; above water the game's fall stands.
         [Fact]
         public void J077_BodyChainFloatsInWater()
         {
@@ -656,14 +656,14 @@ namespace OblaLin.Tests
             TailBuoyancy.Enabled.Value = true;
             try
             {
-                under.CustomLateUpdate(0.02f);
+                under.CustomLateUpdate(0.1f);
                 sinks.CustomLateUpdate(0.02f);
-                Assert.True(under.m_segments[0].m_pos.y > 10f);
+                Assert.Equal(10f + (1f - Mathf.Pow(0.9f, 6f)) / 60f, under.m_segments[0].m_pos.y, 4);
                 Assert.True(sinks.m_segments[0].m_pos.y < 10f);
                 Assert.True(Logged("body chains float in water: 't3_tail'"));
                 above.m_gravity = 1f;
                 above.CustomLateUpdate(0.1f);
-                Assert.Equal(100f - 1f / 60f, above.m_segments[0].m_pos.y, 4);
+                Assert.Equal(100f - 0.1f, above.m_segments[0].m_pos.y, 4);
             }
             finally
             {
