@@ -89,7 +89,7 @@ public class Terminal : MonoBehaviour
             string name = args.Length > 1 ? args[1] : "";
             if (ZNetScene.instance != null && name.Length >= 2 && name.EndsWith("*"))
             {
-                // A wildcard names every prefab containing its stem, "fx" ones only when the stem has "fx" (as Plugin.SpawnGuard counts them).
+                // A wildcard names every prefab containing its stem, "fx" ones only when the stem has "fx" (as ConsoleSpawnGuard counts them).
                 string stem = name.Substring(0, name.Length - 1).ToLower();
                 foreach (string n in ZNetScene.instance.GetPrefabNames())
                 {
