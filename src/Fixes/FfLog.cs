@@ -7,7 +7,7 @@ using Logger = BepInEx.Logging.Logger;
 namespace OblaLin.Fixes
 {
     /// <summary>
-    /// Hub A: one guard for every FF LogDebug call site. The BepInEx log listeners are read once: when none
+    /// One guard for every FF LogDebug call site. The BepInEx log listeners are read once: when none
     /// keeps Debug lines, the 30 s reports are not built. An unreadable listener state keeps the reports on.
     /// </summary>
     internal static class FfLog

@@ -3,7 +3,7 @@ using Unity.Profiling;
 namespace OblaLin.Fixes
 {
     /// <summary>
-    /// Hub A (plan): named profiler markers, created once on the first guarded tick. Every FF patch cost
+    /// Named profiler markers, created once on the first guarded tick. Every FF patch cost
     /// shows up in the profiler under a marker named after the patch: the two hot roots get one marker per
     /// part, and the prefix/finalizer wraps on the zone and terrain methods get one marker each (the
     /// finalizer always ends a marker, exceptions included).

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace OblaLin.Fixes
 {
     /// <summary>
-    /// Hub A (instrumentation): one postfix on ZNetScene.Update and one on ZoneSystem.Update run the FF parts
+    /// One postfix on ZNetScene.Update and one on ZoneSystem.Update run the FF parts
     /// installed there in a fixed order. Each part is timed and sits under its own profiler marker. Every 30 s
     /// the per-second average and the worst time of each part are logged.
     /// </summary>
@@ -109,7 +109,7 @@ namespace OblaLin.Fixes
             z_nextReport = now + 30f;
         }
 
-        /// <summary>Hub B: same instrumentation for ZoneSystem.Update, its 6 FF parts in a fixed order.</summary>
+        /// <summary>The same instrumentation for ZoneSystem.Update: its 6 FF parts in a fixed order.</summary>
         [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.Update))]
         private static class ZoneTick
         {

@@ -56,8 +56,8 @@ namespace OblaLin.Fixes
                 return;
             }
             Vector3 paintPos = worldPos;
-            // The half-unit shift applies only to the Deep North and reach tests. Op identity at
-            // 821 uses the unshifted worldPos.
+            // The half-unit shift applies only to the Deep North and reach tests. Op identity
+            // (s_pos) uses the unshifted worldPos.
             if (settings.m_halfOffset)
             {
                 paintPos.x -= 0.5f;

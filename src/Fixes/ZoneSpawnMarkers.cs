@@ -6,7 +6,7 @@ using UnityEngine;
 namespace OblaLin.Fixes
 {
     /// <summary>
-    /// Hub A: profiler markers on the stack under ZoneSystem.Update, plus the rate counts that say how often
+    /// Profiler markers on the stack under ZoneSystem.Update, plus the rate counts that say how often
     /// the heavy calls run (spawn loop: zone creations per 30 s with the vanilla async terrain
     /// hold and location-poke refusal counts; TTL loop: zones destroyed).
     /// </summary>

@@ -13,7 +13,7 @@ public static class GameHost
 {
     public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
 
-    // 1-3: the game folder, the plug-ins as the chainloader loads them, then the game's own objects, in one of the
+    // The game folder, the plug-ins as the chainloader loads them, then the game's own objects, in one of the
     // three ways the game runs: a player's game, a dedicated server (Application.isBatchMode, set by -batchmode) or,
     // with joined, a client joined to a server.
     public static void Start(string root, IEnumerable<string> pluginFiles, bool console, bool joined = false)
@@ -177,7 +177,7 @@ public static class GameHost
         for (int i = 0; i < n; i++) MonoBehaviour.RunFrame();
     }
 
-    // 5: a line typed into the game's console; returns what the console printed for it.
+    // A line typed into the game's console; returns what the console printed for it.
     public static string Type(string line)
     {
         var output = new StringWriter();
