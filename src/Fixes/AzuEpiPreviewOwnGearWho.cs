@@ -21,7 +21,7 @@ internal static class AzuEpiPreviewOwnGearWho
         yield return AzuEpiPreviewOwnGear.s_unequip;
     }
 
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     private static void Prefix(Humanoid __instance, out Humanoid __state)
     {
         __state = AzuEpiPreviewOwnGear.s_current;

@@ -104,10 +104,10 @@ namespace OblaLin.Fixes
         private static class HumanoidTick
         {
             /// <summary>
-            /// 200 is below Harmony's normal 400, so prefixes at default priority run first. That
+            /// Priority.Low is below Harmony's Priority.Normal, so prefixes at default priority run first. That
             /// is why __runOriginal is checked.
             /// </summary>
-            [HarmonyPriority(200)]
+            [HarmonyPriority(Priority.Low)]
             private static bool Prefix(Humanoid __instance, ref float fixedDeltaTime, bool __runOriginal)
             {
                 // If an earlier prefix already skipped the original, no body runs either.
@@ -121,7 +121,7 @@ namespace OblaLin.Fixes
         [HarmonyPatch(typeof(Character), "CustomFixedUpdate")]
         private static class CharacterTick
         {
-            [HarmonyPriority(200)]
+            [HarmonyPriority(Priority.Low)]
             private static bool Prefix(Character __instance, ref float fixedDeltaTime, bool __runOriginal)
             {
                 if (!__runOriginal) return false;
@@ -143,7 +143,7 @@ namespace OblaLin.Fixes
         [HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
         private static class MonsterAiTick
         {
-            [HarmonyPriority(200)]
+            [HarmonyPriority(Priority.Low)]
             private static bool Prefix(MonsterAI __instance, ref float dt, ref bool __result, bool __runOriginal)
             {
                 if (!__runOriginal) return false;

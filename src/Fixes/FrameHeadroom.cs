@@ -74,7 +74,7 @@ namespace OblaLin.Fixes
         {
             s_mod = mod;
             // Clamped to 0..2 to match the Time.frameCount % 3 test in MayRun.
-            s_slot = Mathf.Clamp(slot, 0, 2);
+            s_slot = Mathf.Clamp(slot, 0, Slots - 1);
             // The floor is at least 0.1 ms, so a configured 0 or a negative value still leaves
             // every worker a share.
             s_floorMs = Mathf.Max(0.1f, floorMs);
@@ -192,7 +192,7 @@ namespace OblaLin.Fixes
             float left = Mathf.Max(0f, s_poolLeft);
             // Example: 3 ms left and a 2 ms key gives 2 ms to an essential worker but 1.5 ms to a
             // deferrable one.
-            if (!essential) left *= 0.5f;
+            if (!essential) left *= DeferrableShare;
             float take = Mathf.Min(keyMs, left);
             // Counted as a cut even when the take comes back as 0.
             if (take < keyMs) StatOf(worker).Cuts++;
@@ -223,7 +223,7 @@ namespace OblaLin.Fixes
             Roll();
             // With slot 1, deferrable work on a tight frame runs on frames 1, 4, 7 and so on. With
             // parity off or a loose frame it always runs.
-            if (!s_parityOn() || !s_tight || (Time.frameCount % 3) == s_slot)
+            if (!s_parityOn() || !s_tight || (Time.frameCount % Slots) == s_slot)
                 return true;
             StatOf(worker).Skipped++;
             r_skipped++;
@@ -300,7 +300,7 @@ namespace OblaLin.Fixes
             // A spike is a frame over 8 ms and more than twice the average, e.g. 25 ms against a
             // 10 ms average. The backoff decrement just below leaves headroom at 0 on this roll
             // and the next.
-            if (s_frameAvg > 0f && dtMs > 8f && dtMs > 2f * s_frameAvg) { r_spikes++; s_backoff = 3; }
+            if (s_frameAvg > 0f && dtMs > SpikeMinMs && dtMs > 2f * s_frameAvg) { r_spikes++; s_backoff = BackoffFrames; }
             // Exponential average with a weight of 0.2. The first frame seeds it.
             if (s_otherAvg < 0f) s_otherAvg = other; else s_otherAvg += 0.2f * (other - s_otherAvg);
             // Input is capped at 4× the average, so one long hitch moves it only so far: 10 ms
@@ -313,7 +313,7 @@ namespace OblaLin.Fixes
             s_tight = s_headroom < Mathf.Max(2f, 0.25f * s_target);
             // Example: 16.7 ms target and 10 ms other work give 6.7 ms headroom. Times 0.9 over 3
             // mods that is about 2.0 ms, kept between the floor and 8.35 ms.
-            s_pool = s_poolOn() ? Mathf.Clamp(s_headroom * ShareTotal / s_siblings, s_floorMs, 0.5f * s_target) : float.MaxValue;
+            s_pool = s_poolOn() ? Mathf.Clamp(s_headroom * ShareTotal / s_siblings, s_floorMs, CapShare * s_target) : float.MaxValue;
             s_poolLeft = s_pool;
             if (s_tight && !s_saidTight)
             {

@@ -33,7 +33,7 @@ namespace OblaLin.Fixes
                     var info = orig != null ? Harmony.GetPatchInfo(orig) : null;
                     if (info == null) continue;
                     foreach (string owner in info.Owners)
-                        if (owner != "com.Fire.OblaLin" && (owner == null || !owner.StartsWith("com.Fire.", StringComparison.Ordinal)))
+                        if (owner != Plugin.PluginGuid && (owner == null || !owner.StartsWith("com.Fire.", StringComparison.Ordinal)))
                             foreign.Add(m + " by " + owner);
                 }
                 if (foreign.Count > 0)

@@ -767,7 +767,7 @@ namespace OblaLin.Fixes
                 {
                     foreach (Patch patch in patches.Prefixes)
                     {
-                        if (patch.owner != "com.Fire.OblaLin" && !owners.Contains(patch.owner))
+                        if (patch.owner != Plugin.PluginGuid && !owners.Contains(patch.owner))
                         {
                             owners.Add(patch.owner);
                         }

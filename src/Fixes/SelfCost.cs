@@ -143,7 +143,7 @@ namespace OblaLin.Fixes
                     {
                         // The id must be the one this mod patches under, because TryInstall keeps
                         // only patches whose owner equals it.
-                        StartInstall(new Harmony("com.Fire.OblaLin"));
+                        StartInstall(new Harmony(Plugin.PluginGuid));
                         what = s_installed ? "timers installed now" : "timers install once the player has arrived";
                     }
                     catch (Exception e)
@@ -444,7 +444,7 @@ namespace OblaLin.Fixes
                     }
                     StringBuilder ab = new StringBuilder();
                     ab.Append(string.Format("[SelfCost] allocations, last {0:0} s: this mod {1:0.0} KB/s ({2}); top: ",
-                        ReportSeconds, totalBytes / 1024d / 30d, AllocCounter));
+                        ReportSeconds, totalBytes / 1024d / ReportSeconds, AllocCounter));
                     for (int i = 0; i < byBytes.Count && i < 10; i++)
                     {
                         Row row = byBytes[i];
@@ -456,7 +456,7 @@ namespace OblaLin.Fixes
                         {
                             ab.Append(", ");
                         }
-                        ab.Append(row.Name).Append(' ').Append((row.Bytes / 1024d / 30d).ToString("0.0"))
+                        ab.Append(row.Name).Append(' ').Append((row.Bytes / 1024d / ReportSeconds).ToString("0.0"))
                           .Append(" KB/s (").Append(row.Calls > 0L ? (row.Bytes / row.Calls).ToString() : "0").Append(" B/call)");
                     }
                     Plugin.Log.LogDebug(ab.ToString());
@@ -502,7 +502,7 @@ namespace OblaLin.Fixes
                 try
                 {
                     // Same id rule as in SettingChanged: with another id, no hooks would be found.
-                    StartInstall(new Harmony("com.Fire.OblaLin"));
+                    StartInstall(new Harmony(Plugin.PluginGuid));
                 }
                 catch (Exception e)
                 {

@@ -40,7 +40,7 @@ static class TailFrameRate
     static bool On => Enabled != null && Enabled.Value && s_applied;
 
     // clamp the frame time at 120 ms, so one hitch frame does not snap a chain
-    [HarmonyPrefix, HarmonyPriority(800)]
+    [HarmonyPrefix, HarmonyPriority(Priority.First)]
     static void Prefix(ref float dt)
     {
         // Clamps only when the transpiler ran (On). The changed dt is the argument the body reads,

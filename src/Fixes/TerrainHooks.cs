@@ -34,12 +34,12 @@ internal static class TerrainHooks
     private static class RegenerateFirst
     {
         /// <summary>
-        /// 800 runs ahead of default-priority prefixes. If it returns false, Regenerate is skipped
+        /// Priority.First runs ahead of default-priority prefixes. If it returns false, Regenerate is skipped
         /// and the later prefixes see __runOriginal as false; after a throw the original still
         /// runs.
         /// </summary>
         [HarmonyPrefix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static bool Prefix(Heightmap __instance)
         {
             try
@@ -87,7 +87,7 @@ internal static class TerrainHooks
     {
         [HarmonyPrefix]
         // Low priority: runs after the other prefixes.
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         private static void Prefix(Heightmap __instance, bool __runOriginal)
         {
             try
@@ -142,7 +142,7 @@ internal static class TerrainHooks
     private static class RenderShortcuts
     {
         [HarmonyPrefix]
-        [HarmonyPriority(0)]   // after the other prefixes
+        [HarmonyPriority(Priority.Last)]   // after the other prefixes
         private static bool Prefix(Heightmap __instance, bool __runOriginal,
             out TerrainRenderShortcuts.State __state)
         {
@@ -162,7 +162,7 @@ internal static class TerrainHooks
         }
 
         [HarmonyPostfix]
-        [HarmonyPriority(800)]   // before the other postfixes
+        [HarmonyPriority(Priority.First)]   // before the other postfixes
         private static void Postfix(Heightmap __instance,
             TerrainRenderShortcuts.State __state, bool __runOriginal)
         {
@@ -175,7 +175,7 @@ internal static class TerrainHooks
         }
 
         [HarmonyPostfix]
-        [HarmonyPriority(0)]   // after the other postfixes
+        [HarmonyPriority(Priority.Last)]   // after the other postfixes
         private static void AfterPostfixes(Heightmap __instance,
             TerrainRenderShortcuts.State __state, bool __runOriginal)
         {

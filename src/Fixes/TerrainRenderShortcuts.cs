@@ -140,7 +140,7 @@ namespace OblaLin.Fixes
             {
                 foreach (Patch pf in p.Postfixes)
                 {
-                    if (pf.owner == "com.Fire.OblaLin")
+                    if (pf.owner == Plugin.PluginGuid)
                     {
                         continue;
                     }
@@ -170,7 +170,7 @@ namespace OblaLin.Fixes
                 // Any foreign transpiler blocks off main as well.
                 foreach (Patch pf in p.Transpilers)
                 {
-                    if (pf.owner != "com.Fire.OblaLin")
+                    if (pf.owner != Plugin.PluginGuid)
                     {
                         unknownPostfix = true;
                     }
@@ -192,7 +192,7 @@ namespace OblaLin.Fixes
             {
                 foreach (Patch pf in p.Transpilers)
                 {
-                    if (pf.owner != "com.Fire.OblaLin" && !owners.Contains(pf.owner))
+                    if (pf.owner != Plugin.PluginGuid && !owners.Contains(pf.owner))
                     {
                         owners.Add(pf.owner);
                     }

@@ -115,7 +115,7 @@ internal static class WearNTearHub
     private const byte CalmSkip = 255;
     /// <summary>
     /// CalmRecord and CalmVerifying double as the UpdateWear state codes 3 and 4, which the postfix
-    /// tests with &gt;= 3. CalmSkip is tested as the literal 255.
+    /// tests with &gt;= CalmRecord.
     /// </summary>
     private const byte CalmRecord = 3;
     private const byte CalmVerifying = 4;
@@ -1118,7 +1118,7 @@ internal static class WearNTearHub
                 try
                 {
                     byte st = CalmPart(__instance, time);
-                    if (st == 255) return false;
+                    if (st == CalmSkip) return false;
                     // s_calmVisiting marks the piece, so a support clear during its own visit is
                     // not counted as a lost memo.
                     if (st != 0) { __state = st; s_calmVisiting = __instance; return true; }
@@ -1161,10 +1161,10 @@ internal static class WearNTearHub
         private static void Postfix(WearNTear __instance, float time, byte __state)
         {
             if (__state == 0) return;
-            if (__state >= 3) // owner visits: set the calm memo / read the calm verifier result
+            if (__state >= CalmRecord) // owner visits: set the calm memo / read the calm verifier result
             {
                 s_calmVisiting = null;
-                try { CalmAfter(__instance, time, __state == 4); }
+                try { CalmAfter(__instance, time, __state == CalmVerifying); }
                 catch (Exception ex) { F11Break("UpdateWear after", ex); }
                 return;
             }

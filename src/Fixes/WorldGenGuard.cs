@@ -86,7 +86,7 @@ namespace OblaLin.Fixes
                     {
                         // Our own Harmony id is skipped before the plugin lookup, so it is never
                         // listed, not even in 'ours'.
-                        if (p == null || p.owner == "com.Fire.OblaLin") continue;
+                        if (p == null || p.owner == Plugin.PluginGuid) continue;
                         // Produces the same biome points as ours, so it is tolerated.
                         if (p.owner == "valheimmods.ValPerfPatcher" && m.Name == "GenerateBiomePoints")
                         {

@@ -732,7 +732,7 @@ internal static class WorldLoad
                 if (loadInfo is not null)
                 {
                     foreach (var p in loadInfo.Prefixes)
-                        if (p.owner != "com.Fire.OblaLin")
+                        if (p.owner != Plugin.PluginGuid)
                         {
                             foreign++;
                             feeding.Add($"{p.owner} prefix");
@@ -741,7 +741,7 @@ internal static class WorldLoad
                     // A postfix or finalizer that waits for the prefixes ("__runOriginal") depends on the
                     // original body; the rest read the loaded object after the load.
                     foreach (var p in loadInfo.Postfixes)
-                        if (p.owner != "com.Fire.OblaLin")
+                        if (p.owner != Plugin.PluginGuid)
                         {
                             if (TakesRunOriginal(p))
                             {
@@ -756,7 +756,7 @@ internal static class WorldLoad
                         }
 
                     foreach (var p in loadInfo.Finalizers)
-                        if (p.owner != "com.Fire.OblaLin")
+                        if (p.owner != Plugin.PluginGuid)
                         {
                             if (TakesRunOriginal(p))
                             {

@@ -79,7 +79,7 @@ namespace OblaLin.Fixes
                 HarmonyLib.Patches info = m != null ? Harmony.GetPatchInfo(m) : null;
                 if (info == null) continue;
                 foreach (Patch p in info.Prefixes)
-                    if (p.owner != "com.Fire.OblaLin" && !owners.Contains(p.owner)) owners.Add(p.owner);
+                    if (p.owner != Plugin.PluginGuid && !owners.Contains(p.owner)) owners.Add(p.owner);
             }
             s_standDown = owners.Count > 0;
             if (s_standDown)
