@@ -92,7 +92,7 @@ namespace OblaLin
             OblaLin.Terrain.TerrainPaintSeams.LogDebug = m => Log.LogDebug(m);
             VisEquipSkip.Bind(Config);
             GroundCheckReuse.Bind(Config);
-            { bool _unused = FfLog.DebugOn; } // created here: the toggle shows the panel when on (0.1.116)
+            _ = FfLog.DebugOn; // created here: the toggle shows the panel when on (0.1.116)
             AsyncDiskLog.Bind(Config);
             AsyncDiskLog.Install();
             TerrainCollisionSkip.Bind(Config);

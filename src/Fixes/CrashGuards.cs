@@ -53,8 +53,7 @@ namespace OblaLin.Fixes
                 int missing = 0;
                 if (__instance.m_resources != null)
                 {
-                    Piece.Requirement[] resources = __instance.m_resources;
-                    foreach (Piece.Requirement req in resources)
+                    foreach (Piece.Requirement req in __instance.m_resources)
                     {
                         if (req == null || req.m_resItem == null) missing++;
                     }

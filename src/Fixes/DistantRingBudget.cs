@@ -67,7 +67,7 @@ namespace OblaLin.Fixes
         private static void SortedBegin(List<ZDO> currentNearObjects)
         {
             // Only the pass over the distant list is budgeted.
-            s_inDistant = s_distant != null && (object)currentNearObjects == (object)s_distant;
+            s_inDistant = s_distant != null && currentNearObjects == s_distant;
         }
 
         [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.CreateObjectsSorted))]

@@ -206,7 +206,7 @@ namespace OblaLin.Fixes
             if (t.hasChanged || t.position.y < -4000f) return false;
             // a rigidbody has to be asleep
             Rigidbody body = f_body(sync);
-            if (body != null && !((bool?)body.IsSleeping() ?? true)) return false;
+            if (body != null && !body.IsSleeping()) return false;
             // prefabs whose objects woke within a second of parking are kept out
             int prefab = zdo.GetPrefab();
             if (s_blacklist.Contains(prefab)) return false;

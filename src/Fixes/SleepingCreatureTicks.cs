@@ -65,8 +65,7 @@ namespace OblaLin.Fixes
             var st = slot.Sleep ?? (slot.Sleep = new State());
             s_anyState = true;
 
-            MonsterAI ai;
-            bool sleeping = Sleeping(c, out ai);
+            bool sleeping = Sleeping(c, out _);
             if (sleeping != st.Slowed)
             {
                 st.Slowed = sleeping;
@@ -107,8 +106,7 @@ namespace OblaLin.Fixes
             // dead rules.
             if (Enabled == null || !Enabled.Value || !ai.IsSleeping()) return true;
             var c = ai.m_character;
-            MonsterAI own;
-            if (c == null || !Sleeping(c, out own)) return true;
+            if (c == null || !Sleeping(c, out _)) return true;
             var st = slot.Sleep ?? (slot.Sleep = new State());
             // With AiEvery 2, every other AI step runs, carrying both dts.
             if (++st.AiSkipped < AiEvery)

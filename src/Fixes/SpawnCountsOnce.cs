@@ -139,10 +139,9 @@ namespace OblaLin.Fixes
                 s_awaitScan = false;
                 s_listRef = sectorObjects;
 
-                int fc = Time.frameCount;
                 // Reuse needs the same spawn system, the same frame and the same sector: only
                 // lists of one zone within one tick share a scan.
-                if (ReferenceEquals(s_cacheOwner, s_in) && s_cacheFrame == fc && s_cacheZone.Equals(sector))
+                if (ReferenceEquals(s_cacheOwner, s_in) && s_cacheFrame == Time.frameCount && s_cacheZone.Equals(sector))
                 {
                     sectorObjects.AddRange(s_cache);
                     c_scansSaved++;

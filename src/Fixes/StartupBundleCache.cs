@@ -193,8 +193,7 @@ namespace OblaLin.Fixes
                 }
                 catch (Exception) { continue; }
                 // Named by an absolute-path hash, so two mods that ship the same file name never share or overwrite a copy.
-                string file = Hex(src) + ".lz4bundle";
-                string final = Path.Combine(s_dir, file);
+                string final = Path.Combine(s_dir, Hex(src) + ".lz4bundle");
                 // Recompressed to a temporary name and renamed only on success, so a half-written
                 // copy never sits under the name the index points to.
                 string temp = final + ".tmp";

@@ -309,8 +309,7 @@ namespace OblaLin.Fixes
                     else if (inst.Calls(setSpeed)) replacement = AccessTools.Method(typeof(SyncedAnimatorCache), nameof(WriteSpeed));
                     if (replacement == null) { yield return inst; continue; }
                     swapped++;
-                    var call = new CodeInstruction(OpCodes.Call, replacement) { labels = inst.labels, blocks = inst.blocks };
-                    yield return call;
+                    yield return new CodeInstruction(OpCodes.Call, replacement) { labels = inst.labels, blocks = inst.blocks };
                 }
                 // Unlike the heightmap transpilers, a count other than 4 only warns and keeps the
                 // rewrite.

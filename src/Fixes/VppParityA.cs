@@ -126,8 +126,7 @@ namespace OblaLin.Fixes
                 Plugin.Log.LogInfo($"[OblaLin] No Log Flood Standing On Ice: found {hits.Count} LookRotation call(s) in Character.UpdateWalking (expected 1; another mod may have fixed it already): left as it is");
                 return list;
             }
-            var swap = new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(IceStandStillFix), nameof(SlideRotation)));
-            list[hits[0]] = swap.MoveLabelsFrom(list[hits[0]]);
+            list[hits[0]] = new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(IceStandStillFix), nameof(SlideRotation))).MoveLabelsFrom(list[hits[0]]);
             // The slide vector is already on the stack, so loading this pushes the Character as
             // SlideRotation's second argument.
             list.Insert(hits[0], new CodeInstruction(OpCodes.Ldarg_0));

@@ -158,10 +158,9 @@ namespace OblaLin.Terrain
         internal static string ShotPose(Heightmap a, Heightmap b)
         {
             Vector3 mid = BorderMid(a);
-            float lift = mid.y;
             // The camera sits 4 m west, 6 m up and 12 m south. That gives d=(4,-6,12), a yaw of
             // 18.4 deg and a pitch of 25.4 deg, where a positive pitch looks down.
-            Vector3 camera = new Vector3(mid.x - 4f, lift + 6f, mid.z - 12f);
+            Vector3 camera = new Vector3(mid.x - 4f, mid.y + 6f, mid.z - 12f);
             Vector3 d = mid - camera;
             float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
             float pitch = Mathf.Atan2(-d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;

@@ -129,8 +129,7 @@ namespace UnityEngine
             }
             if (original is Component c)
             {
-                GameObject copy = c.gameObject.Clone(parent, worldPositionStays);
-                return (T)(Object)copy.GetComponent(c.GetType());
+                return (T)(Object)c.gameObject.Clone(parent, worldPositionStays).GetComponent(c.GetType());
             }
             T clone = (T)original.MemberwiseClone();
             clone.ResetId();

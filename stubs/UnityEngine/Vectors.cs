@@ -390,9 +390,8 @@ namespace UnityEngine
 
         static State Seed(int seed)
         {
-            uint s = (uint)seed;
             State st = new State();
-            st.s0 = s;
+            st.s0 = (uint)seed;
             st.s1 = st.s0 * 1812433253u + 1u;
             st.s2 = st.s1 * 1812433253u + 1u;
             st.s3 = st.s2 * 1812433253u + 1u;

@@ -233,12 +233,12 @@ namespace OblaLin.Tests
         // Types an A/B command and runs frames until its END line; returns the END line.
         private static string AbTest(string command, string tag)
         {
-            int had = GameFixture.Lines.ToList().Count(l => l.Contains("[" + tag + "] END"));
+            int had = GameFixture.Lines.Count(l => l.Contains("[" + tag + "] END"));
             Assert.Equal("", Cheat(command));
             // Some steps wait on real time (a 6 s poll), so the wait is bounded in real time too.
             var until = DateTime.UtcNow.AddSeconds(60);
-            while (DateTime.UtcNow < until && GameFixture.Lines.ToList().Count(l => l.Contains("[" + tag + "] END")) == had) GameHost.Frames(1);
-            return GameFixture.Lines.ToList().Last(l => l.Contains("[" + tag + "] "));
+            while (DateTime.UtcNow < until && GameFixture.Lines.Count(l => l.Contains("[" + tag + "] END")) == had) GameHost.Frames(1);
+            return GameFixture.Lines.Last(l => l.Contains("[" + tag + "] "));
         }
 
         // J202: the seven A/B self-tests run BEGIN, steps, END PASS, and leave their switches as they were.

@@ -412,8 +412,7 @@ namespace OblaLin.Tests
             var go = new GameObject("shelter");
             try
             {
-                var shelter = go.AddComponent<PlayerClothWindShelter>();
-                Assert.False(shelter.enabled);
+                Assert.False(go.AddComponent<PlayerClothWindShelter>().enabled);
                 Assert.Contains(GameFixture.Lines, l => l.StartsWith("[Debug") && l.Contains("PlayerClothWindShelter has no cloth"));
                 SmallFixes0159.ClothNoError.Value = false;
                 Assert.True(go.AddComponent<PlayerClothWindShelter>().enabled);
@@ -854,8 +853,7 @@ namespace OblaLin.Tests
         public void J147_PlayerPinsOnTop()
         {
             Minimap was = Minimap.instance;
-            var go = new GameObject("map");
-            var map = go.AddComponent<Minimap>();
+            var map = new GameObject("map").AddComponent<Minimap>();
             var root = new GameObject("pins").AddComponent<RectTransform>();
             var player = new GameObject("player_pin").AddComponent<RectTransform>();
             var other = new GameObject("other_pin").AddComponent<RectTransform>();

@@ -426,7 +426,7 @@ namespace OblaLin.Tests
             cs.UpdateGrass(0.02f, false, new Vector3(9f, 0f, 9f));
             SetStatic(typeof(GrassCensus), "s_next", 0.001f);
             cs.UpdateGrass(0.02f, false, new Vector3(9f, 0f, 9f));
-            Assert.Contains(GameFixture.Lines.ToArray(), l => l.Contains("[GrassCensus] 30 s: UpdateGrass standing") && l.Contains("over 2 frames, moving") && l.Contains("over 1 frames"));
+            Assert.Contains(GameFixture.Lines, l => l.Contains("[GrassCensus] 30 s: UpdateGrass standing") && l.Contains("over 2 frames, moving") && l.Contains("over 1 frames"));
         }
 
         // J184: gear updates are timed per instance and listed every 10 s.
@@ -470,7 +470,7 @@ namespace OblaLin.Tests
                 GameHost.Frames(2);
                 SetStatic(typeof(CharacterPathProbe), "s_next", 0.001f);
                 GameHost.Frames(1);
-                Assert.Contains(GameFixture.Lines.ToArray(), l => l.Contains("character steps") && System.Text.RegularExpressions.Regex.IsMatch(l, @"UpdateGroundTilt [\d.]+ \| [\d.]+ \(\d+/[1-9]"));
+                Assert.Contains(GameFixture.Lines, l => l.Contains("character steps") && System.Text.RegularExpressions.Regex.IsMatch(l, @"UpdateGroundTilt [\d.]+ \| [\d.]+ \(\d+/[1-9]"));
                 AccessTools.Method(typeof(ImpactEffect), "OnCollisionEnter").Invoke(rock, new object[] { new Collision { relativeVelocity = new Vector3(3f, 0f, 4f) } });
                 Assert.True(Logged(": rock hit ? at 5.0 m/s; routed RPCs handled inside it 0"));
             }
@@ -526,7 +526,7 @@ namespace OblaLin.Tests
                 SetStatic(typeof(OblaLin.Moved.RegenerateCensus), "s_nextReport", 0.001f);
                 GameHost.Frames(1);
                 // Built now or queued by the spread fix (as the shared world's state has it), both are counted.
-                Assert.Contains(GameFixture.Lines.ToArray(), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"\[RegenCensus\] 10 s: \d+ regenerates built, \d+ queued") && !l.Contains(": 0 regenerates built, 0 queued"));
+                Assert.Contains(GameFixture.Lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"\[RegenCensus\] 10 s: \d+ regenerates built, \d+ queued") && !l.Contains(": 0 regenerates built, 0 queued"));
                 Assert.True(Logged("direct <- ModsDiagnosticsTests.J187_RegenerateCensusCountsRebuilds"));
             }
             finally
@@ -708,7 +708,7 @@ namespace OblaLin.Tests
                 SetStatic(typeof(PlayerLoopTiming), "s_nextReport", 0L);
                 GameHost.Frames(1);
                 Assert.True(Logged("slow frame(s) over 5 ms"));
-                Assert.Contains(GameFixture.Lines.ToArray(), l => l.Contains("[FramePhases] slow-frame table") && l.Contains(" ms: Update "));
+                Assert.Contains(GameFixture.Lines, l => l.Contains("[FramePhases] slow-frame table") && l.Contains(" ms: Update "));
             }
             finally
             {

@@ -20,8 +20,7 @@ namespace OblaLin.Tests
 
         private static ZNetView NewView(string name)
         {
-            var go = new GameObject(name);
-            return go.AddComponent<ZNetView>();
+            return new GameObject(name).AddComponent<ZNetView>();
         }
 
         // J151: a view destroyed while ZNetScene still maps its ZDO to it is unregistered and its ZDO reset; off leaves the entry.
