@@ -555,14 +555,14 @@ internal static class AsyncDiskLog
                 }
                 // Taken from the first UnityLogListener. When it is missing, ULListener drops
                 // every Console line.
-                ConfigEntry<bool> fastCfg = null;
+                ConfigEntry<bool> consoleToUnity = null;
                 foreach (var l in Logger.Listeners)
                 {
                     if (l is UnityLogListener u)
                     {
                         s_replaced.Add(u);
-                        if (fastCfg == null)
-                            fastCfg = typeof(UnityLogListener).GetField(
+                        if (consoleToUnity == null)
+                            consoleToUnity = typeof(UnityLogListener).GetField(
                                 "LogConsoleToUnity",
                                 System.Reflection.BindingFlags.Instance |
                                 System.Reflection.BindingFlags.Public |
@@ -584,7 +584,7 @@ internal static class AsyncDiskLog
                     s_pumpGo.hideFlags = HideFlags.HideAndDontSave;
                     s_pumpGo.AddComponent<Pump>();
                 }
-                s_mine = new ULListener(fastCfg);
+                s_mine = new ULListener(consoleToUnity);
                 // Ours goes in before BepInEx's come out, so no line is missed.
                 Logger.Listeners.Add(s_mine);
                 foreach (var l in s_replaced)

@@ -99,10 +99,10 @@ namespace OblaLin.Fixes
             // matches is at least 1, so the divisions below never divide by zero, even when a
             // wildcard names nothing.
             int matches = wildcard ? Mathf.Max(1, WildcardMatches(prefabName)) : 1;
-            int wanted = MaxPerCommand.Value;        // 0 = no cap
+            int cap = MaxPerCommand.Value;        // 0 = no cap
             // With a cap of 1000 and 4 matches, each prefab gets at most 250. With PerFrame 50,
             // that is 12 per prefab a frame, and 250 takes 21 frames by ceiling division.
-            int total = wanted > 0 ? Mathf.Min(count, Mathf.Max(1, wanted / matches)) : count;
+            int total = cap > 0 ? Mathf.Min(count, Mathf.Max(1, cap / matches)) : count;
             int perFrame = Mathf.Max(1, PerFrame.Value / matches);
             int frames = (total + perFrame - 1) / perFrame;
             var job = new Job { Total = total, PerFrame = perFrame, Name = prefabName,

@@ -139,7 +139,7 @@ namespace OblaLin.Fixes
             {
                 return;
             }
-            int real = s_distant[sector];
+            int kept = s_distant[sector];
             int found = 0;
             var list = bySector[sector];
             if (list != null)
@@ -153,7 +153,7 @@ namespace OblaLin.Fixes
                 }
             }
             s_audited++;
-            if (found == real)
+            if (found == kept)
             {
                 return;
             }

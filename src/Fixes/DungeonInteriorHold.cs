@@ -455,10 +455,10 @@ internal static class DungeonInteriorHold
         if (!(viaRuns == src ? viaElements == src : viaElements != src && SameMembers(viaRuns, viaElements)))
         {
             c_runMismatch++;
-            var add = $"[OblaLin] [DungeonHold] run copy differs from the per-element filter (list {src.Count}): "
+            var msg = $"[OblaLin] [DungeonHold] run copy differs from the per-element filter (list {src.Count}): "
                 + $"run {(viaRuns == src ? "untouched" : viaRuns.Count + " kept")}, per-element {(viaElements == src ? "untouched" : viaElements.Count + " kept")}";
-            if (!s_runWarned) { s_runWarned = true; Plugin.Log.LogWarning(add); }
-            else Plugin.Log.LogDebug(add);
+            if (!s_runWarned) { s_runWarned = true; Plugin.Log.LogWarning(msg); }
+            else Plugin.Log.LogDebug(msg);
         }
     }
 

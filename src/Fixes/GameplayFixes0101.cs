@@ -161,11 +161,11 @@ namespace OblaLin.Fixes
                 if (!ShieldCredit.Value || __instance.m_damage <= __instance.m_totalAbsorbDamage ||
                     __instance.m_levelUpSkillOnBreak == default)
                     return true;
-                Character background = __instance.m_character;
+                Character wearer = __instance.m_character;
                 // The original runs for a self-cast shield, a creature caster, or a shield with no
                 // recorded caster.
-                if (background == null || !s_casters.TryGetValue(__instance, out Caster caster) ||
-                    caster.Zdo == background.GetZDOID() || !caster.Player)
+                if (wearer == null || !s_casters.TryGetValue(__instance, out Caster caster) ||
+                    caster.Zdo == wearer.GetZDOID() || !caster.Player)
                 {
                     c_creditVanilla++;
                     return true; // the wearer, a creature or an unknown caster: unchanged
@@ -179,8 +179,8 @@ namespace OblaLin.Fixes
                     return true; // a caster without these fixes would not handle the routed RPC
                 }
                 // The original IsDone is skipped, so its break effects are played here.
-                __instance.m_breakEffects.Create(background.GetCenterPoint(), background.transform.rotation,
-                    background.transform, background.GetRadius() * 2f);
+                __instance.m_breakEffects.Create(wearer.GetCenterPoint(), wearer.transform.rotation,
+                    wearer.transform, wearer.GetRadius() * 2f);
                 if (mine)
                 {
                     me.GetSkills()?.RaiseSkill(__instance.m_levelUpSkillOnBreak, __instance.m_levelUpSkillFactor);

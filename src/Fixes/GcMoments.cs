@@ -583,7 +583,7 @@ namespace OblaLin.Fixes
 
             // Zones around where you teleported from that are NOT near the current
             // zone and still loaded: 0 means the old area is really gone.
-            private int OldZonesLoaded(Vector2s now)
+            private int OldZonesLoaded(Vector2s currentZone)
             {
                 ZoneSystem zs = ZoneSystem.instance;
                 if (zs == null || ZNet.instance == null) return 0;
@@ -598,7 +598,7 @@ namespace OblaLin.Fixes
                 {
                     // Zones within reach of the current zone stay loaded for the new area, so only
                     // zones outside it count as the old area.
-                    if (Math.Abs(x - now.x) <= near && Math.Abs(y - now.y) <= near) continue;
+                    if (Math.Abs(x - currentZone.x) <= near && Math.Abs(y - currentZone.y) <= near) continue;
                     if (zs.IsZoneLoaded(new Vector2s(x, y))) left++;
                 }
                 return left;

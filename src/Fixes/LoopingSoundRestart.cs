@@ -68,12 +68,12 @@ namespace OblaLin.Fixes
             AudioMan audio = AudioMan.instance;
             if (audio == null)
                 return;
-            List<ZSFX> looping2 = Looping(audio);
-            if (looping2 != null && looping2.Remove(__instance))
+            List<ZSFX> listed = Looping(audio);
+            if (listed != null && listed.Remove(__instance))
             {
                 // Repeats until every entry is gone, including duplicates added before this fix
                 // ran.
-                while (looping2.Remove(__instance)) { } // drop any further entries of it too
+                while (listed.Remove(__instance)) { } // drop any further entries of it too
                 Once("off", $"looping sound {__instance.name} turned off; unlisted until it plays again");
             }
         }

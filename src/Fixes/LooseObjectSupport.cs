@@ -113,10 +113,10 @@ namespace OblaLin.Fixes
             s_index(moved) = i;
             s_all.RemoveAt(last);
             s_index(sp) = -1;
-            List<StaticPhysics> key;
-            if (!s_parkedByZone.TryGetValue(zone, out key))
-                s_parkedByZone[zone] = key = new List<StaticPhysics>(32);
-            key.Add(sp);
+            List<StaticPhysics> parkedHere;
+            if (!s_parkedByZone.TryGetValue(zone, out parkedHere))
+                s_parkedByZone[zone] = parkedHere = new List<StaticPhysics>(32);
+            parkedHere.Add(sp);
             s_parked.Add(sp);
             c_parked++;
             if (!s_saidPark)
@@ -141,15 +141,15 @@ namespace OblaLin.Fixes
 
         private static void WakeZone(long key)
         {
-            List<StaticPhysics> stay;
-            if (!s_parkedByZone.TryGetValue(key, out stay) || stay.Count == 0)
+            List<StaticPhysics> parked;
+            if (!s_parkedByZone.TryGetValue(key, out parked) || parked.Count == 0)
                 return;
-            for (int i = 0; i < stay.Count; i++)
+            for (int i = 0; i < parked.Count; i++)
             {
-                WakeOne(stay[i]);
-                s_parked.Remove(stay[i]);
+                WakeOne(parked[i]);
+                s_parked.Remove(parked[i]);
             }
-            stay.Clear();
+            parked.Clear();
         }
 
         internal static void WakeAll(string why)
@@ -422,12 +422,12 @@ namespace OblaLin.Fixes
                                 WakeOne(sp);
                                 s_parked.Remove(sp);
                                 Mark back;
-                                List<StaticPhysics> key;
+                                List<StaticPhysics> parkedHere;
                                 // Keeps the zone lists in step with s_parked, so a re-park does
                                 // not leave a duplicate entry.
                                 if (s_marks.TryGetValue(sp, out back) &&
-                                    s_parkedByZone.TryGetValue(back.Zone, out key))
-                                    key.Remove(sp);
+                                    s_parkedByZone.TryGetValue(back.Zone, out parkedHere))
+                                    parkedHere.Remove(sp);
                             }
                         }
                     }

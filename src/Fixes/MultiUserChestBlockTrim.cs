@@ -107,12 +107,12 @@ internal static class MultiUserChestBlockTrim
         if (table == null) return "MultiUserChest's record list is null";
         // a typed delegate and not MethodInfo.Invoke: "block" is known only at
         // runtime, so the generic's parameter is a Type value.
-        Delegate blk = Delegate.CreateDelegate(
+        Delegate anyBlocked = Delegate.CreateDelegate(
             typeof(Func<,>).MakeGenericType(block, typeof(bool)), null, blocked);
         // The constructor arguments fit Dictionary<Inventory, TBlock> and Func<TBlock, bool>
         // because both were built from the same block type.
         s_trim = (ITrimmer)Activator.CreateInstance(
-            typeof(Trimmer<>).MakeGenericType(block), table, blk);
+            typeof(Trimmer<>).MakeGenericType(block), table, anyBlocked);
         return null;
     }
 

@@ -133,14 +133,14 @@ namespace OblaLin.Fixes
         private static void Audit()
         {
             var shared = new Dictionary<string, List<string>>(); // our feature -> sample methods another mod also patches
-            int shareM = 0, warns = 0, patched = 0;
+            int sharedMethods = 0, warns = 0, patched = 0;
             // Only methods that carry at least one of our patches get counted or reported; foreign
             // patches come into it only on those methods.
             foreach (MethodBase m in Harmony.GetAllPatchedMethods())
             {
                 Patches info = Harmony.GetPatchInfo(m);
                 if (info == null) continue;
-                var besides = new HashSet<string>();
+                var ourFeatures = new HashSet<string>();
                 // Sorted with an ordinal comparer so the "also ..." list comes out in the same
                 // order every run.
                 var others = new SortedSet<string>(StringComparer.Ordinal);
@@ -155,7 +155,7 @@ namespace OblaLin.Fixes
                         if (IsOurs(p.owner))
                         {
                             fromUs = true;
-                            if (p.PatchMethod != null) besides.Add(FeatureOf(p.PatchMethod));
+                            if (p.PatchMethod != null) ourFeatures.Add(FeatureOf(p.PatchMethod));
                         }
                         else others.Add(p.owner ?? "?");
                     }
@@ -164,9 +164,9 @@ namespace OblaLin.Fixes
                 if (!fromUs) continue;
                 patched++;
                 if (others.Count == 0) continue; // only OblaLin here
-                shareM++;
+                sharedMethods++;
                 string sample = MethodName(m) + " (also " + string.Join(", ", others) + ")";
-                foreach (string feature in besides)
+                foreach (string feature in ourFeatures)
                 {
                     if (!shared.TryGetValue(feature, out List<string> list)) shared[feature] = list = new List<string>();
                     // At most 32 samples per feature are kept. The count printed for a feature is
@@ -191,12 +191,12 @@ namespace OblaLin.Fixes
                     warns++;
                     // One warning per foreign skip-capable prefix. It names every one of our
                     // features on the method.
-                    Plugin.Log.LogWarning("[OblaLin] [PatchAudit] " + string.Join(" / ", besides) + ": " + MethodName(m) + " has a prefix from '" + p.owner + "' (" + p.PatchMethod.DeclaringType?.Name + "." + p.PatchMethod.Name + ") that can skip the game method; " + why + ". If that fix seems not to work with this mod installed, this is why.");
+                    Plugin.Log.LogWarning("[OblaLin] [PatchAudit] " + string.Join(" / ", ourFeatures) + ": " + MethodName(m) + " has a prefix from '" + p.owner + "' (" + p.PatchMethod.DeclaringType?.Name + "." + p.PatchMethod.Name + ") that can skip the game method; " + why + ". If that fix seems not to work with this mod installed, this is why.");
                 }
             }
             foreach (KeyValuePair<string, List<string>> kv in shared)
                 Plugin.Log.LogInfo(string.Format("[OblaLin] [PatchAudit] {0}: shares {1} game method(s) with other mods: {2}", kv.Key, kv.Value.Count, string.Join("; ", kv.Value)));
-            Plugin.Log.LogInfo(string.Format("[OblaLin] [PatchAudit] done: OblaLin patches {0} game method(s); {1} also patched by other mods; {2} skip-capable foreign prefix warning(s)", patched, shareM, warns) + (SafePatching.DisabledGroups.Count > 0 ? "; disabled at start: " + string.Join(", ", SafePatching.DisabledGroups) : ""));
+            Plugin.Log.LogInfo(string.Format("[OblaLin] [PatchAudit] done: OblaLin patches {0} game method(s); {1} also patched by other mods; {2} skip-capable foreign prefix warning(s)", patched, sharedMethods, warns) + (SafePatching.DisabledGroups.Count > 0 ? "; disabled at start: " + string.Join(", ", SafePatching.DisabledGroups) : ""));
         }
 
         /// <summary>

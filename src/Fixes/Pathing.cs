@@ -264,10 +264,10 @@ namespace OblaLin.Fixes
             // All 16 matrix elements are hashed by their bits, so any move, rotation or scale
             // counts as a change. Because the bits are compared, 0 and -0 also differ.
             for (int i = 0; i < 16; i++) h = Mix(h, (uint)FloatBits.Of(m[i]));
-            Vector3 z = s.size;
-            h = Mix(h, (uint)FloatBits.Of(z.x));
-            h = Mix(h, (uint)FloatBits.Of(z.y));
-            h = Mix(h, (uint)FloatBits.Of(z.z));
+            Vector3 size = s.size;
+            h = Mix(h, (uint)FloatBits.Of(size.x));
+            h = Mix(h, (uint)FloatBits.Of(size.y));
+            h = Mix(h, (uint)FloatBits.Of(size.z));
             return h;
         }
 

@@ -130,22 +130,22 @@ namespace OblaLin.Fixes
             }
         }
 
-        private static void Check(ZSFX __instance)
+        private static void Check(ZSFX z)
         {
-            if (!__instance.isActiveAndEnabled) return;
-            AudioSource src = __instance.m_audioSource;
+            if (!z.isActiveAndEnabled) return;
+            AudioSource src = z.m_audioSource;
             if (src == null || !src.loop) return;
-            s_state.TryGetValue(__instance, out State st);
+            s_state.TryGetValue(z, out State st);
             bool wasPaused = st != null && st.Paused;
             // Delayed or fading loops are left to ZSFX; one paused earlier is resumed.
-            if (__instance.m_delay >= 0f || __instance.m_fadeOutTimer >= 0f) { if (wasPaused) Resume(src, st); return; }
+            if (z.m_delay >= 0f || z.m_fadeOutTimer >= 0f) { if (wasPaused) Resume(src, st); return; }
             bool tooFar = false;
             if (src.spatialBlend > 0f && src.maxDistance > 0f && HaveCamera())
             {
                 float audible = src.maxDistance + 2f;
-                tooFar = (__instance.transform.position - s_cam).sqrMagnitude > audible * audible;
+                tooFar = (z.transform.position - s_cam).sqrMagnitude > audible * audible;
             }
-            bool faded = __instance.m_disabledFromConcurrency && __instance.m_concurrencyVolumeModifier <= 0.001f;
+            bool faded = z.m_disabledFromConcurrency && z.m_concurrencyVolumeModifier <= 0.001f;
             if (tooFar || faded)
             {
                 // Only a playing source is paused, so Resume never unpauses a source that this
@@ -154,7 +154,7 @@ namespace OblaLin.Fixes
                 {
                     // An entry is made only on the first pause, so loops that are never far away
                     // never get one.
-                    if (st == null) st = s_state.GetOrCreateValue(__instance);
+                    if (st == null) st = s_state.GetOrCreateValue(z);
                     src.Pause();
                     st.Paused = true;
                     s_paused++; s_pausedNow++;

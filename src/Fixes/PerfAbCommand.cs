@@ -93,17 +93,17 @@ namespace OblaLin.Fixes
 				{
 					// Args[0] is the command word itself. Lowercasing makes switch names and
 					// on/off/clear case-insensitive, and a missing argument becomes "".
-					string what = args.Args.Length > 1 ? args.Args[1].ToLowerInvariant() : "";
+					string name = args.Args.Length > 1 ? args.Args[1].ToLowerInvariant() : "";
 					string state = args.Args.Length > 2 ? args.Args[2].ToLowerInvariant() : "";
-					string reply = Run(what, state);
+					string reply = Run(name, state);
 					// The context can be null, so the reply may reach only the log.
 					args.Context?.AddString(Tag + reply);
-					Plugin.Log.LogDebug(Tag + "fires_fix " + what + " " + state + ": " + reply);
+					Plugin.Log.LogDebug(Tag + "fires_fix " + name + " " + state + ": " + reply);
 				},
 				isCheat: true);
 		}
 
-		private static string Run(string name, string what)
+		private static string Run(string name, string arg)
 		{
 			if (name == "grass_reset")
 			{
@@ -111,7 +111,7 @@ namespace OblaLin.Fixes
 				float radius;
 				// Parsed with the invariant culture, so "12.5" reads the same on every locale; no
 				// number or an unreadable one gives 32 m.
-				radius = float.TryParse(what, NumberStyles.Float, CultureInfo.InvariantCulture, out radius) ? radius : 32f;
+				radius = float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out radius) ? radius : 32f;
 				ClutterSystem.instance.ResetGrass(Player.m_localPlayer.transform.position, radius);
 				return "grass within " + radius.ToString("0") + " m marked for rebuild";
 			}
@@ -119,7 +119,7 @@ namespace OblaLin.Fixes
 			{
 				float seconds;
 				// A missing, unreadable, zero or negative length gives a 20 s window.
-				return GcAllocWindow.Start(float.TryParse(what, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) && seconds > 0 ? seconds : 20f);
+				return GcAllocWindow.Start(float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) && seconds > 0 ? seconds : 20f);
 			}
 			if (name == "cleanup_now")
 			{
@@ -138,11 +138,11 @@ namespace OblaLin.Fixes
 				return "unknown switch '" + name + "' (fires_fix list names them all)";
 			// Only on, off and clear change anything. Any other state, including none, reports the
 			// current value and where it comes from.
-			if (what == "on" || what == "off")
+			if (arg == "on" || arg == "off")
 			{
-				s_overrides[name] = what == "on";
+				s_overrides[name] = arg == "on";
 			}
-			else if (what == "clear")
+			else if (arg == "clear")
 			{
 				s_overrides.Remove(name);
 			}

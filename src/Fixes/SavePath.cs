@@ -1031,24 +1031,24 @@ internal static class SavePath
                 return;                              // retry next frame
             }
             Moved = true;
-            string cF = ReferenceEquals(cutChunk, a) ? "A" : "C", uF = ReferenceEquals(cutChunk, a) ? "C" : "A";
-            Move("M1 clean->cut (case a)", "B", cF, "clean", "cut");
-            Move("M2 uncut->clean (case b)", uF, "D", "uncut", "clean");
+            string cutGroup = ReferenceEquals(cutChunk, a) ? "A" : "C", uncutGroup = ReferenceEquals(cutChunk, a) ? "C" : "A";
+            Move("M1 clean->cut (case a)", "B", cutGroup, "clean", "cut");
+            Move("M2 uncut->clean (case b)", uncutGroup, "D", "uncut", "clean");
             Move("M3 clean->empty", "F", "E", "clean", "empty");
-            Move("M4 uncut->empty", uF, "G", "uncut", "empty");
-            Move("M5 cut->uncut", cF, uF, "cut", "uncut");
-            Move("M6 cut->clean", cF, "H", "cut", "clean");
+            Move("M4 uncut->empty", uncutGroup, "G", "uncut", "empty");
+            Move("M5 cut->uncut", cutGroup, uncutGroup, "cut", "uncut");
+            Move("M6 cut->clean", cutGroup, "H", "cut", "clean");
             // Destroy in an uncut chunk: the marker may be found 0 or 1 times.
-            List<ZDO> u = Groups[uF];
+            List<ZDO> u = Groups[uncutGroup];
             if (u.Count > 0)
             {
                 ZDO z = u[0]; u.RemoveAt(0); Expect[z.GetLong(s_markHash, 0)] = "0-1";
                 ZDOMan.instance.DestroyZDO(z);
-                Cases.Add("M7 destroy in " + uF + "(uncut): marker " + z.GetLong(s_markHash, 0) + " may be 0 or 1");
+                Cases.Add("M7 destroy in " + uncutGroup + "(uncut): marker " + z.GetLong(s_markHash, 0) + " may be 0 or 1");
             }
             // Create in the cut chunk: the marker may be found 0 or 1 times.
-            ZDO z2 = Create(cF); Expect[z2.GetLong(s_markHash, 0)] = "0-1";
-            Cases.Add("M8 create in " + cF + "(cut): marker " + z2.GetLong(s_markHash, 0) + " may be 0 or 1");
+            ZDO z2 = Create(cutGroup); Expect[z2.GetLong(s_markHash, 0)] = "0-1";
+            Cases.Add("M8 create in " + cutGroup + "(cut): marker " + z2.GetLong(s_markHash, 0) + " may be 0 or 1");
         }
 
         // Logs the cases, writes the expectations and checks the chunk files

@@ -56,21 +56,21 @@ namespace OblaLin.Fixes
             {
                 return false;
             }
-            float age = w.m_createTime;
+            float createdAt = w.m_createTime;
             // A negative creation time is never held, so the game's check runs at once for such a
             // piece.
-            if (age < 0f)
+            if (createdAt < 0f)
             {
                 return false;
             }
             // The piece's age in seconds. With the default cap of 60, a piece is held only until
             // it is 90 s old, and from then on the game always checks it.
-            float age2 = Time.time - age;
-            if (age2 > GraceSeconds + MaxHoldSeconds.Value)
+            float age = Time.time - createdAt;
+            if (age > GraceSeconds + MaxHoldSeconds.Value)
             {
                 // This counts a release only during the first 1.5 s past the cap, so pieces
                 // released long ago are not counted again on every later check.
-                if (age2 < GraceSeconds + MaxHoldSeconds.Value + 1.5f)
+                if (age < GraceSeconds + MaxHoldSeconds.Value + 1.5f)
                 {
                     c_capped++;
                 }
@@ -569,8 +569,8 @@ namespace OblaLin.Fixes
                     // Only successful installs update the smoothed cost, which moves 20% of the
                     // way toward each new sample. For example, an average of 4 ms and a sample of
                     // 9 ms give 5 ms.
-                    float z = (float)((System.Diagnostics.Stopwatch.GetTimestamp() - tz) * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
-                    s_pokeCostMs = s_pokeCostMs < 0f ? z : s_pokeCostMs + 0.2f * (z - s_pokeCostMs);
+                    float costMs = (float)((System.Diagnostics.Stopwatch.GetTimestamp() - tz) * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+                    s_pokeCostMs = s_pokeCostMs < 0f ? costMs : s_pokeCostMs + 0.2f * (costMs - s_pokeCostMs);
                     s_byPlay++;
                     break;
                 }

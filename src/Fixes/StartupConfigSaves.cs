@@ -60,7 +60,7 @@ namespace OblaLin.Fixes
             cfg.SaveOnConfigSet = true;
             // The one write still made is subtracted. Example: 40 settings bound since BeginOwn
             // gives 39 writes avoided, logged as 1 write instead of 40.
-            int bindCalls = Math.Max(0, cfg.Count - s_ownEntriesBefore - 1);
+            int writesAvoided = Math.Max(0, cfg.Count - s_ownEntriesBefore - 1);
             var w = Stopwatch.StartNew();
             try { cfg.Save(); }
             catch (Exception e)
@@ -71,9 +71,9 @@ namespace OblaLin.Fixes
             w.Stop();
             double ms = w.Elapsed.TotalMilliseconds;
             Plugin.Log.LogDebug("[Startup] own settings: " + (cfg.Count - s_ownEntriesBefore)
-                + " settings bound, 1 write instead of " + (bindCalls + 1) + "; "
+                + " settings bound, 1 write instead of " + (writesAvoided + 1) + "; "
                 + "one write took " + ms.ToString("F2") + " ms, so about "
-                + (bindCalls * ms / 1000.0).ToString("F3") + " s saved (bind phase " + s_ownTimer.Elapsed.TotalMilliseconds.ToString("F0") + " ms)");
+                + (writesAvoided * ms / 1000.0).ToString("F3") + " s saved (bind phase " + s_ownTimer.Elapsed.TotalMilliseconds.ToString("F0") + " ms)");
             s_ownTimer = null;
         }
 

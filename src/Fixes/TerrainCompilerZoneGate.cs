@@ -162,7 +162,7 @@ namespace OblaLin.Fixes
             int ring = Mathf.Max(Mathf.Abs(zone.x - refZone.x), Mathf.Abs(zone.y - refZone.y));
             // Distance between zone positions in metres.
             float dist = (ZoneSystem.GetZonePos(zone) - ZoneSystem.GetZonePos(refZone)).magnitude;
-            SimulationDistance near = ZNet.instance.GetSyncedSimulationDistance();
+            SimulationDistance synced = ZNet.instance.GetSyncedSimulationDistance();
             string simShown = "unreadable";
             // Any reflection failure leaves simShown as "unreadable" rather than throwing from a
             // ready check.
@@ -179,7 +179,7 @@ namespace OblaLin.Fixes
                 + "(ring {3} from reference zone {4},{5}, {6:0} m); near-list distance (ZNet synced) near {7}, far {8}, classic {9}; "
                 + "zone-loading distance (ZoneSystem) " + simShown + ". Created as soon as that zone loads; vanilla would create it now with no ground and its edits would never draw.",
                 s_held, zone.x, zone.y, ring, refZone.x, refZone.y, dist,
-                near.NearSimulationDistance, near.FarSimulationDistance, near.IsClassic);
+                synced.NearSimulationDistance, synced.FarSimulationDistance, synced.IsClassic);
             if (!s_warned)
             {
                 s_warned = true;

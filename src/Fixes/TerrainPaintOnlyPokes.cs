@@ -94,7 +94,7 @@ namespace OblaLin.Fixes
                 s_keptNew++;
                 return; // not built yet
             }
-            Mesh mesh = Mesh_or_null(__instance);
+            Mesh mesh = RenderMeshOrNull(__instance);
             if (mesh == null || mesh.vertexCount == 0)
             {
                 s_keptNew++;
@@ -112,7 +112,7 @@ namespace OblaLin.Fixes
             }
         }
 
-        private static Mesh Mesh_or_null(Heightmap h)
+        private static Mesh RenderMeshOrNull(Heightmap h)
         {
             // Any failure reading the field counts as an unbuilt tile, which keeps its full
             // rebuild.

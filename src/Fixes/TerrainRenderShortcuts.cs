@@ -135,7 +135,7 @@ namespace OblaLin.Fixes
             List<string> owners = new List<string>();
             bool colourPostfixes = false;
             bool readers = false;
-            bool unknownPostfix = false;
+            bool offMainBlocked = false;
             if (p != null)
             {
                 foreach (Patch pf in p.Postfixes)
@@ -159,7 +159,7 @@ namespace OblaLin.Fixes
                         }
                         else
                         {
-                            unknownPostfix = true;           // off main stands down too
+                            offMainBlocked = true;           // off main stands down too
                         }
                         if (!owners.Contains(pf.owner))
                         {
@@ -172,7 +172,7 @@ namespace OblaLin.Fixes
                 {
                     if (pf.owner != Plugin.PluginGuid)
                     {
-                        unknownPostfix = true;
+                        offMainBlocked = true;
                     }
                 }
             }
@@ -187,7 +187,7 @@ namespace OblaLin.Fixes
                         : "[OblaLin] [TerrainRender] no body readers on RebuildRenderMesh");
             }
             s_readers = readers;
-            s_offMainBlocked = unknownPostfix;
+            s_offMainBlocked = offMainBlocked;
             if (p != null)
             {
                 foreach (Patch pf in p.Transpilers)

@@ -768,13 +768,13 @@ namespace OblaLin.Fixes
             private static void Verify(Minimap m, Color32[] biome, Color32[] mask, float[] heights)
             {
                 int size = m.m_textureSize;
-                Exception ignore = null;
+                Exception singleThreadError = null;
                 Color32[] biome1 = new Color32[size * size], mask1 = new Color32[size * size];
                 Color[] heightTex1 = new Color[size * size];
                 float[] heights1 = new float[size * size];
                 // One worker runs all rows in order. A throw there is reported in the log line
                 // rather than stopping the build.
-                Fill(m, 0, size, biome1, mask1, heightTex1, heights1, 1, ref ignore);
+                Fill(m, 0, size, biome1, mask1, heightTex1, heights1, 1, ref singleThreadError);
                 int diffs = 0;
                 for (int i = 0; i < size * size; i++)
                 {
@@ -783,7 +783,7 @@ namespace OblaLin.Fixes
                     if (!biome[i].Equals(biome1[i]) || !mask[i].Equals(mask1[i]) || heights[i] != heights1[i]) diffs++;
                 }
                 Plugin.Log.LogInfo(string.Format("[OblaLin] [UiFrame] parallel map verify: {0} of {1} pixel(s) differ from the single-thread build{2}",
-                    diffs, size * size, ignore != null ? " (single-thread threw: " + ignore.Message + ")" : ""));
+                    diffs, size * size, singleThreadError != null ? " (single-thread threw: " + singleThreadError.Message + ")" : ""));
             }
         }
     }

@@ -45,9 +45,9 @@ namespace OblaLin.Fixes
             {
                 // Milliseconds per tick. At a frequency of 10,000,000 Hz, 5,000,000 ticks over
                 // 1,000 frames is 500 ms, shown as 0.500 ms/frame.
-                double ms = 1000.0 / Stopwatch.Frequency;
+                double msPerTick = 1000.0 / Stopwatch.Frequency;
                 return string.Format("{0} {1:0.000} ms/frame (avg {2:0.000}, max {3:0.00} ms, {4} calls)",
-                    name, frames > 0 ? Sum * ms / frames : 0, Calls > 0 ? Sum * ms / Calls : 0, Max * ms, Calls);
+                    name, frames > 0 ? Sum * msPerTick / frames : 0, Calls > 0 ? Sum * msPerTick / Calls : 0, Max * msPerTick, Calls);
             }
             public void Clear() { Sum = Max = 0; Calls = 0; }
         }

@@ -281,11 +281,11 @@ namespace OblaLin.Fixes
                 // Leave them all on top in the same relative order. When they already end the order,
                 // the move calls are skipped.
                 int first = root.childCount - s_top.Count;
-                bool moved = first >= 0;
-                for (int i = 0; moved && i < s_top.Count; i++) { moved = s_top[i].GetSiblingIndex() == first + i; }
+                bool alreadyAtEnd = first >= 0;
+                for (int i = 0; alreadyAtEnd && i < s_top.Count; i++) { alreadyAtEnd = s_top[i].GetSiblingIndex() == first + i; }
                 // Moving each pin to the end in list order rebuilds the same relative order at the
                 // tail.
-                if (!moved) { foreach (var t in s_top) { t.SetAsLastSibling(); } }
+                if (!alreadyAtEnd) { foreach (var t in s_top) { t.SetAsLastSibling(); } }
                 // The list is cleared so no Transform is held between frames.
                 s_top.Clear();
             }

@@ -232,10 +232,10 @@ internal static class WearNTearHub
     {
         // The array loop runs only with SupportContains on and an array source. Any other source,
         // or the key off, goes to Enumerable.Contains.
-        if (WearNTearVanilla0163.SupportContains.Value && source is Collider[] stencil)
+        if (WearNTearVanilla0163.SupportContains.Value && source is Collider[] colliders)
         {
-            for (int i = 0; i < stencil.Length; i++)
-                if (stencil[i] == value) return true;
+            for (int i = 0; i < colliders.Length; i++)
+                if (colliders[i] == value) return true;
             return false;
         }
         return source.Contains(value);

@@ -805,20 +805,20 @@ internal static class WorldLoad
             // persistent, 512 distant, bits 10-11 hold the type, 4096 says a rotation follows, and
             // 8192 says the position is stored as two values. Example: 4354 = 4096 + 256 + 2 gives
             // persistent, type 0, a full Vector3 position, a rotation and float values.
-            var num = pkg.ReadUShort();
-            z.Persistent = ((uint)num & 256U) != 0U;
-            z.Distant = ((uint)num & 512U) > 0U;
-            z.Type = (ZDO.ObjectType)((num >> 10) & 3);
-            var flag1 = ((uint)num & 8192U) > 0U;
-            var flag2 = ((uint)num & 4096U) > 0U;
+            var flags = pkg.ReadUShort();
+            z.Persistent = (flags & 256) != 0;
+            z.Distant = (flags & 512) != 0;
+            z.Type = (ZDO.ObjectType)((flags >> 10) & 3);
+            var packedPosition = (flags & 8192) != 0;
+            var hasRotation = (flags & 4096) != 0;
             // Older saves carry an extra pair before the position. It is read and dropped only to
             // keep the read position in step.
             if (!hasRevision)
                 pkg.ReadVector2s();
-            if (flag1)
+            if (packedPosition)
             {
-                var vector2s = pkg.ReadVector2s();
-                z.m_position = new Vector3(vector2s.x, 0.0f, vector2s.y);
+                var packed = pkg.ReadVector2s();
+                z.m_position = new Vector3(packed.x, 0.0f, packed.y);
             }
             else
             {
@@ -826,29 +826,29 @@ internal static class WorldLoad
             }
 
             z.m_prefab = pkg.ReadInt();
-            if (flag2)
+            if (hasRotation)
                 z.m_rotation = hasRevision ? pkg.ReadSmallRotation() : pkg.ReadVector3();
             // With a zero low byte no extra data follows, so the readers are not even bound.
-            if ((num & 255 /*0xFF*/) != 0)
+            if ((flags & 255 /*0xFF*/) != 0)
             {
                 BindReaders(pkg);
-                if (((uint)num & 1U) > 0U)
+                if ((flags & 1) != 0)
                 {
                     var type = (ZDOExtraData.ConnectionType)pkg.ReadByte();
-                    var num4 = pkg.ReadInt();
-                    ZDOExtraData.SetConnectionData(z.m_uid, type, num4);
+                    var connectionHash = pkg.ReadInt();
+                    ZDOExtraData.SetConnectionData(z.m_uid, type, connectionHash);
                 }
 
                 // These reads must stay in this order (float, vec3, quat, int, long, string, byte
                 // array) and after the connection block, because each one consumes the stream
                 // where the previous one stopped.
-                ZDODataHelper.ReadFromDisk((num & 2) != 0, pkg, version, ZDOExtraData.Type.Float, z.m_uid, s_rf, s_af);
-                ZDODataHelper.ReadFromDisk((num & 4) != 0, pkg, version, ZDOExtraData.Type.Vec3, z.m_uid, s_rv, s_av);
-                ZDODataHelper.ReadFromDisk((num & 8) != 0, pkg, version, ZDOExtraData.Type.Quat, z.m_uid, s_rq, s_aq);
-                ZDODataHelper.ReadFromDisk((num & 16) != 0, pkg, version, ZDOExtraData.Type.Int, z.m_uid, s_ri, s_ai);
-                ZDODataHelper.ReadFromDisk((num & 32) != 0, pkg, version, ZDOExtraData.Type.Long, z.m_uid, s_rl, s_al);
-                ZDODataHelper.ReadFromDisk((num & 64) != 0, pkg, version, ZDOExtraData.Type.String, z.m_uid, s_rs, s_as);
-                ZDODataHelper.ReadFromDisk((num & 128) != 0, pkg, version, ZDOExtraData.Type.ByteArray, z.m_uid, s_rb, s_ab);
+                ZDODataHelper.ReadFromDisk((flags & 2) != 0, pkg, version, ZDOExtraData.Type.Float, z.m_uid, s_rf, s_af);
+                ZDODataHelper.ReadFromDisk((flags & 4) != 0, pkg, version, ZDOExtraData.Type.Vec3, z.m_uid, s_rv, s_av);
+                ZDODataHelper.ReadFromDisk((flags & 8) != 0, pkg, version, ZDOExtraData.Type.Quat, z.m_uid, s_rq, s_aq);
+                ZDODataHelper.ReadFromDisk((flags & 16) != 0, pkg, version, ZDOExtraData.Type.Int, z.m_uid, s_ri, s_ai);
+                ZDODataHelper.ReadFromDisk((flags & 32) != 0, pkg, version, ZDOExtraData.Type.Long, z.m_uid, s_rl, s_al);
+                ZDODataHelper.ReadFromDisk((flags & 64) != 0, pkg, version, ZDOExtraData.Type.String, z.m_uid, s_rs, s_as);
+                ZDODataHelper.ReadFromDisk((flags & 128) != 0, pkg, version, ZDOExtraData.Type.ByteArray, z.m_uid, s_rb, s_ab);
             }
 
             c_zdos++;

@@ -426,16 +426,16 @@ namespace OblaLin.Moved
                     .Select(kv => $"{kv.Key} {kv.Value.Count * SampleEvery} (full {kv.Value.Full * SampleEvery} / paint {kv.Value.Paint * SampleEvery})");
                 LoggerOptions.LogDebug($"[RegenCensus] 10 s: {s_calls} regenerates built, {s_skipped} queued by an earlier prefix and not built "
                     + $"(sampled 1/{SampleEvery}, counts x{SampleEvery}): {string.Join(" | ", top)}");
-                int again = 0, under = 0;
+                int again = 0, afterEdit = 0;
                 foreach (Row row in s_repeats.Values)
                 {
                     again += row.Count;
-                    under += row.Repeat;
+                    afterEdit += row.Repeat;
                 }
                 var repTop = s_repeats.OrderByDescending(kv => kv.Value.Count).Take(6)
                     .Select(kv => $"{kv.Key} {kv.Value.Count} (edit between {kv.Value.Repeat}, no edit {kv.Value.Count - kv.Value.Repeat}; full {kv.Value.Full} / paint {kv.Value.Paint})");
                 LoggerOptions.LogDebug($"[RegenCensus] 10 s: same tile rebuilt again within {RepeatSeconds:F0} s (every call, not sampled): {again}, "
-                    + $"{under} after a real terrain edit, {again - under} with no edit" + (again > 0 ? ": " + string.Join(" | ", repTop) : ""));
+                    + $"{afterEdit} after a real terrain edit, {again - afterEdit} with no edit" + (again > 0 ? ": " + string.Join(" | ", repTop) : ""));
             }
             // Only rows and counts reset per window. Per-tile maps persist, so a repeat across a
             // window boundary is still seen.

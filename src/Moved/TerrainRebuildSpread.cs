@@ -434,10 +434,10 @@ internal static class TerrainRebuildSpread
         else
             SortCapturing(me);
 
-        int budget = 0;
+        int built = 0;
         int frame = Time.frameCount;
         int forced = 0;
-        float ms = OblaLin.Fixes.FrameHeadroom.Take("terrain", float.MaxValue, true);
+        float budgetMs = OblaLin.Fixes.FrameHeadroom.Take("terrain", float.MaxValue, true);
         long started = Stopwatch.GetTimestamp();
         s_draining = true;
         try
@@ -467,10 +467,10 @@ internal static class TerrainRebuildSpread
                         s_mergeNear++;
                 }
                 // Past the cap either after MaxPerFrame builds or once elapsed time reaches the
-                // headroom; budget > 0 means the first tile of a frame is never past the cap.
+                // headroom; built > 0 means the first tile of a frame is never past the cap.
                 // Example: with a Frequency of 10,000,000, 25,000 ticks is 2.5 ms.
-                bool forceIt = budget >= MaxPerFrame
-                    || (budget > 0 && (Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency >= ms);
+                bool forceIt = built >= MaxPerFrame
+                    || (built > 0 && (Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency >= budgetMs);
                 // A tile past the cap that has not yet waited MaxWaitFrames stays for a later
                 // frame; merge items reaching here are either waited or near the player.
                 if (forceIt && !waited && !item.Merge)
@@ -505,7 +505,7 @@ internal static class TerrainRebuildSpread
                     if (item.Full || !HasRenderMesh(item.Map))
                         item.Map.m_regenRequest = Heightmap.RegenRequest.Full;
                     item.Map.Regenerate();
-                    budget++;
+                    built++;
                     if (forceIt)
                         s_forced++;
                     tile = Stopwatch.GetTimestamp() - tile;

@@ -15,7 +15,7 @@ namespace OblaLin.Terrain
             site = new Site();
             why = null;
             // The nearest drawn tile within range whose east neighbour is not loaded.
-            Heightmap neighbour = null;
+            Heightmap tile = null;
             // The nearest drawn tile in range with no tile at its east neighbour's centre is
             // chosen.
             float best = float.MaxValue;
@@ -39,23 +39,23 @@ namespace OblaLin.Terrain
                 if (d < best && d <= range)
                 {
                     best = d;
-                    neighbour = hm;
+                    tile = hm;
                 }
             }
-            if (neighbour == null)
+            if (tile == null)
             {
                 why = $"no drawn vanilla tile within {range:0} m with an unloaded east neighbour (FAT voxel terrain here, or the whole area is loaded)";
                 return false;
             }
-            float s = neighbour.m_width * neighbour.m_scale;
+            float s = tile.m_width * tile.m_scale;
             // Half a span from the centre is the east border, so the point lies 1.5 m inside it. A
             // radius of 4 then reaches 2.5 m into the unloaded neighbour.
-            Vector3 p = neighbour.transform.position + new Vector3(s * 0.5f - 1.5f, 0f, 0f);
+            Vector3 p = tile.transform.position + new Vector3(s * 0.5f - 1.5f, 0f, 0f);
             float h;
-            neighbour.GetWorldHeight(p, out h);
+            tile.GetWorldHeight(p, out h);
             p.y = h;
             // Prefab is a label for the report only.
-            site = new Site { Tile = neighbour, Point = p, Prefab = "runtime TerrainOp (paint Dirt only)", Radius = PaintRadius };
+            site = new Site { Tile = tile, Point = p, Prefab = "runtime TerrainOp (paint Dirt only)", Radius = PaintRadius };
             return true;
         }
 

@@ -41,7 +41,7 @@ namespace OblaLin.Terrain
 
         // Slowest single tile rebuild in the reporting window, split into normals, SetNormals and tangents.
         private static long s_worstRebuildTicks;
-        private static long s_worstSplit0, s_worstSplit1, s_worstSplit2;
+        private static long s_worstNormalsTicks, s_worstSetNormalsTicks, s_worstTangentsTicks;
         private static bool s_worstRebuildAll;
         private static Vector3 s_worstRebuildAt;
 
@@ -125,9 +125,9 @@ namespace OblaLin.Terrain
                 s_worstRebuildAll ? "whole tile" : "edge ring",
                 s_worstRebuildAt.x,
                 s_worstRebuildAt.z,
-                s_worstSplit0 * usPerTick,
-                s_worstSplit1 * usPerTick,
-                s_worstSplit2 * usPerTick);
+                s_worstNormalsTicks * usPerTick,
+                s_worstSetNormalsTicks * usPerTick,
+                s_worstTangentsTicks * usPerTick);
         }
 
         private static void EnqueueEdge(Heightmap hm)
@@ -328,9 +328,9 @@ namespace OblaLin.Terrain
             }
         }
 
-        private static void ApplyNow(Heightmap __instance)
+        private static void ApplyNow(Heightmap hm)
         {
-            if (__instance == null)
+            if (hm == null)
             {
                 return;
             }
@@ -338,7 +338,7 @@ namespace OblaLin.Terrain
             {
                 // Remove consumes the marker, so one interior build saves exactly one full
                 // rebuild. The Count test skips the hash lookup while the set is empty.
-                bool interiorDone = s_interiorDone.Count > 0 && s_interiorDone.Remove(__instance);
+                bool interiorDone = s_interiorDone.Count > 0 && s_interiorDone.Remove(hm);
                 if (interiorDone && VerifyInterior())
                 {
                     // Verifies the first three tiles of the session, then every 50th tile that
@@ -346,7 +346,7 @@ namespace OblaLin.Terrain
                     // and restarts each log window.
                     if (s_interiorChecksTotal < 3 || s_interiorUsed % 50 == 0)
                     {
-                        CheckInterior(__instance);
+                        CheckInterior(hm);
                     }
                 }
                 if (interiorDone)
@@ -355,15 +355,15 @@ namespace OblaLin.Terrain
                 }
                 // A tile whose interior normals were already built only needs its edge ring.
                 // Otherwise the whole tile is rebuilt.
-                if (!Rebuild(__instance, !interiorDone))
+                if (!Rebuild(hm, !interiorDone))
                 {
                     return;
                 }
-                float size = __instance.m_width * __instance.m_scale;
-                Vector3 pos = __instance.transform.position;
+                float size = hm.m_width * hm.m_scale;
+                Vector3 pos = hm.transform.position;
                 foreach (Vector3 dir in s_sides)
                 {
-                    Heightmap neighbour = Neighbour(__instance, pos + dir * size);
+                    Heightmap neighbour = Neighbour(hm, pos + dir * size);
                     if (neighbour == null)
                     {
                         continue;
@@ -485,9 +485,9 @@ namespace OblaLin.Terrain
                 s_worstRebuildTicks = end - start;
                 s_worstRebuildAll = all;
                 s_worstRebuildAt = centre;
-                s_worstSplit0 = afterNormals - start;
-                s_worstSplit1 = afterSet - afterNormals;
-                s_worstSplit2 = end - afterSet;
+                s_worstNormalsTicks = afterNormals - start;
+                s_worstSetNormalsTicks = afterSet - afterNormals;
+                s_worstTangentsTicks = end - afterSet;
             }
             return true;
         }

@@ -22,7 +22,7 @@ namespace OblaLin.Terrain
             vanilla = null;
             neighbour = null;
             float worst = -1f;
-            int pairs = 0;
+            int tiles = 0;
             int stepped = 0;
             float stepMax = 0f;
             foreach (Heightmap hm in Heightmap.GetAllHeightmaps())
@@ -33,7 +33,7 @@ namespace OblaLin.Terrain
                 }
                 // This counts every drawn tile in range, not pairs. Zero means no drawn tile at
                 // all.
-                pairs++;
+                tiles++;
                 float span = hm.m_width * hm.m_scale;
                 // Tile positions are centres one span apart. Only the east neighbour is looked up,
                 // so each pair is found once, from its west tile.
@@ -62,9 +62,9 @@ namespace OblaLin.Terrain
             // The first reason that applies wins: no tiles, then only stepped pairs, then no
             // side-by-side pair.
             why = vanilla != null ? null :
-                pairs == 0 ? $"no drawn vanilla terrain tile within {range:0} m (FAT voxel terrain here: its zones mesh their own borders)" :
+                tiles == 0 ? $"no drawn vanilla terrain tile within {range:0} m (FAT voxel terrain here: its zones mesh their own borders)" :
                 stepped > 0 ? string.Format(CultureInfo.InvariantCulture, "{0} side-by-side vanilla pair(s) within {1:0} m, all with a HEIGHT step at the shared border (worst {2:0.00} m): a geometric seam (FAT-touched or edited ground), not the lighting crease - use a vanilla-terrain world", stepped, range, stepMax) :
-                $"{pairs} drawn vanilla tile(s) within {range:0} m but no two side by side";
+                $"{tiles} drawn vanilla tile(s) within {range:0} m but no two side by side";
             return vanilla != null;
         }
 
@@ -182,14 +182,14 @@ namespace OblaLin.Terrain
         private static float BorderSlope(Heightmap a)
         {
             int n = a.m_width;
-            float worst = 0f;
+            float sum = 0f;
             for (int i = 0; i <= n; i++)
             {
-                worst += Mathf.Abs(a.GetHeight(n, i) - a.GetHeight(n - 1, i));
+                sum += Mathf.Abs(a.GetHeight(n, i) - a.GetHeight(n - 1, i));
             }
             // The sum is averaged over n+1 rows and then divided by the vertex spacing. A mean
             // step of 0.5 with scale 1 gives 0.5.
-            return worst / (n + 1) / a.m_scale;
+            return sum / (n + 1) / a.m_scale;
         }
 
         private static Heightmap TileAt(Vector3 centre, Heightmap not)

@@ -251,8 +251,8 @@ namespace OblaLin.Testing
                     if (map.TryGetValue(zdo, out ZNetView v) && v != null) { fresh = v; break; }
                     yield return null;
                 }
-                bool recreated = ZNetScene.instance.IsAreaReady(at);
-                string d = $"right after destroy: map holds the dead view {staleNow}; 6 s later recreated {fresh != null}, IsAreaReady {recreated}";
+                bool areaReady = ZNetScene.instance.IsAreaReady(at);
+                string d = $"right after destroy: map holds the dead view {staleNow}; 6 s later recreated {fresh != null}, IsAreaReady {areaReady}";
 
                 if (!on)
                     run.Step(step, staleNow && fresh == null, (staleNow && fresh == null ? "REPRODUCED: " : "did NOT reproduce: ") + d);

@@ -220,9 +220,9 @@ public class ZNet : MonoBehaviour
     private static void SaveZDO(ZPackage pkg, ZDO zdo)
     {
         ZDOID id = zdo.m_uid;
-        bool data = ZDOExtraData.GetSaveData(id);
+        bool hasData = ZDOExtraData.GetSaveData(id);
         int flags = (zdo.Persistent ? 256 : 0) | (zdo.Distant ? 512 : 0) | ((int)zdo.Type << 10) | (zdo.m_rotation != Vector3.zero ? 4096 : 0);
-        if (data)
+        if (hasData)
         {
             flags |= (ZDOExtraData.s_saveConnections.ContainsKey(id) ? 1 : 0) | (ZDOExtraData.s_saveFloats.ContainsKey(id) ? 2 : 0)
                 | (ZDOExtraData.s_saveVec3s.ContainsKey(id) ? 4 : 0) | (ZDOExtraData.s_saveQuats.ContainsKey(id) ? 8 : 0)
