@@ -24,7 +24,7 @@ static class TerrainShortSnowTimer
     /// </summary>
     internal static ConfigEntry<bool> Enabled;
 
-    // the read that is guarded (TerrainComp.Load reads the snow timer with it)
+    // the read that is guarded (TerrainComp.Load reads the generation time, then the snow timer, with it)
     private static readonly MethodInfo s_readDouble = AccessTools.Method(typeof(ZPackage), nameof(ZPackage.ReadDouble));
     private static bool s_short;
     private static bool s_infoSaid;
@@ -56,18 +56,18 @@ static class TerrainShortSnowTimer
         return true;
     }
 
-    // reroute the single ZPackage.ReadDouble call through the bound check; any other shape is left as it is
+    // reroute the second ZPackage.ReadDouble call (the snow timer) through the bound check; any other shape is left as it is
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         var src = new List<CodeInstruction>(instructions);
         var hits = new List<int>();
         for (int i = 0; i < src.Count; i++)
             if ((src[i].opcode == OpCodes.Callvirt || src[i].opcode == OpCodes.Call) && src[i].operand is MethodInfo m && m == s_readDouble) hits.Add(i);
-        // Zero or several matches mean Load has another shape; patching a guess could reroute the
+        // Any other count than the two reads means Load has another shape; patching a guess could reroute the
         // wrong read, so the method is returned unchanged.
-        if (hits.Count != 1)
+        if (hits.Count != 2)
         {
-            Plugin.Log.LogWarning($"[OblaLin] short terrain data guard: TerrainComp.Load has {hits.Count} snow-timer reads (expected 1); left as vanilla wrote it.");
+            Plugin.Log.LogWarning($"[OblaLin] short terrain data guard: TerrainComp.Load has {hits.Count} timestamp reads (expected 2); left as vanilla wrote it.");
             return src;
         }
         // ReadSnowTimer takes the ZPackage from the stack just as the instance call did and leaves
@@ -75,9 +75,9 @@ static class TerrainShortSnowTimer
         var replace = new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(TerrainShortSnowTimer), nameof(ReadSnowTimer)));
         // The new call keeps the old one's labels and exception blocks, so branches and try
         // regions that pointed at the read still land on it.
-        replace.labels.AddRange(src[hits[0]].labels);
-        replace.blocks.AddRange(src[hits[0]].blocks);
-        src[hits[0]] = replace;
+        replace.labels.AddRange(src[hits[1]].labels);
+        replace.blocks.AddRange(src[hits[1]].blocks);
+        src[hits[1]] = replace;
         return src;
     }
 

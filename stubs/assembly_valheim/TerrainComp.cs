@@ -12,6 +12,7 @@ public class TerrainComp : MonoBehaviour
     public Heightmap m_hmap;
     public Color[] m_paintMask;
     public uint m_lastDataRevision;
+    public double m_generationTime;
     public double m_snowTime;
 
     private void Awake()
@@ -40,7 +41,7 @@ public class TerrainComp : MonoBehaviour
         }
     }
 
-    // TerrainShortSnowTimer transpiler: exactly one ZPackage.ReadDouble (the snow timer).
+    // TerrainShortSnowTimer transpiler: two ZPackage.ReadDouble calls, the generation time, then the snow timer.
     public bool Load()
     {
         if (m_nview == null || !m_nview.IsValid())
@@ -55,6 +56,7 @@ public class TerrainComp : MonoBehaviour
             return false;
         }
         ZPackage pkg = new ZPackage(data);
+        m_generationTime = pkg.ReadDouble();
         m_snowTime = pkg.ReadDouble();
         return true;
     }
@@ -66,6 +68,7 @@ public class TerrainComp : MonoBehaviour
             return;
         }
         ZPackage pkg = new ZPackage();
+        pkg.Write(m_generationTime);
         pkg.Write(m_snowTime);
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(s_dataHash, pkg.GetArray());

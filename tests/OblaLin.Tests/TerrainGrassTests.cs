@@ -476,10 +476,13 @@ namespace OblaLin.Tests
             try
             {
                 tc.m_snowTime = 5.0;
-                zdo.Set(hash, new byte[4]);
+                ZPackage pkg = new ZPackage();
+                pkg.Write(7.0);
+                zdo.Set(hash, pkg.GetArray());
                 Assert.True(tc.Load());
+                Assert.Equal(7.0, tc.m_generationTime);
                 Assert.Equal(0.0, tc.m_snowTime);
-                Assert.Equal(8, zdo.GetByteArray(hash).Length);
+                Assert.Equal(16, zdo.GetByteArray(hash).Length);
                 Assert.Contains(GameFixture.Lines, l => l.StartsWith("[Info") && l.Contains("saved without the snow timer") && l.Contains("saved it in full again"));
             }
             finally
